@@ -1,0 +1,6 @@
+namespace PdfApp.Views;
+
+/// <summary>Outcome of a compress-in-place pass.</summary>
+/// <param name="ImagesReduced">Number of images that were reduced.</param>
+/// <param name="DuplicatesMerged">Number of duplicate objects merged together.</param>
+internal sealed record ShrinkReport(int ImagesReduced, int DuplicatesMerged);

@@ -1,0 +1,3 @@
+namespace PdfApp.Views;
+
+internal sealed record PaperInfo(string Name, double Width, double Height, Box Printable, bool CanDuplex, string Status);
