@@ -13,8 +13,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using PdfApp.Localization;
 using PdfApp.ViewModels;
-using PdfApp.Views.Backstage;
-using PdfApp.Views.TaskDialog;
 
 namespace PdfApp.Views;
 

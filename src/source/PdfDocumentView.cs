@@ -25,7 +25,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         var annotation = Styled(new TextAnnotation
         {
             Page = page, Position = point, Framed = framed, Group = group,
-        }, style ?? (framed ? AnnotationTool.TextFramed : AnnotationTool.Text));
+        }, style ?? (framed ? AnnotationTool.TextBox : AnnotationTool.Typewriter));
         var box = new TextBox
         {
             FontSize = 12, AcceptsReturn = true, MinWidth = 60, MinHeight = 0,
@@ -79,7 +79,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         PointerPressedEventArgs e)
     {
         if (box.IsKeyboardFocusWithin
-            || Tool is not (AnnotationTool.None or AnnotationTool.SelectAnnotations)
+            || Tool is not (AnnotationTool.Pan or AnnotationTool.SelectAnnotations)
             || annotation.Page >= _overlays.Length || _poly is not null)
         {
             return;

@@ -3,7 +3,6 @@ using Avalonia.Media;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.Advanced;
 using PdfSharp.Pdf.IO;
-using PdfApp.Services;
 using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;

@@ -7,7 +7,6 @@ using Avalonia.Media;
 using Avalonia.Platform;
 using Avalonia.Threading;
 using PdfApp.Localization;
-using PdfApp.Rendering;
 using PdfApp.ViewModels;
 
 namespace PdfApp.Views;
@@ -77,7 +76,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
     // labels of placed fields show while a form tool is.
     private void UpdateFormMode()
     {
-        var pointer = Tool is AnnotationTool.None or AnnotationTool.SelectAnnotations;
+        var pointer = Tool is AnnotationTool.Pan or AnnotationTool.SelectAnnotations;
         var form = Tool == AnnotationTool.SelectFields || FieldKindOf(Tool).HasValue;
         foreach (var control in _fileFieldControls)
             control.Visual.IsHitTestVisible =

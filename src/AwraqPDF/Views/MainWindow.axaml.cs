@@ -10,7 +10,6 @@ using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.Messaging;
 using PdfApp;
 using PdfApp.Localization;
-using PdfApp.Models;
 
 namespace PdfApp.Views;
 

@@ -13,9 +13,7 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
-using PdfApp.Components;
 using PdfApp.Localization;
-using PdfApp.Models;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -197,7 +195,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
     private sealed class ImageAnnotation : PageAnnotation
     {
         public Rect Area;
-        public global::PdfApp.Models.RasterImage? Image;
+        public global::RasterImage? Image;
         public string? Label;
         public override bool HasColor => false;
         public override Rect Bounds => Area;

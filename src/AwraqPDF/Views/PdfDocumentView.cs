@@ -13,7 +13,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using PdfApp.Services;
 using Docnet.Core;
 using Docnet.Core.Models;
 using System.Runtime.InteropServices;

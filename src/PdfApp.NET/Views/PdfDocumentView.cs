@@ -11,7 +11,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
-using PdfApp.Helpers;
 using PdfApp.Localization;
 
 namespace PdfApp.Views;

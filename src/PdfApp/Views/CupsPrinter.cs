@@ -116,7 +116,7 @@ internal static class CupsPrinter
             {
                 arguments.AddRange(["-o", "media=" + job.Media]);
             }
-            if (job.Duplex != PrintDuplex.Off)
+            if (job.Duplex != PrintDuplex.Printer)
             {
                 arguments.AddRange(["-o", "sides=" + job.Duplex switch
                 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Avalonia;
 using Avalonia.Media;
-using PdfApp.Pdf;
 
 namespace PdfApp.Views;
 

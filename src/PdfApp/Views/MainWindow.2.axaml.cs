@@ -234,7 +234,7 @@ public partial class MainWindow : Window
 
             ShowMessage(Loc.T(problem switch
             {
-                OcrProblem.NeedsRuntime => "Ocr.NeedsRuntime",
+                OcrProblem.MissingRuntime => "Ocr.NeedsRuntime",
                 OcrProblem.NoLanguageData => "Ocr.NoLanguage",
                 _ => OperatingSystem.IsWindows() ? "Ocr.NotInstalled" : "Ocr.NotInstalledLinux",
             }));

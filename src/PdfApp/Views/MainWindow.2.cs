@@ -1,8 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Threading;
-using PdfApp.Conversion;
 using PdfApp.Localization;
-using PdfApp.Models;
 using System.Globalization;
 
 namespace PdfApp.Views;

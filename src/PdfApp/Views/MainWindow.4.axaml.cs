@@ -129,14 +129,14 @@ public partial class MainWindow
         var layout = Enum.TryParse<PageLayout>(Settings.Get(LayoutKey), out var l) ? l : PageLayout.TwoPages;
         var tool = Enum.TryParse<AnnotationTool>(Settings.Get(ToolKey), out var t) && ToolChoices.Contains(t)
             ? t
-            : AnnotationTool.None;
+            : AnnotationTool.Pan;
         var zoom = Settings.Get(ZoomKey) ?? "1";
         if (layout != PageLayout.Continuous)
         {
             view.SetLayout(layout, view.CoverAlone);
         }
 
-        if (tool != AnnotationTool.None)
+        if (tool != AnnotationTool.Pan)
         {
             view.SetTool(tool);
         }

@@ -40,7 +40,7 @@ public sealed record MeasureScale(double PageValue, string PageUnit, double Real
         value = 0;
         for (int i = 1; i < points.Count; i++)
         {
-            value += (points[i] - points[i - 1]).Length;
+            value += ((Vector)(points[i] - points[i - 1])).Length;
         }
 
         return value * Factor;

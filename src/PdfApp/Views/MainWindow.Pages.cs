@@ -8,7 +8,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using PdfApp.Localization;
-using PdfApp.Rendering;
 
 namespace PdfApp.Views;
 
@@ -359,7 +358,7 @@ public partial class MainWindow
     /// <summary>Which limit stops an annotation tool, null for those that are not limited.</summary>
     private static PdfRights? RightsFor(AnnotationTool tool) => tool switch
     {
-        AnnotationTool.None or AnnotationTool.Select or AnnotationTool.Hand
+        AnnotationTool.Pan or AnnotationTool.SelectText
             or AnnotationTool.ZoomArea or AnnotationTool.Magnifier
             or AnnotationTool.SelectFields => null,
         AnnotationTool.Capture => PdfRights.Copy,

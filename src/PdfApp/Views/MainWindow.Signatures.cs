@@ -6,9 +6,7 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using PdfApp.Conversion;
 using PdfApp.Localization;
-using PdfApp.Models;
 using System.Security.Cryptography.X509Certificates;
 
 namespace PdfApp.Views;

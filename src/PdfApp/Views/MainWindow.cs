@@ -227,7 +227,7 @@ namespace PdfApp.Views
                                    && layout == view!.Layout;
             }
             CoverToggle.IsChecked = hasView && view!.CoverAlone;
-            CoverToggle.IsEnabled = hasView && (view!.Layout is PageLayout.TwoPage or PageLayout.TwoPageContinuous);
+            CoverToggle.IsEnabled = hasView && (view!.Layout is PageLayout.TwoPages or PageLayout.TwoPagesContinuous);
             GridToggle.IsChecked = hasView && view!.GridVisible;
             BookmarksToggle.IsChecked = hasView && view!.BookmarksVisible;
             AutoScrollToggle.IsChecked = hasView && view!.AutoScrolling;

@@ -27,8 +27,8 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
     public PageLayout Layout { get; private set; } = PageLayout.Continuous;
     public bool CoverAlone { get; private set; } = true;
 
-    private bool Paged => Layout is PageLayout.Single or PageLayout.TwoPages;
-    private bool TwoUp => Layout is PageLayout.TwoPages or PageLayout.TwoContinuous;
+    private bool Paged => Layout is PageLayout.SinglePage or PageLayout.TwoPages;
+    private bool TwoUp => Layout is PageLayout.TwoPages or PageLayout.TwoPagesContinuous;
 
     /// <summary>Switching layouts rebuilds every sheet, so it lives here, not in the viewer.</summary>
     public void SetLayout(PageLayout layout, bool coverAlone)
@@ -53,7 +53,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
 
     private void OnPanPressed(object? sender, PointerPressedEventArgs e)
     {
-        if (Tool != AnnotationTool.None || e.Pointer.Type == PointerType.Touch)
+        if (Tool != AnnotationTool.Pan || e.Pointer.Type == PointerType.Touch)
         {
             return; // touch already scrolls; hand panning is for a mouse
         }
@@ -478,7 +478,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         };
         menu.Opening += (_, _) =>
         {
-            bool canMark = !RefusedBy(PdfRights.Modify);
+            bool canMark = !RefusedBy(PdfRights.Change);
             bool canCopy = !RefusedBy(PdfRights.Copy);
             foreach (var item in menu.ItemsSource!.OfType<MenuItem>())
             {

@@ -185,7 +185,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
 
     /// <summary>The tools that look at the document rather than changing it.</summary>
     public static bool IsViewTool(AnnotationTool tool) => tool is AnnotationTool.Capture
-        or AnnotationTool.Magnifier or AnnotationTool.ZoomIn or AnnotationTool.ZoomOut or AnnotationTool.Marquee;
+        or AnnotationTool.Magnifier or AnnotationTool.ZoomArea;
 
     /// <summary>Zooms to the area just marqueed: the view size that would make it fill
     /// the window, centred where it was. The area is in a known overlay's own terms, so

@@ -12,7 +12,6 @@ using Avalonia.Threading;
 using Docnet.Core;
 using Docnet.Core.Converters;
 using Docnet.Core.Models;
-using PdfApp.Services;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.Annotations;

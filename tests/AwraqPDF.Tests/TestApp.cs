@@ -1,0 +1,25 @@
+using System.Runtime.CompilerServices;
+using Avalonia;
+using Avalonia.Headless;
+using Avalonia.Markup.Xaml.Styling;
+using Avalonia.Themes.Fluent;
+using PdfApp.Tests;
+
+[assembly: AvaloniaTestApplication(typeof(TestApp))]
+
+namespace PdfApp.Tests;
+
+/// <summary>The application the view tests run under: Fluent, drawn by Skia, with no display.</summary>
+public class TestApp : Application
+{
+    public override void Initialize() => Styles.Add(new FluentTheme());
+
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<TestApp>()
+        .UseSkia()
+        .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+
+    // Settings and recent files go to a scratch folder, never the user's own.
+    [ModuleInitializer]
+    internal static void UseScratchSettings() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME",
+        Directory.CreateTempSubdirectory("awraq-tests-").FullName);
+}
