@@ -126,10 +126,9 @@ public partial class MainWindow : Window
         var result = default((PdfiumDocument.LockState, byte[], uint, uint, int));
         form.Validate = () =>
         {
-            var state = PdfiumDocument.Unlock(bytes, box.Text ?? string.Empty,
-                out var opened, out var userRights, out var ownerRights, out var opennessId);
-            if (state == PdfiumDocument.LockState.Failed) return Loc.T("Prot.NotRecognized");
-            result = (state, opened, userRights, ownerRights, opennessId);
+            lock (PdfDocumentView.PdfiumGate)
+                result = PdfiumDocument.Unlock(bytes, box.Text ?? string.Empty);
+            if (result.Item1 == PdfiumDocument.LockState.Broken) return Loc.T("Prot.NotRecognized");
             return null;
         };
         form.Opened += (_, _) => box.Focus();

@@ -1,7 +1,7 @@
 namespace PdfApp.Views;
 
 /// <summary>An outbound link on a page: a rectangle and its target.</summary>
-internal sealed record PdfLink(double X, double Y, double Width, double Height, string Uri, int TargetPage);
+internal sealed record PdfLink(double X, double Y, double Width, double Height, string? Uri, int TargetPage);
 
 internal sealed record RawSignature(int[] ByteRange, byte[] Contents, string SubFilter, string Reason, string Time);
 

@@ -30,10 +30,10 @@ internal static class PdfSignatures
     /// <summary>
     ///     Every signature in the document, each checked against the bytes of the file.
     /// </summary>
-    public static List<PdfSignatureInfo> Read(byte[] file, string password)
+    public static List<PdfSignatureInfo> Read(byte[] file, string? password = null)
     {
         List<RawSignature> raw;
-        lock (PdfDocumentView.PdfiumGate)
+        lock (PdfiumDocument.Gate)
         {
             using var document = new PdfiumDocument(file, password);
             raw = document.Signatures();
@@ -45,12 +45,12 @@ internal static class PdfSignatures
 
         // When one valid signature covers the whole file, the other valid ones that cover only part of
         // it were made over an earlier revision and are marked as such rather than read as broken.
-        if (signatures.Any(signature => signature is { State: SignatureState.Valid, WholeDocument: true }))
+        if (signatures.Any(signature => signature is { State: SignatureState.Intact, WholeDocument: true }))
         {
             for (var i = 0; i < signatures.Count; i++)
             {
                 var s = signatures[i];
-                if (s is { State: SignatureState.Valid, WholeDocument: false })
+                if (s is { State: SignatureState.Intact, WholeDocument: false })
                 {
                     signatures[i] = s with { SignedLater = true };
                 }
@@ -92,7 +92,7 @@ internal static class PdfSignatures
                     // Detached: the certificate here, what was signed there. Checked against that.
                     cms = new SignedCms(new ContentInfo(plain), true);
                     cms.Decode(der);
-                    state = Verified(cms) ? SignatureState.Valid : SignatureState.Modified;
+                    state = Verified(cms) ? SignatureState.Intact : SignatureState.Broken;
                     break;
                 }
                 case "adbe.pkcs7.sha1":
@@ -102,8 +102,8 @@ internal static class PdfSignatures
                     cms.Decode(der);
                     var covered = cms.ContentInfo.Content;
                     state = Verified(cms) && covered.AsSpan().SequenceEqual(SHA1.HashData(plain))
-                        ? SignatureState.Valid
-                        : SignatureState.Modified;
+                        ? SignatureState.Intact
+                        : SignatureState.Broken;
                     break;
                 }
                 default:
