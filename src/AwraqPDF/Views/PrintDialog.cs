@@ -566,7 +566,7 @@ internal sealed class PrintDialog : Window
             byte[] pdf = await _source.Pdf;
             (PdfiumDocument Document, List<(double Width, double Height)> Sizes) loaded = await Task.Run(() =>
             {
-                lock (PdfDocumentView.PdfiumGate)
+                lock (PdfiumDocument.Gate)
                 {
                     PdfiumDocument d = new(pdf);
                     var pageSizes = Enumerable.Range(0, d.PageCount).Select(d.PageSize).ToList();
@@ -577,7 +577,7 @@ internal sealed class PrintDialog : Window
             List<(double, double)> sizes = loaded.Sizes;
             if (_closed)
             {
-                lock (PdfDocumentView.PdfiumGate)
+                lock (PdfiumDocument.Gate)
                 {
                     document.Dispose();
                 }
@@ -604,7 +604,7 @@ internal sealed class PrintDialog : Window
         {
             _ = Task.Run(() =>
             {
-                lock (PdfDocumentView.PdfiumGate)
+                lock (PdfiumDocument.Gate)
                 {
                     document.Dispose();
                 }
@@ -706,7 +706,7 @@ internal sealed class PrintDialog : Window
         (double widthPt, _) = PageSize(page);
         return Task.Run(() =>
         {
-            lock (PdfDocumentView.PdfiumGate)
+            lock (PdfiumDocument.Gate)
             {
                 if (document is null || !ReferenceEquals(document, _preview))
                 {

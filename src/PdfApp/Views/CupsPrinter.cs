@@ -154,7 +154,7 @@ internal static class CupsPrinter
     {
         var sizes = new Dictionary<int, (double Width, double Height)>();
         // PDFium renders one page at a time (see PdfiumGate).
-        lock (PdfDocumentView.PdfiumGate)
+        lock (PdfiumDocument.Gate)
         {
             using var document = new PdfiumDocument(pdf, null);
             foreach (var page in job.Pages.Distinct())
@@ -195,7 +195,7 @@ internal static class CupsPrinter
                     }
                     // PDFium's own lock again, and only around rendering; the writer does not touch it.
                     (int Width, int Height, byte[] Bgra) bitmap;
-                    lock (PdfDocumentView.PdfiumGate)
+                    lock (PdfiumDocument.Gate)
                     {
                         rendered ??= new PdfiumDocument(pdf, password: null);
                         bitmap = rendered.Render(pageIndex, scale, annotations: true, job.Comments);
@@ -220,7 +220,7 @@ internal static class CupsPrinter
         {
             if (rendered is not null)
             {
-                lock (PdfDocumentView.PdfiumGate)
+                lock (PdfiumDocument.Gate)
                 {
                     rendered.Dispose();
                 }

@@ -85,7 +85,7 @@ internal static class PdfPrinter
     static void Print(byte[] pdf, PrintJob job, System.Action<int, int> sheetStarted)
     {
         Dictionary<int, (double Width, double Height)> sizes;
-        lock (PdfDocumentView.PdfiumGate)
+        lock (PdfiumDocument.Gate)
         {
             using var document = new PdfiumDocument(pdf);
             sizes = job.Pages.Distinct().ToDictionary(p => p, document.PageSize);
@@ -141,7 +141,7 @@ internal static class PdfPrinter
                     factor *= Math.Sqrt(MaxPixelsPerPage / (width * factor * height * factor));
                 }
                 (int pixelWidth, int pixelHeight, byte[] bgra) rendered;
-                lock (PdfDocumentView.PdfiumGate)
+                lock (PdfiumDocument.Gate)
                 {
                     renderer ??= new PdfiumDocument(pdf);
                     rendered = renderer.Render(index, factor, true, job.Comments);
@@ -155,7 +155,7 @@ internal static class PdfPrinter
         // The renderer is released under PdfDocumentView.PdfiumGate once the job ends.
         printing.EndPrint += (_, _) =>
         {
-            lock (PdfDocumentView.PdfiumGate)
+            lock (PdfiumDocument.Gate)
             {
                 renderer?.Dispose();
                 renderer = null;
