@@ -776,7 +776,7 @@ internal static class PdfAnnotationWriter
 
         public PageMap(PdfPage page)
         {
-            var crop = page.CropBox;
+            var crop = page.Elements.GetRectangle("/CropBox"); // page.CropBox would add an empty one
             if (Math.Abs(crop.X2 - crop.X1) < 1 || Math.Abs(crop.Y2 - crop.Y1) < 1)
                 crop = page.MediaBox;
 
