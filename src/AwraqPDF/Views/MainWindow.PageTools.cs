@@ -114,7 +114,7 @@ public partial class MainWindow
             if (!cache.TryGetValue(number, out var text))
                 cache[number] = text = PageMarkText.Render(number, size, color);
             return new PageMark(p, text.Image, text.Size, Positions[position.SelectedIndex],
-                (double)(margin.Value ?? 8) * PointsPerMm);
+                (double)(margin.Value ?? 8) * PointsPerMm, Kind: MarkKind.Bates);
         }).ToList();
         await EditPagesAsync(tab, view,
             pdf => PageTools.Marks(pdf, marks),

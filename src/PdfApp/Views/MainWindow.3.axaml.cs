@@ -279,7 +279,7 @@ public partial class MainWindow : Window
         IReadOnlyList<int> pages)
     {
         var dialog = new FormDialog(Loc.T("Org.ResizeTitle"), Loc.T("Cmd.Resize"), FlowDirection);
-        var names = PaperSizes.Select(p => $"{p.Name} ({p.WidthMm:0.#} × {p.HeightMm:0.#} mm)")
+        var names = PaperSizes.Select(p => $"{p.Key} ({p.W:0.#} × {p.H:0.#} mm)")
             .Prepend(Loc.T("Org.SameAsFirst")).Append(Loc.T("Org.Custom")).ToList();
         var size = dialog.Add<ComboBox>(Loc.T("Org.Size"), FormDialog.Choice(names, 2));
         var width = dialog.Add<NumericUpDown>(Loc.T("Org.WidthMm"), FormDialog.Number(210, 20, 2000, 1, "0.#"));
@@ -302,6 +302,11 @@ public partial class MainWindow : Window
         if (size.SelectedIndex == 0)
         {
             (w, h) = view.PageSizePoints(0);
+        }
+        else if (size.SelectedIndex < names.Count - 1)
+        {
+            w = PaperSizes[size.SelectedIndex - 1].W * PointsPerMm;
+            h = PaperSizes[size.SelectedIndex - 1].H * PointsPerMm;
         }
         else
         {

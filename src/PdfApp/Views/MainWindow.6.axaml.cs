@@ -7,13 +7,6 @@ namespace PdfApp.Views;
 
 public partial class MainWindow : Window
 {
-    /// <summary>An error concerning one particular source file, which it names.</summary>
-    private sealed class SourceException(string file, string reason) : Exception(reason)
-    {
-        public string File { get; } = file;
-
-    }
-
     #region Email (Simple MAPI)
 
     /// <summary>
