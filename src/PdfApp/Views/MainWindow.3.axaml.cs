@@ -384,7 +384,7 @@ public partial class MainWindow : Window
             (byte)(tone.B * Math.Max(amount, 0.05) + 255 * (1 - Math.Max(amount, 0.05))));
         var targets = Targets(view, pages, scope);
         await EditPagesAsync(tab, view,
-            pdf => PageTools.Background(pdf, targets, tint, amount),
+            pdf => PageTools.Background(pdf, targets, tint),
             Loc.F("Org.BackgroundAdded", targets.Count), targets[0], false);
     }
 }
