@@ -166,7 +166,7 @@ public partial class MainWindow
         _pageToolBusy = true;
         try
         {
-            await EditPagesAsync(tab, view, pdf => PageTools.SetDescription(pdf, description), Loc.T("File.PropertiesChanged"), view.CurrentPage, rebuild: false);
+            await EditPagesAsync(tab, view, pdf => PageTools.SetDescription(pdf, description), Loc.T("File.PropertiesChanged"), view.CurrentPage, keepPlace: true);
         }
         catch (Exception ex) { ShowMessage(Loc.F("Pages.Failed", ex.Message)); }
         finally { _pageToolBusy = false; }

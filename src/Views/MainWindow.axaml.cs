@@ -274,7 +274,7 @@ public partial class MainWindow : Window
                 _ = SignAsync(view, place.Page, place.Area, place.ViewSize);
             }
         };
-        view.SignRequested += (_, _) => { if (ReferenceEquals(CurrentView, view)) BeginSigning(view, confirm: true); };
+        view.SignRequested += (_, _) => { if (ReferenceEquals(CurrentView, view)) BeginSigning(view, visible: true); };
         view.CropRequested += (_, crop) => { if (ReferenceEquals(CurrentView, view)) _ = CropAsync(view, crop.Page, crop.Area); };
         view.PageCommand += (_, command) => { if (ReferenceEquals(CurrentView, view)) _ = RunPageCommandAsync(command); };
     }

@@ -115,7 +115,7 @@ public partial class MainWindow : Window
             var skipped = 0;
             await EditPagesAsync(tab, view,
                 b => PageTools.Flatten(b, targets, out flattened, out skipped),
-                target: view.CurrentPage);
+                "", view.CurrentPage);
             ShowMessage(skipped > 0
                 ? Loc.F("Flatten.DoneSkipped", flattened, skipped)
                 : Loc.F("Flatten.Done", flattened));
@@ -186,7 +186,7 @@ public partial class MainWindow : Window
             ("Conv.SortByName", (Action)(() => { paths.Sort((a, b) => NaturalCompare(Path.GetFileName(a), Path.GetFileName(b))); refresh(); })),
         })
         {
-            var button = Small(key, action);
+            var button = AButton(key, action);
             button.Margin = new Thickness(0, 0, 6, 4);
             buttons.Children.Add(button);
         }
@@ -247,9 +247,9 @@ public partial class MainWindow : Window
     private async void OnCreateBlankClick(object? sender, RoutedEventArgs e)
     {
         var dialog = new FormDialog(Loc.T("Conv.BlankTitle"), Loc.T("Conv.Create"), FlowDirection);
-        var rememberedSize = Array.FindIndex(PaperSizes, p => p.Size == Settings.Get(BlankSizeKey));
+        var rememberedSize = Array.FindIndex(PaperSizes, p => p.Key == Settings.Get(BlankSizeKey));
         var size = dialog.Add(Loc.T("Conv.PageSize"), FormDialog.Choice(
-            PaperSizes.Select(p => $"{p.Size} ({p.W:0.#} × {p.H:0.#} mm)"), rememberedSize >= 0 ? rememberedSize : 1));
+            PaperSizes.Select(p => $"{p.Key} ({p.W:0.#} × {p.H:0.#} mm)"), rememberedSize >= 0 ? rememberedSize : 1));
         var orientation = dialog.Add(Loc.T("Org.Orientation"),
             FormDialog.Choice(new[] { Loc.T("Org.Portrait"), Loc.T("Org.Landscape") },
                 Settings.Get(BlankOrientationKey) == "landscape" ? 1 : 0));
@@ -274,7 +274,7 @@ public partial class MainWindow : Window
     /// </summary>
     private Func<PictureLayout> AddPictureLayoutFields(FormDialog dialog, bool pictureSizeFirst)
     {
-        var sizes = PaperSizes.Select(p => $"{p.Size} ({p.W:0.#} × {p.H:0.#} mm)").ToList();
+        var sizes = PaperSizes.Select(p => $"{p.Key} ({p.W:0.#} × {p.H:0.#} mm)").ToList();
         sizes.Insert(0, Loc.T("Conv.PictureSize"));
         var size = dialog.Add(Loc.T("Conv.PageSize"), FormDialog.Choice(sizes, pictureSizeFirst ? 0 : 2));
         var orientation = dialog.Add(Loc.T("Org.Orientation"), FormDialog.Choice(

@@ -207,7 +207,7 @@ public partial class MainWindow : Window
 
     private async void OnCreateDigitalIdClick(object? sender, RoutedEventArgs e)
     {
-        await CreateDigitalIdAsync(this);
+        await CreateSigningIdAsync(this);
     }
 
     private void BeginSigning(PdfDocumentView view, bool visible)
@@ -250,66 +250,10 @@ public partial class MainWindow : Window
         // so the earlier ones stay intact and the document is never reconstructed.
         var exact = view.Protection == null ? view.UnchangedFileBytes() : null;
         if (exact != null && !await Task.Run(() => PageTools.CanAppendSignature(exact))) exact = null;
-        var choice = await AskHowToSignAsync(existing.Count == 0 ? null
-            : exact != null ? "Sig.NoteKept" : "Sig.NoteExisting", area != null, points);
+        var choice = await ChooseSignCertificateAsync(area != null, points, existing.Count == 0 ? null
+            : exact != null ? "Sig.NoteKept" : "Sig.NoteExisting");
         if (choice == null) return;
-        using var certificate = choice.Certificate;
-
-        var target = await PickSignedFileAsync(view);
-        if (target == null) return;
-
-        try
-        {
-            _pageToolBusy = true;
-            ShowMessage(Loc.T("Sig.Busy"));
-            // The edits of an open document live in the viewer, not in the file on disk.
-            var source = await view.GetPrintableBytesAsync();
-            var picture = area != null
-                ? SignaturePicture(PdfSignatures.NameOf(certificate), choice.Reason, choice.Place,
-                    choice.Look, choice.Frame, choice.Logo, points)
-                : null;
-            var request = new SignRequest(choice.Reason, choice.Place, choice.Contact, page, area, picture);
-            var protection = view.Protection;
-            var keepFailed = Loc.T("Sig.KeepFailed");
-            var signed = await Task.Run(() =>
-            {
-                if (exact != null)
-                {
-                    // Kept only when one, and exactly one, signature was added at the end.
-                    try
-                    {
-                        var kept = PageTools.SignAppended(exact, certificate, request);
-                        var after = PdfSignatures.Read(kept);
-                        if (after.Count == existing.Count + 1 && after[^1].State == SignatureState.Valid
-                            && !existing.Where((_, i) => after[i].State != existing[i].State).Any())
-                            return kept;
-                    }
-                    catch (NotSupportedException)
-                    {
-                    }
-                    if (existing.Count > 0) throw new InvalidOperationException(keepFailed);
-                }
-                return PageTools.Sign(source, certificate, request, protection);
-            });
-            await File.WriteAllBytesAsync(target, signed);
-        }
-        catch (Exception ex)
-        {
-            ShowMessage(Loc.F("Sig.Failed", ex.Message));
-            return;
-        }
-        finally
-        {
-            _pageToolBusy = false;
-        }
-
-        OpenDocument(target);
-
-        // Either kind of signature is confirmed in the panel of the newly opened file.
-        var opened = CurrentView;
-        if (opened != null && string.Equals(opened.FilePath, target, StringComparison.OrdinalIgnoreCase))
-            opened.ShowPane(SidePane.Signatures);
-        ShowMessage(Loc.F("Sig.Done", Path.GetFileName(target)));
+        await SignWithAsync(view, choice, page, area, points, existing, exact);
     }
 
     private static string DescribeCertificate(X509Certificate2 certificate)

@@ -310,7 +310,7 @@ public partial class MainWindow : Window
     {
         if (CurrentView is not { } view) return;
         var current = view.CurrentScale;
-        var units = MeasureScale.Units.Select(u => u.Label).ToList();
+        var units = MeasureScale.Units.Select(u => u.Symbol).ToList();
 
         var dialog = new FormDialog(Loc.T("Scale.Title"), Loc.T(nameof(Loc.Set)),
             FlowDirection, width: 400);

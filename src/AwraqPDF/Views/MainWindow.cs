@@ -56,24 +56,24 @@ public partial class MainWindow : Window
     {
         var view = CurrentView;
 
-        if (view == null)
+        if (view == null || Tabs.SelectedItem is not TabItem tab)
         {
             return;
         }
 
-        var dialog = Dialog(T("Page.Resize"));
+        var dialog = new FormDialog(T("Page.Resize"), T("Dlg.OK"), FlowDirection);
 
         var all  = dialog.Add(string.Empty, new RadioButton { Content = T("Opt.AllPages"), GroupName = "pages", IsChecked = true });
         var list = dialog.Add(string.Empty, new RadioButton { Content = T("Opt.PageList"), GroupName = "pages" });
         _        = dialog.Add(string.Empty, new RadioButton { Content = T("Opt.CurrentPage"), GroupName = "pages" });
 
-        var box = dialog.Add(string.Empty, new TextBox { Text = (view.PageIndex + 1).ToString() });
+        var box = dialog.Add(string.Empty, new TextBox { Text = (view.CurrentPage + 1).ToString() });
 
         var names = new List<string> { T("Paper.Current") };
-        names.AddRange(PaperSizes.Select(p => PaperName(p.Item1)));
+        names.AddRange(PaperSizes.Select(p => $"{p.Key} ({p.W:0.#} × {p.H:0.#} mm)"));
         names.Add(T("Paper.Custom"));
 
-        var (pageWidth, pageHeight) = view.PageSizePoints(view.PageIndex);
+        var (pageWidth, pageHeight) = view.PageSizePoints(view.CurrentPage);
 
         var size        = dialog.Add($"{T("Page.Size")}:", new ComboBox { ItemsSource = names, SelectedIndex = 0 });
         var width       = dialog.Add($"{T("Print.Width")}:", new NumericUpDown { Value = (decimal)pageWidth, Minimum = 1 });
@@ -111,8 +111,8 @@ public partial class MainWindow : Window
         List<int> pages = all.IsChecked == true
                               ? Enumerable.Range(0, view.PageCount).ToList()
                               : list.IsChecked == true
-                                ? ParseRanges(box.Text ?? string.Empty, view.PageCount)
-                                : [view.PageIndex];
+                                ? PrintDialog.ParseRange(box.Text ?? string.Empty, view.PageCount)
+                                : [view.CurrentPage];
 
         var choice = orientation.SelectedIndex;
 
@@ -142,7 +142,7 @@ public partial class MainWindow : Window
                                            return landscape ? (bs, ts) : (ts, bs);
                                        });
 
-        RunOverPages(pdf =>
+        await EditPagesAsync(tab, view, pdf =>
                      {
                          foreach (var group in sizes.GroupBy(s => s.Value))
                          {
@@ -154,9 +154,9 @@ public partial class MainWindow : Window
                          }
 
                          return pdf;
-                     });
+                     }, "", view.CurrentPage);
 
-        Toast(T("Page.Resized"));
+        ShowMessage(T("Page.Resized"));
     }
 
     [RelayCommand]
@@ -164,12 +164,12 @@ public partial class MainWindow : Window
     {
         var view = CurrentView;
 
-        if (view == null || view.PageCount == 0)
+        if (view == null || view.PageCount == 0 || Tabs.SelectedItem is not TabItem tab)
         {
             return;
         }
 
-        var dialog = Dialog(T("Page.Unify"));
+        var dialog = new FormDialog(T("Page.Unify"), T("Dlg.OK"), FlowDirection);
 
         var keep = dialog.Add(string.Empty, new CheckBox { Content = T("Page.KeepOrientation"), IsChecked = true, FontSize = 12 });
         var fit  = dialog.Add(string.Empty, new CheckBox { Content = T("Page.ScaleContent"), IsChecked = true, FontSize = 12 });
@@ -206,7 +206,7 @@ public partial class MainWindow : Window
             }
         }
 
-        RunOverPages(pdf =>
+        await EditPagesAsync(tab, view, pdf =>
                      {
                          foreach (var group in changes.GroupBy(c => c.Value))
                          {
@@ -218,9 +218,9 @@ public partial class MainWindow : Window
                          }
 
                          return pdf;
-                     });
+                     }, "", view.CurrentPage);
 
-        Toast(T("Page.Resized"));
+        ShowMessage(T("Page.Resized"));
     }
 
     [RelayCommand]
@@ -228,12 +228,12 @@ public partial class MainWindow : Window
     {
         var view = CurrentView;
 
-        if (view == null)
+        if (view == null || Tabs.SelectedItem is not TabItem tab)
         {
             return;
         }
 
-        var dialog = Dialog(T("Page.Background"));
+        var dialog = new FormDialog(T("Page.Background"), T("Dlg.OK"), FlowDirection);
 
         var tone     = dialog.Add($"{T("Page.BackgroundPick")}:", new TextBox { Text = "#FFFCF0" });
         var strength = dialog.Add("%", new NumericUpDown { Value = 25, Minimum = 1, Maximum = 100 });
@@ -245,7 +245,7 @@ public partial class MainWindow : Window
 
         if (!Color.TryParse((tone.Text ?? string.Empty).Trim(), out var color))
         {
-            Toast(T("Page.BackgroundPick"));
+            ShowMessage(T("Page.BackgroundPick"));
             return;
         }
 
@@ -257,9 +257,9 @@ public partial class MainWindow : Window
 
         var tint = Color.FromRgb(Mix(color.R), Mix(color.G), Mix(color.B));
 
-        RunOverPages(pdf => PageTools.Background(pdf, targets, tint));
+        await EditPagesAsync(tab, view, pdf => PageTools.Background(pdf, targets, tint), "", view.CurrentPage);
 
-        Toast(T("Page.Done"));
+        ShowMessage(T("Page.Done"));
     }
 
     [RelayCommand]
@@ -267,12 +267,12 @@ public partial class MainWindow : Window
     {
         var view = CurrentView;
 
-        if (view == null)
+        if (view == null || Tabs.SelectedItem is not TabItem tab)
         {
             return;
         }
 
-        var dialog = Dialog(T("Mark.Bates"));
+        var dialog = new FormDialog(T("Mark.Bates"), T("Dlg.OK"), FlowDirection);
 
         var prefix  = dialog.Add($"{T("Mark.Prefix")}:", new TextBox());
         var digits  = dialog.Add($"{T("Mark.Digits")}:", new NumericUpDown { Value = 6, Minimum = 1, Maximum = 12 });
@@ -336,20 +336,20 @@ public partial class MainWindow : Window
                                  })
                          .ToList();
 
-        RunOverPages(pdf => PageTools.Marks(pdf, marks));
+        await EditPagesAsync(tab, view, pdf => PageTools.Marks(pdf, marks), "", view.CurrentPage);
 
-        Toast(T("Page.Done"));
+        ShowMessage(T("Page.Done"));
     }
 
     private async Task<(PdfiumDocument.LockState, byte[], uint, uint, int)?> AskPasswordAsync(byte[] bytes)
     {
         var result = default((PdfiumDocument.LockState, byte[], uint, uint, int));
 
-        var dialog = Dialog(T("Prot.Password"));
+        var dialog = new FormDialog(T("Prot.Password"), T("Dlg.OK"), FlowDirection);
 
         var box = dialog.Add($"{T("Prot.OpenPassword")}:", new TextBox { PasswordChar = '•' });
 
-        dialog.Validate(() =>
+        dialog.Validate = () =>
                         {
                             lock (PdfDocumentView.PdfiumGate)
                             {
@@ -362,7 +362,7 @@ public partial class MainWindow : Window
                                        PdfiumDocument.LockState.Broken        => T("Prot.CannotDecrypt"),
                                        _                                      => null
                                    };
-                        });
+                        };
 
         dialog.Opened += (_, _) => box.Focus();
 
@@ -384,8 +384,8 @@ public partial class MainWindow : Window
             return;
         }
 
-        var dialog  = Dialog(T("Tip.Encrypt"));
-        var allowed = view.Vm.Settings?.Rights ?? PdfRights.All;
+        var dialog  = new FormDialog(T("Tip.Encrypt"), T("Dlg.OK"), FlowDirection);
+        var allowed = view.Rights;
 
         CheckBox Right(string key, PdfRights right)
         {
@@ -447,7 +447,7 @@ public partial class MainWindow : Window
             return right;
         }
 
-        dialog.Validate(() =>
+        dialog.Validate = () =>
                         {
                             if ((open.Text ?? "") != (openAgain.Text ?? "") || (owner.Text ?? "") != (ownerAgain.Text ?? ""))
                             {
@@ -465,7 +465,7 @@ public partial class MainWindow : Window
                             }
 
                             return null;
-                        });
+                        };
 
         if (!await dialog.ShowAsync(this))
         {
@@ -476,15 +476,18 @@ public partial class MainWindow : Window
         var ownerPassword = owner.Text ?? string.Empty;
         var rights        = Rights();
 
-        RunOverPages(pdf => DocBridge.Encrypt(pdf, user, ownerPassword, rights));
+        // Applied through PageTools.Protect when the document is saved.
+        view.Protection      = new PdfProtection(user, ownerPassword, rights);
+        view.SecurityChanged = true;
+        UpdateToolbar();
 
-        Toast(T("Prot.Done"));
+        ShowMessage(T("Prot.Done"));
     }
 
     [RelayCommand]
     private async Task SearchTextAsync()
     {
-        var dialog = Dialog(T("Find.FindText"));
+        var dialog = new FormDialog(T("Find.FindText"), T("Dlg.OK"), FlowDirection);
 
         var words     = dialog.Add($"{T("Find.Words")}:", new TextBox());
         var matchCase = dialog.Add(string.Empty, new CheckBox { Content = T("Find.MatchCase") });
@@ -502,9 +505,9 @@ public partial class MainWindow : Window
                                      words.IsEnabled = matchCase.IsEnabled = whole.IsEnabled = kind.SelectedIndex == 0;
                                  };
 
-        dialog.Validate(() => kind.SelectedIndex != 0 || Terms(words.Text).Count != 0
+        dialog.Validate = () => kind.SelectedIndex != 0 || Terms(words.Text).Count != 0
                                   ? null
-                                  : T("Prot.NoWords"));
+                                  : T("Prot.NoWords");
 
         dialog.Opened += (_, _) => words.Focus();
 
@@ -519,13 +522,12 @@ public partial class MainWindow : Window
     [RelayCommand]
     private async Task SanitizeAsync()
     {
-        if (CurrentView == null)
+        if (CurrentView is not { } view || Tabs.SelectedItem is not TabItem tab)
         {
             return;
         }
 
-        var dialog  = Dialog(T("Page.Sanitize"));
-        var options = new SanitizeOptions();
+        var dialog  = new FormDialog(T("Page.Sanitize"), T("Dlg.OK"), FlowDirection);
 
         CheckBox Option(string key, bool on)
         {
@@ -547,27 +549,26 @@ public partial class MainWindow : Window
             return;
         }
 
-        options.Scripts     = scripts.IsChecked == true;
-        options.Attachments = attachments.IsChecked == true;
-        options.Metadata    = metadata.IsChecked == true;
+        var options = new SanitizeOptions(metadata.IsChecked == true, scripts.IsChecked == true, attachments.IsChecked == true,
+                                          false, false, false);
 
         var removed = 0;
 
-        RunOverPages(pdf => PageTools.Sanitize(pdf, options, out removed));
+        await EditPagesAsync(tab, view, pdf => PageTools.Sanitize(pdf, options, out removed), "", view.CurrentPage);
 
-        Toast(removed == 0 ? T("Page.RemovedNothing") : F("Page.Sanitized", removed));
+        ShowMessage(removed == 0 ? T("Page.RemovedNothing") : F("Page.Sanitized", removed));
     }
 
     [RelayCommand]
     private async Task ShowSettingsAsync()
     {
-        var savedSize = DefaultPaperSize;
+        var savedSize = Settings.Get(BlankSizeKey);
 
         var sizeIndex = PaperSizes.ToList().FindIndex(p => p.Item1 == savedSize);
 
         var sizeBox = new ComboBox
                       {
-                          ItemsSource   = PaperSizes.Select(p => PaperName(p.Item1)).ToList(),
+                          ItemsSource   = PaperSizes.Select(p => $"{p.Key} ({p.W:0.#} × {p.H:0.#} mm)").ToList(),
                           SelectedIndex = Math.Max(0, sizeIndex),
                           MinWidth      = 200
                       };
@@ -656,7 +657,7 @@ public partial class MainWindow : Window
 
         if (accepted && sizeBox.SelectedIndex >= 0)
         {
-            DefaultPaperSize = PaperSizes[sizeBox.SelectedIndex].Item1;
+            Settings.Set(BlankSizeKey, PaperSizes[sizeBox.SelectedIndex].Item1);
         }
     }
 
@@ -670,14 +671,8 @@ public partial class MainWindow : Window
             return;
         }
 
-        var storeName = CertificateStore.Default();
-
-        var stored = new List<X509Certificate2>();
-
-        if (storeName != null)
-        {
-            stored.AddRange(CertificateStore.Candidates(storeName));
-        }
+        var stored    = DigitalId.FromStore();
+        var storeName = stored.Count > 0 ? T("Sign.Store") : null;
 
         var     visible    = false;
         Bitmap? shown      = null;

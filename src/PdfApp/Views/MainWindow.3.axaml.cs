@@ -71,7 +71,7 @@ public partial class MainWindow : Window
         switch (command)
         {
             case "move":
-                await MovePagesAsync(tab, view, pages);
+                await MovePagesDialogAsync(tab, view, pages);
                 return true;
             case "duplicate":
                 await EditPagesAsync(tab, view, pdf => PageTools.Duplicate(pdf, pages),
@@ -332,10 +332,10 @@ public partial class MainWindow : Window
         var scope = dialog.Add<ComboBox>(Loc.T("Org.Pages"), Scope(pages));
         if (!await dialog.ShowAsync(this)) return;
         var targets = Targets(view, pages, scope);
-        var l = MarginValue(left);
-        var t = MarginValue(top);
-        var r = MarginValue(right);
-        var b = MarginValue(bottom);
+        var l = AMeasure(left);
+        var t = AMeasure(top);
+        var r = AMeasure(right);
+        var b = AMeasure(bottom);
         await EditPagesAsync(tab, view,
             pdf => PageTools.AddMargins(pdf, targets, l, t, r, b),
             Loc.F("Org.MarginsAdded", targets.Count), targets[0], false);

@@ -201,8 +201,8 @@ public partial class MainWindow
 
         // New Blank Document defaults: size and orientation.
         var savedSize = Settings.Get(BlankSizeKey);
-        var sizeIndex = Array.FindIndex(PaperSizes, p => p.Name == savedSize);
-        var blankSize = FormDialog.Choice(PaperSizes.Select(p => $"{p.Name} ({p.WidthMm:0.#} × {p.HeightMm:0.#} mm)"),
+        var sizeIndex = Array.FindIndex(PaperSizes, p => p.Key == savedSize);
+        var blankSize = FormDialog.Choice(PaperSizes.Select(p => $"{p.Key} ({p.W:0.#} × {p.H:0.#} mm)"),
             sizeIndex >= 0 ? sizeIndex : 1);
         var blankOrientation = FormDialog.Choice([Loc.T("Org.Portrait"), Loc.T("Org.Landscape")],
             Settings.Get(BlankOrientationKey) == "landscape" ? 1 : 0);
@@ -329,7 +329,7 @@ public partial class MainWindow
         var name = (author.Text ?? string.Empty).Trim();
         Settings.Set(AuthorKey, name);
         PdfAnnotationWriter.Author = name;
-        Settings.Set(BlankSizeKey, PaperSizes[Math.Max(0, blankSize.SelectedIndex)].Name);
+        Settings.Set(BlankSizeKey, PaperSizes[Math.Max(0, blankSize.SelectedIndex)].Key);
         Settings.Set(BlankOrientationKey, blankOrientation.SelectedIndex == 1 ? "landscape" : "portrait");
         var newLanguage = language.SelectedIndex == 1 ? "ar" : "en";
         if (newLanguage != Loc.Language)

@@ -37,8 +37,8 @@ public partial class MainWindow
                 WindowStartupLocation = WindowStartupLocation.CenterOwner,
             };
 
-            RadioButton fromComputer = Radio("Sig.FromComputer");
-            RadioButton useFile = Radio("Sig.FromFile");
+            RadioButton fromComputer = ACertIdOption("Sig.FromComputer");
+            RadioButton useFile = ACertIdOption("Sig.FromFile");
             fromComputer.IsEnabled = stored.Count > 0;
             ComboBox storeBox = FormDialog.Choice((IEnumerable<string>)(stored.Count <= 0 ? new[] { Loc.T("Sig.NoStoreIds") } : stored.Select(DescribeCertificate)), 0);
             TextBox file = FormDialog.Text(_digitalIdFile ?? string.Empty, null);
@@ -52,7 +52,7 @@ public partial class MainWindow
             fileRow.Children.Add(file);
             TextBox password = FormDialog.Text("", null);
             password.PasswordChar = '•';
-            TextBlock passwordLabel = Label("Sig.Password", 26);
+            TextBlock passwordLabel = ALabel("Sig.Password", 26);
             Button details = FormDialog.DialogButton(Loc.T("Sig.CertDetails"));
             Button create = FormDialog.DialogButton(Loc.T("Sig.MenuCreateId"));
             StackPanel choiceActions = new()
@@ -64,11 +64,11 @@ public partial class MainWindow
             choiceActions.Children.Add(details);
             choiceActions.Children.Add(create);
 
-            Grid id = Rows();
-            IdRow(id, fromComputer, storeBox);
-            IdRow(id, useFile, fileRow);
-            IdRow(id, passwordLabel, password);
-            IdRow(id, null, choiceActions);
+            Grid id = ATwoColumn();
+            ARow(id, fromComputer, storeBox);
+            ARow(id, useFile, fileRow);
+            ARow(id, passwordLabel, password);
+            ARow(id, null, choiceActions);
 
             TextBox reason = FormDialog.Text("", Loc.T("Sig.Optional"));
             TextBox place = FormDialog.Text("", Loc.T("Sig.Optional"));
@@ -140,14 +140,14 @@ public partial class MainWindow
                 Child = preview,
             };
 
-            Grid reasons = Rows();
-            IdRow(reasons, Label("Sig.ReasonLabel", 0), reasonRow);
-            IdRow(reasons, Label("Sig.LocationLabel", 0), place);
-            IdRow(reasons, Label("Sig.ContactLabel", 0), contact);
+            Grid reasons = ATwoColumn();
+            ARow(reasons, ALabel("Sig.ReasonLabel", 0), reasonRow);
+            ARow(reasons, ALabel("Sig.LocationLabel", 0), place);
+            ARow(reasons, ALabel("Sig.ContactLabel", 0), contact);
             if (visible)
             {
-                IdRow(reasons, Label("Sig.Look", 0), appearanceRow);
-                IdRow(reasons, null, previewFrame, true);
+                ARow(reasons, ALabel("Sig.Look", 0), appearanceRow);
+                ARow(reasons, null, previewFrame, true);
             }
 
             TextBlock problem = new() { Foreground = new SolidColorBrush(Color.FromRgb(0xC4, 0x2B, 0x1C)), TextWrapping = TextWrapping.Wrap, IsVisible = false };
@@ -163,17 +163,17 @@ public partial class MainWindow
             actions.Children.Add(no);
 
             StackPanel content = new() { Margin = new Thickness(14, 12), Spacing = 9 };
-            content.Children.Add(IdGroup("Sig.Group1", id));
-            content.Children.Add(IdGroup("Sig.Group2", reasons));
+            content.Children.Add(ASection("Sig.Group1", id));
+            content.Children.Add(ASection("Sig.Group2", reasons));
             if (!visible)
             {
-                content.Children.Add(Note("Sig.NoteInvisible"));
+                content.Children.Add(AAlternateInfo("Sig.NoteInvisible"));
             }
 
-            content.Children.Add(Note("Sig.NoteNewFile"));
+            content.Children.Add(AAlternateInfo("Sig.NoteNewFile"));
             if (existingNote != null)
             {
-                content.Children.Add(Note(existingNote));
+                content.Children.Add(AAlternateInfo(existingNote));
             }
 
             content.Children.Add(problem);
@@ -195,7 +195,7 @@ public partial class MainWindow
                     {
                         if (File.Exists(file.Text))
                         {
-                            picked = TabAppState.LoadPfx(file.Text, password.Text);
+                            picked = LoadSigningId(file.Text, password.Text);
                         }
                     }
                     else
@@ -287,7 +287,18 @@ public partial class MainWindow
                 }
             };
 
-            create.Click += (_, _) => CreateDigitalId();
+            create.Click += async (_, _) =>
+            {
+                if (await CreateSigningIdAsync(window) is not { } made)
+                {
+                    return;
+                }
+
+                file.Text = made.Path;
+                password.Text = made.Password;
+                useFile.IsChecked = true;
+                Peek();
+            };
             details.Click += async (_, _) =>
             {
                 if (chosen == null)
@@ -295,7 +306,7 @@ public partial class MainWindow
                     return;
                 }
 
-                await FormDialog.ShowAsync(Loc.T("Sig.DetailsTitle"), DigitalId.Summary(chosen), owner: window);
+                await ShowCertificateAsync(window, chosen);
             };
 
             ok.Click += (_, _) =>

@@ -214,15 +214,15 @@ public partial class MainWindow : Window
         void AddRows()
         {
             // One row per width, drawn at that width, with its own name where it has one.
-            foreach (var option in LineWidths.All.Where(o => o.Width <= 6))
-                flyout.Items.Add(OptionRow(option.Width, option.Name is { } name ? Localization.Loc.T(name) : $"{option.Width:0.#}", () => pick(option.Width), option.Width == 1));
+            foreach (var option in AnnotationColors.Widths.Where(o => o <= 6))
+                flyout.Items.Add(OptionRow(option, $"{option:0.#}", () => pick(option), option == 1));
 
-            var thicker = LineWidths.All.Where(o => o.Width > 6).ToList();
+            var thicker = AnnotationColors.Widths.Where(o => o > 6).ToList();
             if (thicker.Count > 0)
             {
                 var more = new MenuItem { Header = Localization.Loc.T("Sign.More") };
                 foreach (var option in thicker)
-                    more.Items.Add(OptionRow(option.Width, option.Name is { } name ? Localization.Loc.T(name) : $"{option.Width:0.#}", () => pick(option.Width), false));
+                    more.Items.Add(OptionRow(option, $"{option:0.#}", () => pick(option), false));
                 flyout.Items.Add(new Separator());
                 flyout.Items.Add(more);
             }

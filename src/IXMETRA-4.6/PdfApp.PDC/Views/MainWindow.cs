@@ -58,7 +58,7 @@ public partial class MainWindow : Window
             string? code = country.Text;
             string secret = password.Text ?? "";
             int validYears = years[Math.Max(0, validFor.SelectedIndex)];
-            byte[] pfx = await Task.Run(() => CreateSigningIdBytes(subject, org, mail, code, validYears, secret));
+            byte[] pfx = await Task.Run(() => DigitalId.Create(subject, org ?? "", mail ?? "", code ?? "", validYears, secret));
             await File.WriteAllBytesAsync(path, pfx);
             ShowMessage(Loc.F("Sig.IdSaved", Path.GetFileName(path)));
             return (path, secret);
@@ -135,13 +135,13 @@ public partial class MainWindow : Window
         try
         {
             byte[] bytes = await view.GetPrintableBytesAsync();
-            if (view.HasForm) bytes = await Task.Run(() => FlattenFormsForExport(bytes));
+            if (view.HasForm) bytes = await Task.Run(() => PageTools.FlattenForm(bytes, out _));
             string name = Path.GetFileNameWithoutExtension(view.FilePath);
             int digits = Math.Max(2, view.PageCount.ToString(CultureInfo.InvariantCulture).Length);
             string extension = jpeg ? ".jpg" : ".png";
             List<string> written = [];
             int total = targets.Count;
-            await Task.Run(() => WritePageImages(bytes, targets, resolution, jpeg, jpegQuality, folder, name, digits, extension, written, total));
+            await Task.Run(() => RenderPagesToPictures(bytes, targets, total, folder, name, digits, extension, resolution, jpeg, jpegQuality, written));
             ShowMessage(Loc.F("Conv.ExportedImages", written.Count, folder));
         }
         catch (Exception e)
