@@ -38,6 +38,17 @@ public partial class MainWindow
         return Task.CompletedTask;
     }
 
+    /// <summary>Line widths as they come out in a picture of the page copied to the clipboard.</summary>
+    private static class ThicknessPicker
+    {
+        // Copy Page and the Capture tool draw the page at 150 pixels to the inch.
+        private const double ClipboardPixelsPerPoint = 150 / 72.0;
+
+        /// <summary>The thinnest width offered that a copy on the clipboard still draws two pixels wide.</summary>
+        public static double? ForClipboard() => AnnotationColors.Widths
+            .Where(width => width * ClipboardPixelsPerPoint >= 2).Cast<double?>().FirstOrDefault();
+    }
+
     /// <summary>A length with its unit, as one row of the dialog.</summary>
     private static (NumericUpDown, ComboBox) Measure(FormDialog dialog, string label, double value, double max,
         string unit, IReadOnlyList<string> units)
