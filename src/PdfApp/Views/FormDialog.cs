@@ -102,6 +102,10 @@ internal sealed class FormDialog : Window
         return control;
     }
 
+    /// <summary>Adds a check box row under the fields' column. Returns it so the caller can read it.</summary>
+    public CheckBox AddCheck(string text, bool value) =>
+        Add(string.Empty, new CheckBox { Content = text, IsChecked = value, FontSize = 12 });
+
     /// <summary>A helper line under the fields.</summary>
     public void AddNote(string text)
     {

@@ -80,12 +80,12 @@ public partial class MainWindow
 
         var dialog = new FormDialog(Loc.T("Prot.SanitizeTitle"), Loc.T("Prot.SanitizeButton"), FlowDirection);
         dialog.AddNote(Loc.T("Prot.SanitizeNote"));
-        var metadata = Check("Prot.SanMetadata", true);
-        var scripts = Check("Prot.SanScripts", true);
-        var attachments = Check("Prot.SanAttachments", true);
-        var comments = Check("Prot.SanComments", false);
-        var links = Check("Prot.SanLinks", false);
-        var bookmarks = Check("Prot.SanBookmarks", false);
+        var metadata = dialog.AddCheck(Loc.T("Prot.SanMetadata"), true);
+        var scripts = dialog.AddCheck(Loc.T("Prot.SanScripts"), true);
+        var attachments = dialog.AddCheck(Loc.T("Prot.SanAttachments"), true);
+        var comments = dialog.AddCheck(Loc.T("Prot.SanComments"), false);
+        var links = dialog.AddCheck(Loc.T("Prot.SanLinks"), false);
+        var bookmarks = dialog.AddCheck(Loc.T("Prot.SanBookmarks"), false);
         if (!await dialog.ShowAsync(this) || !ReferenceEquals(CurrentView, view))
         {
             return;

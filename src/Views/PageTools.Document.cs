@@ -1,0 +1,244 @@
+using System.Globalization;
+using System.Security.Cryptography;
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.Advanced;
+using PdfSharp.Pdf.IO;
+
+namespace PdfApp.Views;
+
+// Document-wide tools: properties, hidden data, protection and redaction.
+internal static partial class PageTools
+{
+    /// <summary>The document's metadata, page sizes, version and tagging, for File › Info.</summary>
+    public static DocumentInfo ReadInfo(byte[] pdf)
+    {
+        using var document = PdfReader.Open(new MemoryStream(pdf, writable: false), PdfDocumentOpenMode.Import);
+        var info = document.Info;
+        DateTime? When(string key) =>
+            info.Elements.GetDateTime(key, DateTime.MinValue) is var date && date != DateTime.MinValue ? date : null;
+
+        double width = 0, height = 0;
+        bool mixed = false;
+        for (int i = 0; i < document.PageCount; i++)
+        {
+            var map = new PdfAnnotationWriter.PageMap(document.Pages[i]);
+            if (i == 0) (width, height) = (map.DisplayWidth, map.DisplayHeight);
+            else if (Math.Abs(map.DisplayWidth - width) > 1 || Math.Abs(map.DisplayHeight - height) > 1) mixed = true;
+        }
+
+        // The catalog's /Version overrides the header when it names a later one.
+        var catalog = document.Internals.Catalog;
+        var version = string.Create(CultureInfo.InvariantCulture, $"{document.Version / 10}.{document.Version % 10}");
+        var declared = catalog.Elements.GetName("/Version").TrimStart('/');
+        if (string.CompareOrdinal(declared, version) > 0) version = declared;
+
+        bool tagged = catalog.Elements.GetDictionary("/MarkInfo")?.Elements.GetBoolean("/Marked") == true
+            || catalog.Elements.ContainsKey("/StructTreeRoot");
+
+        return new DocumentInfo(info.Title, info.Author, info.Subject, info.Keywords, info.Creator, info.Producer,
+            When("/CreationDate"), When("/ModDate"), document.PageCount, width, height, mixed, version, tagged);
+    }
+
+    /// <summary>Sets title, author, subject and keywords, and stamps the modification date.</summary>
+    public static byte[] SetDescription(byte[] pdf, DocumentDescription description)
+    {
+        using var document = PdfReader.Open(new MemoryStream(pdf, writable: false), PdfDocumentOpenMode.Modify);
+        var info = document.Info;
+        void Set(string key, string value)
+        {
+            if (value.Length == 0) info.Elements.Remove(key);
+            else info.Elements.SetString(key, value);
+        }
+        Set("/Title", description.Title);
+        Set("/Author", description.Author);
+        Set("/Subject", description.Subject);
+        Set("/Keywords", description.Keywords);
+        info.ModificationDate = DateTime.Now;
+        return SaveWithFreshXmp(document);
+    }
+
+    /// <summary>Removes, per option, metadata, scripts, attachments, comments, links and bookmarks.
+    /// <paramref name="removed"/> counts the items taken out.</summary>
+    public static byte[] Sanitize(byte[] pdf, SanitizeOptions options, out int removed)
+    {
+        using var document = PdfReader.Open(new MemoryStream(pdf, writable: false), PdfDocumentOpenMode.Modify);
+        var catalog = document.Internals.Catalog;
+        int count = 0;
+
+        if (options.Metadata) count += RemoveMetadata(document);
+
+        var names = catalog.Elements.GetDictionary("/Names");
+        if (options.Scripts)
+        {
+            count += RemoveNameTree(names, "/JavaScript");
+            if (IsScript(catalog.Elements.GetObject("/OpenAction")))
+            {
+                catalog.Elements.Remove("/OpenAction");
+                count++;
+            }
+            count += RemoveScriptActions(catalog);
+            foreach (var field in FieldTree(catalog.Elements.GetDictionary("/AcroForm")?.Elements.GetArray("/Fields")))
+                count += RemoveScriptActions(field);
+        }
+        if (options.Attachments) count += RemoveNameTree(names, "/EmbeddedFiles");
+        if (names is { Elements.Count: 0 }) catalog.Elements.Remove("/Names");
+
+        foreach (var page in document.Pages)
+        {
+            if (options.Scripts) count += RemoveScriptActions(page);
+            if (page.Elements.GetArray("/Annots") is not { } annots) continue;
+
+            var gone = new HashSet<PdfDictionary>(ReferenceEqualityComparer.Instance);
+            foreach (var annotation in annots.Elements.Select(Resolve).OfType<PdfDictionary>())
+            {
+                string subtype = annotation.Elements.GetName("/Subtype");
+                if ((options.Comments && MarkupSubtypes.Contains(subtype))
+                    || (options.Links && subtype == "/Link")
+                    || (options.Attachments && subtype == "/FileAttachment"))
+                {
+                    gone.Add(annotation);
+                    count++;
+                }
+                else if (options.Scripts)
+                {
+                    count += RemoveScriptActions(annotation);
+                }
+            }
+
+            // A pop-up goes with the comment it belongs to.
+            for (int i = annots.Elements.Count - 1; i >= 0; i--)
+            {
+                if (Resolve(annots.Elements[i]) is not PdfDictionary annotation) continue;
+                if (gone.Contains(annotation)
+                    || (Resolve(annotation.Elements["/Parent"]) is PdfDictionary parent && gone.Contains(parent)))
+                    annots.Elements.RemoveAt(i);
+            }
+        }
+
+        if (options.Bookmarks && catalog.Elements.GetDictionary("/Outlines") is { } outlines)
+        {
+            count += OutlineItems(outlines.Elements.GetDictionary("/First"));
+            catalog.Elements.Remove("/Outlines");
+        }
+
+        removed = count;
+        return SaveWithFreshXmp(document);
+    }
+
+    /// <summary>Encrypts with the passwords, permissions and strength of <paramref name="protection"/>.</summary>
+    public static byte[] Protect(byte[] pdf, PdfProtection protection)
+    {
+        using var document = PdfReader.Open(new MemoryStream(pdf, writable: false), PdfDocumentOpenMode.Modify);
+        var allowed = protection.Allowed;
+        var security = document.SecuritySettings;
+        security.UserPassword = protection.UserPassword;
+        // Restrictions without an owner password would be lifted by anyone opening it with an empty one.
+        security.OwnerPassword = protection.OwnerPassword.Length == 0 && allowed != PdfRights.All
+            ? Convert.ToHexString(RandomNumberGenerator.GetBytes(16))
+            : protection.OwnerPassword;
+        security.PermitPrint = allowed.HasFlag(PdfRights.Print);
+        security.PermitFullQualityPrint = allowed.HasFlag(PdfRights.PrintHigh);
+        security.PermitExtractContent = allowed.HasFlag(PdfRights.Copy);
+        security.PermitModifyDocument = allowed.HasFlag(PdfRights.Change);
+        security.PermitAnnotations = allowed.HasFlag(PdfRights.Comment);
+        security.PermitFormsFill = allowed.HasFlag(PdfRights.FillForms);
+        security.PermitAssembleDocument = allowed.HasFlag(PdfRights.Assemble);
+        if (protection.Aes256) document.SecurityHandler.SetEncryptionToV5();
+        else document.SecurityHandler.SetEncryptionToV4UsingAES(true);
+        return SaveWithFreshXmp(document);
+    }
+
+    /// <summary>The annotation subtypes that are comments (markup annotations, attachments aside).</summary>
+    private static readonly HashSet<string> MarkupSubtypes =
+    [
+        "/Text", "/FreeText", "/Line", "/Square", "/Circle", "/Polygon", "/PolyLine", "/Highlight",
+        "/Underline", "/Squiggly", "/StrikeOut", "/Stamp", "/Caret", "/Ink", "/Sound",
+    ];
+
+    /// <summary>Empties /Info and drops every XMP stream; returns how many entries and streams went.</summary>
+    internal static int RemoveMetadata(PdfDocument document)
+    {
+        int count = document.Info.Elements.Count;
+        document.Info.Elements.Clear();
+        foreach (var item in document.Internals.GetAllObjects())
+            if (item is PdfDictionary dictionary && dictionary.Elements.ContainsKey("/Metadata"))
+            {
+                dictionary.Elements.Remove("/Metadata");
+                count++;
+            }
+        return count;
+    }
+
+    /// <summary>Saves, leaving out the old XMP packet: PDFsharp writes a new one from /Info
+    /// on every save, and the replaced one would stay in the file unreferenced.</summary>
+    internal static byte[] SaveWithFreshXmp(PdfDocument document)
+    {
+        document.Internals.Catalog.Elements.Remove("/Metadata");
+        using var stream = new MemoryStream();
+        document.Save(stream, closeStream: false);
+        return stream.ToArray();
+    }
+
+    private static PdfItem? Resolve(PdfItem? item) => item is PdfReference reference ? reference.Value : item;
+
+    /// <summary>Whether an action, or one chained after it by /Next, runs JavaScript.</summary>
+    private static bool IsScript(PdfItem? item) => Resolve(item) switch
+    {
+        PdfDictionary action => action.Elements.GetName("/S") == "/JavaScript" || IsScript(action.Elements["/Next"]),
+        PdfArray actions => actions.Elements.Any(IsScript),
+        _ => false,
+    };
+
+    /// <summary>Removes a dictionary's scripted /A action and scripted /AA triggers; returns how many.</summary>
+    private static int RemoveScriptActions(PdfDictionary owner)
+    {
+        int count = 0;
+        if (IsScript(owner.Elements["/A"]))
+        {
+            owner.Elements.Remove("/A");
+            count++;
+        }
+        if (owner.Elements.GetDictionary("/AA") is { } triggers)
+        {
+            foreach (var key in triggers.Elements.Keys.Where(k => IsScript(triggers.Elements[k])).ToList())
+            {
+                triggers.Elements.Remove(key);
+                count++;
+            }
+            if (triggers.Elements.Count == 0) owner.Elements.Remove("/AA");
+        }
+        return count;
+    }
+
+    /// <summary>Removes one tree from the /Names dictionary; returns the number of entries it held.</summary>
+    private static int RemoveNameTree(PdfDictionary? names, string key)
+    {
+        if (names?.Elements.GetDictionary(key) is not { } tree) return 0;
+        names.Elements.Remove(key);
+        return NameTreeEntries(tree);
+    }
+
+    private static int NameTreeEntries(PdfDictionary node) =>
+        (node.Elements.GetArray("/Names")?.Elements.Count ?? 0) / 2
+        + (node.Elements.GetArray("/Kids")?.Elements.Select(Resolve).OfType<PdfDictionary>().Sum(NameTreeEntries) ?? 0);
+
+    /// <summary>Every field dictionary of the form, parents and kids.</summary>
+    private static IEnumerable<PdfDictionary> FieldTree(PdfArray? fields)
+    {
+        foreach (var field in fields?.Elements.Select(Resolve).OfType<PdfDictionary>() ?? [])
+        {
+            yield return field;
+            foreach (var kid in FieldTree(field.Elements.GetArray("/Kids")))
+                yield return kid;
+        }
+    }
+
+    /// <summary>The number of outline items from <paramref name="first"/> on, with their children.</summary>
+    private static int OutlineItems(PdfDictionary? first)
+    {
+        int count = 0;
+        for (var item = first; item is not null; item = item.Elements.GetDictionary("/Next"))
+            count += 1 + OutlineItems(item.Elements.GetDictionary("/First"));
+        return count;
+    }
+}
