@@ -195,7 +195,7 @@ internal static partial class PageTools
         for (int p = 0; p < document.PageCount; p++)
             foreach (var a in PdfParts.Annotations(document.Pages[p]).Where(PdfParts.IsComment))
                 comments.Add(new CommentInfo(p, PdfParts.Subtype(a).TrimStart('/'), PdfParts.Text(a, "/T"),
-                    PdfParts.PdfDate(PdfParts.Text(a, "/M") is { Length: > 0 } m ? m : PdfParts.Text(a, "/CreationDate")),
+                    PdfSignatures.ParsePdfDate(PdfParts.Text(a, "/M") is { Length: > 0 } m ? m : PdfParts.Text(a, "/CreationDate"))?.DateTime,
                     PdfParts.Text(a, "/Contents")));
         return comments;
     }
@@ -420,26 +420,6 @@ file static class PdfParts
             { Length: 4 } => $"#{B((1 - c[0]) * (1 - c[3])):X2}{B((1 - c[1]) * (1 - c[3])):X2}{B((1 - c[2]) * (1 - c[3])):X2}",
             _ => null,
         };
-    }
-
-    /// <summary>A PDF date (D:YYYYMMDDHHmmSS, later parts optional) as its clock time; the zone is
-    /// not applied. PdfSignatures.ParsePdfDate does the same once that file is in the build.</summary>
-    public static DateTime? PdfDate(string text)
-    {
-        text = text.Trim();
-        if (text.StartsWith("D:", StringComparison.Ordinal)) text = text[2..];
-        string digits = new(text.TakeWhile(char.IsAsciiDigit).ToArray());
-        if (digits.Length < 4) return null;
-        int Part(int at, int fallback) => digits.Length >= at + 2 ? int.Parse(digits.AsSpan(at, 2), CultureInfo.InvariantCulture) : fallback;
-        try
-        {
-            return new DateTime(int.Parse(digits.AsSpan(0, 4), CultureInfo.InvariantCulture),
-                Part(4, 1), Part(6, 1), Part(8, 0), Part(10, 0), Part(12, 0));
-        }
-        catch (ArgumentOutOfRangeException)
-        {
-            return null;
-        }
     }
 
     // ---- Annotations ----

@@ -16,7 +16,6 @@ namespace PdfApp.Views;
 internal static partial class PageTools
 {
     /// <summary>What Resize writes around content it scales, so RemoveMarks can take it out again.</summary>
-    private const string ScaleTag = "/Artifact <</Type /Pagination /Subtype /Scale /AwraqMark /Scale>> BDC";
 
     public static int PageCount(byte[] pdf)
     {
@@ -494,8 +493,8 @@ internal static partial class PageTools
 
     /// <summary>
     /// Gives a page a new displayed size, centred on the old visible box. When scaling, the
-    /// content is wrapped in a <c>q … cm … Q</c> tagged <see cref="ScaleTag"/> (a stream before
-    /// the content and one after it) and the annotations move with it.
+    /// content is wrapped in a <c>q … cm … Q</c> tagged as <see cref="MarkKind.Scale"/> (see
+    /// <see cref="WrapContent"/>) and the annotations move with it.
     /// </summary>
     private static void Resize(PdfPage page, double w, double h, bool scale)
     {
@@ -504,16 +503,16 @@ internal static partial class PageTools
         if (page.Rotate % 180 != 0)
             (w, h) = (h, w);
         double cx = (old.X1 + old.X2) / 2, cy = (old.Y1 + old.Y2) / 2;
+        double s = Math.Min(w / (old.X2 - old.X1), h / (old.Y2 - old.Y1));
+        double tx = cx - s * cx, ty = cy - s * cy;
+        if (scale)
+            WrapContent(page, MarkKind.Scale, $"{N(s)} 0 0 {N(s)} {N(tx)} {N(ty)}");
         page.MediaBox = Rectangle(cx - w / 2, cy - h / 2, cx + w / 2, cy + h / 2);
         page.CropBox = Rectangle(cx - w / 2, cy - h / 2, cx + w / 2, cy + h / 2);
         foreach (string stale in new[] { "/TrimBox", "/BleedBox", "/ArtBox" })
             page.Elements.Remove(stale);
         if (!scale)
             return;
-
-        double s = Math.Min(w / (old.X2 - old.X1), h / (old.Y2 - old.Y1));
-        double tx = cx - s * cx, ty = cy - s * cy;
-        AddContent(page, $"{ScaleTag} q {N(s)} 0 0 {N(s)} {N(tx)} {N(ty)} cm EMC\n", $"\n{ScaleTag} Q EMC");
 
         void Move(PdfArray? points)
         {

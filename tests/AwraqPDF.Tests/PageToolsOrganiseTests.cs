@@ -159,13 +159,15 @@ public class PageToolsOrganiseTests
         using (var kept = Samples.Open(resized))
             Assert.Equal([-8.5, 25, 603.5, 817], Box(kept.Pages[0]));
 
-        using (var scaled = Samples.Open(PageTools.Resize(pdf, new Dictionary<int, (double W, double H)> { [0] = (612, 792) }, true, out int changed)))
+        var scaledPdf = PageTools.Resize(pdf, new Dictionary<int, (double W, double H)> { [0] = (612, 792) }, true, out int changed);
+        Assert.Equal(1, changed);
+        // The scaling is the program's own Scale mark, which Remove Marks undoes.
+        var scaleKind = new HashSet<MarkKind> { MarkKind.Scale };
+        Assert.Equal(1, PageTools.CountMarks(scaledPdf, [0], scaleKind));
+        using (var undone = Samples.Open(PageTools.RemoveMarks(scaledPdf, [0], scaleKind, out _)))
+            Assert.Equal([0, 0, 595, 842], Box(undone.Pages[0]));
+        using (var scaled = Samples.Open(scaledPdf))
         {
-            Assert.Equal(1, changed);
-            var streams = scaled.Pages[0].Contents.Elements.Select(Value)
-                .Select(s => Encoding.Latin1.GetString(s.Stream.UnfilteredValue)).ToList();
-            Assert.Equal("/Artifact <</Type /Pagination /Subtype /Scale /AwraqMark /Scale>> BDC q 0.941 0 0 0.941 17.666 25 cm EMC\n", streams[0]);
-            Assert.EndsWith("/Scale>> BDC Q EMC", streams[^1]);
             // The link still covers the page it was drawn over.
             var rect = Value(scaled.Pages[0].Elements.GetArray("/Annots")!.Elements[0]).Elements.GetArray("/Rect")!;
             Assert.Equal([17.7, 25, 577.3, 817], rect.Elements.Select(e => Number(e)));
