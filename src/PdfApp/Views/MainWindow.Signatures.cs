@@ -202,7 +202,7 @@ public partial class MainWindow
                     {
                         if (storeBox.SelectedIndex >= 0 && storeBox.SelectedIndex < stored.Count)
                         {
-                            picked = new X509Certificate2(stored[storeBox.SelectedIndex].RawData);
+                            picked = new X509Certificate2(stored[storeBox.SelectedIndex]);
                         }
                     }
 
