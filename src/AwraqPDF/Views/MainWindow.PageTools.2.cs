@@ -280,7 +280,7 @@ public partial class MainWindow : Window
                     {
                         var kept = PageTools.SignAppended(exact, certificate, request);
                         var after = PdfSignatures.Read(kept);
-                        if (after.Count == existing.Count + 1 && after[^1].State == SignatureState.Valid
+                        if (after.Count == existing.Count + 1 && after[^1].State == SignatureState.Intact
                             && !existing.Where((_, i) => after[i].State != existing[i].State).Any())
                             return kept;
                     }
