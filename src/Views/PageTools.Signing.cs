@@ -69,7 +69,7 @@ internal static partial class PageTools
         widget["Type"] = new Name("Annot");
         widget["Subtype"] = new Name("Widget");
         widget["FT"] = new Name("Sig");
-        widget["T"] = Text("Signature" + number);
+        widget["T"] = TextString("Signature" + number);
         widget["V"] = signature;
         widget["F"] = 132L; // Print and Locked.
         widget["P"] = page.Reference;
@@ -119,11 +119,11 @@ internal static partial class PageTools
         values["Type"] = new Name("Sig");
         values["Filter"] = new Name("Adobe.PPKLite");
         values["SubFilter"] = new Name("adbe.pkcs7.detached");
-        values["Reason"] = Text(request.Reason);
-        values["Location"] = Text(request.Location);
-        values["ContactInfo"] = Text(request.Contact);
+        values["Reason"] = TextString(request.Reason);
+        values["Location"] = TextString(request.Location);
+        values["ContactInfo"] = TextString(request.Contact);
         var now = DateTimeOffset.Now;
-        values["M"] = Text(now.ToString("'D:'yyyyMMddHHmmss", CultureInfo.InvariantCulture)
+        values["M"] = TextString(now.ToString("'D:'yyyyMMddHHmmss", CultureInfo.InvariantCulture)
                            + (now.Offset < TimeSpan.Zero ? "-" : "+") + now.Offset.ToString("hh\\'mm\\'", CultureInfo.InvariantCulture));
         var (rangeAt, contentsAt) = update.PutSignature(signature, values, room);
 
@@ -213,7 +213,7 @@ internal static partial class PageTools
     }
 
     /// <summary>A text string: plain when it is ASCII, else UTF-16 with its byte-order mark.</summary>
-    private static Str Text(string text)
+    private static Str TextString(string text)
         => new(text.All(char.IsAscii) ? Encoding.ASCII.GetBytes(text) : [0xFE, 0xFF, .. Encoding.BigEndianUnicode.GetBytes(text)]);
 
     /// <summary>
