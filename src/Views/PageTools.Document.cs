@@ -3,6 +3,7 @@ using System.Security.Cryptography;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.Advanced;
 using PdfSharp.Pdf.IO;
+using PdfApp.Localization;
 
 namespace PdfApp.Views;
 
@@ -146,6 +147,135 @@ internal static partial class PageTools
         if (protection.Aes256) document.SecurityHandler.SetEncryptionToV5();
         else document.SecurityHandler.SetEncryptionToV4UsingAES(true);
         return SaveWithFreshXmp(document);
+    }
+
+    /// <summary>Blacks out <paramref name="areas"/> (fractions of the pages as shown), removing the text,
+    /// pictures, drawings and annotations under them. A page whose content under an area cannot be taken
+    /// out object by object becomes a picture at <paramref name="dpi"/> with the boxes burnt in.</summary>
+    public static byte[] Redact(byte[] pdf, Dictionary<int, List<Avalonia.Rect>> areas, int dpi, out RedactReport report)
+    {
+        var boxes = new Dictionary<int, List<PdfAnnotationWriter.Box>>();
+        using (var source = PdfReader.Open(new MemoryStream(pdf, writable: false), PdfDocumentOpenMode.Import))
+            foreach (var (page, fractions) in areas)
+            {
+                var map = new PdfAnnotationWriter.PageMap(source.Pages[page]);
+                boxes[page] = fractions.Select(map.Box).ToList();
+            }
+
+        // Objects wholly under an area go; a page where one lies partly under an area is drawn instead.
+        var pictures = new Dictionary<int, RasterImage>();
+        byte[] edited;
+        lock (PdfiumDocument.Gate)
+        {
+            using var pdfium = new PdfiumDocument(pdf);
+            foreach (var (page, pageBoxes) in boxes)
+            {
+                var under = new List<int>();
+                bool safe = true;
+                foreach (var item in pdfium.Objects(page))
+                {
+                    switch (Under(item, pageBoxes))
+                    {
+                        case true: under.Add(item.Index); break;
+                        case null: safe = false; break;
+                    }
+                }
+                if (safe) pdfium.RemoveObjects(page, under);
+                else pictures[page] = Burnt(pdfium, page, areas[page], dpi);
+            }
+            edited = pdfium.Save() ?? throw new InvalidDataException(Loc.T("Err.NotPdf"));
+        }
+
+        using var document = PdfReader.Open(new MemoryStream(edited, writable: false), PdfDocumentOpenMode.Modify);
+        foreach (var (index, pageBoxes) in boxes)
+        {
+            var page = document.Pages[index];
+            RemoveAnnotationsUnder(document, page, pageBoxes);
+            if (pictures.TryGetValue(index, out var picture))
+            {
+                var image = PdfAnnotationWriter.ImageObject(document, picture);
+                page.Contents.Elements.Clear();
+                page.Elements["/Resources"] = new PdfDictionary(document)
+                {
+                    Elements = { ["/XObject"] = new PdfDictionary(document) { Elements = { ["/Page"] = image.Reference } } },
+                };
+                var place = new PdfAnnotationWriter.PageMap(page).UnitSquare(new Avalonia.Rect(0, 0, 1, 1));
+                page.Contents.AppendContent().CreateStream(System.Text.Encoding.ASCII.GetBytes($"q {place} cm /Page Do Q"));
+            }
+            else
+            {
+                var black = string.Concat(pageBoxes.Select(b => string.Create(CultureInfo.InvariantCulture,
+                    $"{PdfAnnotationWriter.N(b.X1)} {PdfAnnotationWriter.N(b.Y1)} {PdfAnnotationWriter.N(b.X2 - b.X1)} {PdfAnnotationWriter.N(b.Y2 - b.Y1)} re ")));
+                AddContent(page, "q\n", "\nQ q 0 0 0 rg " + black + "f Q\n");
+            }
+        }
+        report = new RedactReport(boxes.Count - pictures.Count, pictures.Count);
+        return SaveWithFreshXmp(document);
+    }
+
+    /// <summary>Whether a page object lies under the areas: true wholly, false not at all, null partly.
+    /// Text counts as under when an area covers its width and much of its height, since its bounds
+    /// reach above and below the letters.</summary>
+    private static bool? Under(PdfiumDocument.PageObject item, List<PdfAnnotationWriter.Box> boxes)
+    {
+        const double slack = 1;
+        bool partly = false;
+        foreach (var box in boxes)
+        {
+            double width = Math.Min(item.Right, box.X2) - Math.Max(item.Left, box.X1);
+            double height = Math.Min(item.Top, box.Y2) - Math.Max(item.Bottom, box.Y1);
+            if (width <= 0 || height <= 0) continue;
+            bool across = item.Left >= box.X1 - slack && item.Right <= box.X2 + slack;
+            if (item.Kind == PdfiumDocument.PageObjectKind.Text)
+            {
+                if (height < (item.Top - item.Bottom) * 0.3) continue;
+                if (across) return true;
+            }
+            else if (across && item.Bottom >= box.Y1 - slack && item.Top <= box.Y2 + slack)
+            {
+                return true;
+            }
+            partly = true;
+        }
+        return partly ? null : false;
+    }
+
+    /// <summary>A page drawn at <paramref name="dpi"/> on white, without its annotations, with the areas black.</summary>
+    private static RasterImage Burnt(PdfiumDocument pdfium, int page, List<Avalonia.Rect> fractions, int dpi)
+    {
+        var (width, height, bgra) = pdfium.Render(page, dpi / 72.0, false, false);
+        var rgb = new byte[width * height * 3];
+        for (int p = 0, q = 0; q < rgb.Length; p += 4, q += 3)
+            for (int c = 0; c < 3; c++)
+                rgb[q + c] = (byte)Math.Round((bgra[p + 2 - c] * bgra[p + 3] + 255.0 * (255 - bgra[p + 3])) / 255);
+        foreach (var area in fractions)
+        {
+            int left = Math.Max(0, (int)Math.Floor(area.Left * width)), right = Math.Min(width, (int)Math.Ceiling(area.Right * width));
+            int top = Math.Max(0, (int)Math.Floor(area.Top * height)), bottom = Math.Min(height, (int)Math.Ceiling(area.Bottom * height));
+            for (int y = top; y < bottom; y++)
+                Array.Clear(rgb, (y * width + left) * 3, Math.Max(0, right - left) * 3);
+        }
+        return new RasterImage(width, height, rgb, null);
+    }
+
+    /// <summary>Takes off a page the annotations that reach under the areas, and their fields.</summary>
+    private static void RemoveAnnotationsUnder(PdfDocument document, PdfPage page, List<PdfAnnotationWriter.Box> boxes)
+    {
+        if (page.Elements.GetArray("/Annots") is not { } annots) return;
+        var fields = document.Internals.Catalog.Elements.GetDictionary("/AcroForm")?.Elements.GetArray("/Fields");
+        for (int i = annots.Elements.Count - 1; i >= 0; i--)
+        {
+            if (Resolve(annots.Elements[i]) is not PdfDictionary annotation
+                || annotation.Elements.GetArray("/Rect") is not { Elements.Count: 4 } r) continue;
+            double x1 = Math.Min(r.Elements.GetReal(0), r.Elements.GetReal(2)), x2 = Math.Max(r.Elements.GetReal(0), r.Elements.GetReal(2));
+            double y1 = Math.Min(r.Elements.GetReal(1), r.Elements.GetReal(3)), y2 = Math.Max(r.Elements.GetReal(1), r.Elements.GetReal(3));
+            if (!boxes.Any(b => x1 < b.X2 && b.X1 < x2 && y1 < b.Y2 && b.Y1 < y2)) continue;
+            annots.Elements.RemoveAt(i);
+            // A field goes from the form with its widget, and with it the value it holds.
+            var owner = annotation.Elements.GetDictionary("/Parent")?.Elements.GetArray("/Kids") ?? fields;
+            for (int k = (owner?.Elements.Count ?? 0) - 1; k >= 0; k--)
+                if (ReferenceEquals(Resolve(owner!.Elements[k]), annotation)) owner.Elements.RemoveAt(k);
+        }
     }
 
     /// <summary>The annotation subtypes that are comments (markup annotations, attachments aside).</summary>

@@ -11,7 +11,7 @@ namespace PdfApp.Views;
 /// pages, the outline, comments, links and signatures, and unlocking encrypted files. PDFium is not
 /// thread-safe, so every use of it, Docnet's included, runs under <see cref="Gate"/>.
 /// </summary>
-internal sealed unsafe class PdfiumDocument : IDisposable
+internal sealed unsafe partial class PdfiumDocument : IDisposable
 {
     /// <summary>How an attempt to open an encrypted file went.</summary>
     internal enum LockState { NotEncrypted, NeedsPassword, Unlocked, Broken }

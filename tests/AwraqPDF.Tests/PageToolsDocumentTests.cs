@@ -172,6 +172,45 @@ public class PageToolsDocumentTests
         Assert.Equal(version, opened.SecurityHandler.Elements.GetInteger("/V"));
     }
 
+    static string[] PageTexts(byte[] pdf)
+    {
+        lock (PdfiumDocument.Gate)
+        {
+            using var reader = Docnet.Core.DocLib.Instance.GetDocReader(pdf, new Docnet.Core.Models.PageDimensions(1));
+            return Enumerable.Range(0, reader.GetPageCount()).Select(i => { using var page = reader.GetPageReader(i); return page.GetText(); }).ToArray();
+        }
+    }
+
+    [Fact]
+    public void RedactedTextIsGoneAndTheRestStays()
+    {
+        using var document = PdfReader.Open(new MemoryStream(Samples.Pdf("Secret 1234", "Secret 5678 and more")), PdfDocumentOpenMode.Modify);
+        Samples.AddText(document, document.Pages[0], "Visible", 72, 500, 24);
+        var pdf = Samples.Save(document);
+        // On page 1 the area covers the whole first line; on page 2 only part of it.
+        var areas = new Dictionary<int, List<Avalonia.Rect>>
+        {
+            [0] = [new Avalonia.Rect(0.1, 0.09, 0.4, 0.04)],
+            [1] = [new Avalonia.Rect(0.1, 0.09, 0.15, 0.04)],
+        };
+
+        var redacted = PageTools.Redact(pdf, areas, 72, out var report);
+
+        Assert.Equal(new RedactReport(1, 1), report);
+        var texts = PageTexts(redacted);
+        Assert.DoesNotContain("Secret", string.Concat(texts));
+        Assert.Contains("Visible", texts[0]);
+        Assert.DoesNotContain("Secret", Text(redacted));
+        // The black box is drawn over the place.
+        lock (PdfiumDocument.Gate)
+        {
+            using var pdfium = new PdfiumDocument(redacted);
+            var (width, height, pixels) = pdfium.Render(0, 1, false, false);
+            int at = ((int)(0.11 * height) * width + (int)(0.2 * width)) * 4;
+            Assert.Equal((0, 0, 0, 255), (pixels[at], pixels[at + 1], pixels[at + 2], pixels[at + 3]));
+        }
+    }
+
     // A noisy picture, which compresses badly, as PNG bytes.
     static byte[] Noise(int size)
     {
