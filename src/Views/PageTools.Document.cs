@@ -130,6 +130,13 @@ internal static partial class PageTools
     public static byte[] Protect(byte[] pdf, PdfProtection protection)
     {
         using var document = PdfReader.Open(new MemoryStream(pdf, writable: false), PdfDocumentOpenMode.Modify);
+        Encrypt(document, protection);
+        return SaveWithFreshXmp(document);
+    }
+
+    /// <summary>Sets a document's passwords, permissions and strength for its next save.</summary>
+    private static void Encrypt(PdfDocument document, PdfProtection protection)
+    {
         var allowed = protection.Allowed;
         var security = document.SecuritySettings;
         security.UserPassword = protection.UserPassword;
@@ -146,7 +153,6 @@ internal static partial class PageTools
         security.PermitAssembleDocument = allowed.HasFlag(PdfRights.Assemble);
         if (protection.Aes256) document.SecurityHandler.SetEncryptionToV5();
         else document.SecurityHandler.SetEncryptionToV4UsingAES(true);
-        return SaveWithFreshXmp(document);
     }
 
     /// <summary>Blacks out <paramref name="areas"/> (fractions of the pages as shown), removing the text,

@@ -169,22 +169,7 @@ internal static partial class PageTools
             new PdfSharpDefaultSigner(certificate, PdfMessageDigestType.SHA256, null), options);
 
         if (protection != null)
-        {
-            var security = document.SecuritySettings;
-            security.UserPassword = protection.UserPassword;
-            security.OwnerPassword = protection.OwnerPassword.Length > 0
-                ? protection.OwnerPassword
-                : Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
-            security.PermitPrint = protection.Allowed.HasFlag(PdfRights.Print);
-            security.PermitFullQualityPrint = protection.Allowed.HasFlag(PdfRights.PrintHigh);
-            security.PermitExtractContent = protection.Allowed.HasFlag(PdfRights.Copy);
-            security.PermitModifyDocument = protection.Allowed.HasFlag(PdfRights.Change);
-            security.PermitAnnotations = protection.Allowed.HasFlag(PdfRights.Comment);
-            security.PermitFormsFill = protection.Allowed.HasFlag(PdfRights.FillForms);
-            security.PermitAssembleDocument = protection.Allowed.HasFlag(PdfRights.Assemble);
-            if (protection.Aes256) document.SecurityHandler.SetEncryptionToV5();
-            else document.SecurityHandler.SetEncryptionToV4UsingAES(true);
-        }
+            Encrypt(document, protection);
 
         using var output = new MemoryStream();
         document.Save(output, false);
