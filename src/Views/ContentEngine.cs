@@ -5,7 +5,7 @@ using Avalonia;
 using Avalonia.Media;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
-using PageObject = PdfApp.Views.PdfiumDocument.PageObject;
+using static PdfApp.Views.PdfiumDocument;
 
 namespace PdfApp.Views;
 
@@ -21,31 +21,29 @@ internal static class ContentEngine
     static readonly Encoding WinAnsi =
         CodePagesEncodingProvider.Instance.GetEncoding(1252, EncoderFallback.ExceptionFallback, DecoderFallback.ExceptionFallback)!;
 
-    const int TextType = 1, PathType = 2, ImageType = 3, ShadingType = 4, FormType = 5;
-
     public static List<ContentItem> Read(byte[] pdf, int page) => Items(Objects(pdf, page));
 
-    static List<PageObject> Objects(byte[] pdf, int page)
+    static List<ContentObject> Objects(byte[] pdf, int page)
     {
         lock (PdfiumDocument.Gate)
         {
             using var document = new PdfiumDocument(pdf);
-            return document.Objects(page);
+            return document.ContentObjects(page);
         }
     }
 
     /// <summary>Pictures one by one; visible text joined into runs: objects drawn one after another in the
     /// same font, size and colour, along one baseline, less than a font size apart.</summary>
-    static List<ContentItem> Items(List<PageObject> objects)
+    static List<ContentItem> Items(List<ContentObject> objects)
     {
         var items = new List<ContentItem>();
         var runs = new List<List<int>>();
         for (var i = 0; i < objects.Count; i++)
         {
             var o = objects[i];
-            if (o.Type == ImageType)
+            if (o.Kind == PageObjectKind.Image)
                 items.Add(new ContentItem(i, ContentKind.Image, o.Box, string.Empty, 0, 0, string.Empty, false, false));
-            if (o.Type != TextType || o.Mode == 3)
+            if (o.Kind != PageObjectKind.Text || o.Mode == 3)
                 continue;
             if (runs.Count > 0 && runs[^1][^1] == i - 1 && Gap(objects[i - 1], o) is { } gap && gap <= o.FontSize)
                 runs[^1].Add(i);
@@ -60,7 +58,7 @@ internal static class ContentEngine
             {
                 var next = objects[run[k]].Text;
                 if (Gap(objects[run[k - 1]], objects[run[k]]) > 0.15 * first.FontSize
-                    && !char.IsWhiteSpace(text[^1]) && !char.IsWhiteSpace(next[0]))
+                    && next.Length > 0 && !char.IsWhiteSpace(text[^1]) && !char.IsWhiteSpace(next[0]))
                     text.Append(' ');
                 text.Append(next);
             }
@@ -76,7 +74,7 @@ internal static class ContentEngine
 
     /// <summary>How far after the end of <paramref name="a"/> text <paramref name="b"/> starts, along a's
     /// baseline; null when b is not in the same style on that baseline, after a's start.</summary>
-    static double? Gap(PageObject a, PageObject b)
+    static double? Gap(ContentObject a, ContentObject b)
     {
         var (m, n) = (a.Matrix, b.Matrix);
         if (a.FontName != b.FontName || a.Color != b.Color || Math.Abs(a.FontSize - b.FontSize) > 0.01 * a.FontSize
@@ -196,11 +194,11 @@ internal static class ContentEngine
     /// (<c>ET … BT</c>) and drawn on its own from its own pen position; after it the line matrix is set back, and
     /// the pen too when more text follows on that line, so that the rest of the text stays where it was.
     /// </summary>
-    static string Rewrite(PdfDocument document, PdfPage page, string s, List<PageObject> objects, ContentEdit edit, Matrix? transform, string retyped)
+    static string Rewrite(PdfDocument document, PdfPage page, string s, List<ContentObject> objects, ContentEdit edit, Matrix? transform, string retyped)
     {
         var ops = Parse(s);
         var xobjects = page.Resources.Elements.GetDictionary("/XObject");
-        var drawn = new List<(int Type, int Op, State State)>();
+        var drawn = new List<(PageObjectKind Kind, int Op, State State)>();
         var stack = new Stack<State>();
         var state = new State(Matrix.Identity, 0, 1, 0, 0, Matrix.Identity);
         var path = false;
@@ -224,28 +222,28 @@ internal static class ContentEngine
                 case "T*" or "'" or "\"":
                     state = state with { Line = Matrix.CreateTranslation(0, -state.Leading) * state.Line };
                     if (name != "T*" && ops[i].Operands.Count > 0 && ops[i].Operands[^1].Text)
-                        drawn.Add((TextType, i, state));
+                        drawn.Add((PageObjectKind.Text, i, state));
                     break;
                 case "Tj" or "TJ" when ops[i].Operands.Count > 0 && ops[i].Operands[^1].Text:
-                    drawn.Add((TextType, i, state));
+                    drawn.Add((PageObjectKind.Text, i, state));
                     break;
                 case "m" or "l" or "c" or "v" or "y" or "re": path = true; break;
                 case "n": path = false; break;
                 case "S" or "s" or "f" or "F" or "f*" or "B" or "B*" or "b" or "b*":
-                    if (path) drawn.Add((PathType, i, state));
+                    if (path) drawn.Add((PageObjectKind.Path, i, state));
                     path = false;
                     break;
-                case "sh": drawn.Add((ShadingType, i, state)); break;
-                case "BI": drawn.Add((ImageType, i, state)); break;
+                case "sh": drawn.Add((PageObjectKind.Shading, i, state)); break;
+                case "BI": drawn.Add((PageObjectKind.Image, i, state)); break;
                 case "Do" when ops[i].Operands.Count > 0:
                     var subtype = xobjects?.Elements.GetDictionary(s[ops[i].Operands[0].Start..ops[i].Operands[0].End])?.Elements.GetName("/Subtype");
                     if (subtype is "/Image" or "/Form")
-                        drawn.Add((subtype == "/Image" ? ImageType : FormType, i, state));
+                        drawn.Add((subtype == "/Image" ? PageObjectKind.Image : PageObjectKind.Form, i, state));
                     break;
             }
         }
-        if (!drawn.Select(d => d.Type).SequenceEqual(objects.Select(o => o.Type))
-            || edit.Kind == ContentKind.Text && objects.Any(o => o.Type == TextType && o.Mode >= 4))
+        if (!drawn.Select(d => d.Kind).SequenceEqual(objects.Select(o => o.Kind))
+            || edit.Kind == ContentKind.Text && objects.Any(o => o.Kind == PageObjectKind.Text && o.Mode >= 4))
             throw new ContentEditException("Edit.Unsupported");
 
         // The pen where PDFium found a text object, as a text matrix under the CTM that drew it.
@@ -295,7 +293,7 @@ internal static class ContentEngine
 
     /// <summary>When the text after a member goes on from the member's end without moving to a line of its own,
     /// a <c>TJ</c> shift that takes the pen from the line's start to where that text begins.</summary>
-    static string Continuation(string s, List<Op> ops, List<(int Type, int Op, State State)> drawn, int member, Func<int, Matrix> pen)
+    static string Continuation(string s, List<Op> ops, List<(PageObjectKind Kind, int Op, State State)> drawn, int member, Func<int, Matrix> pen)
     {
         var state = drawn[member].State;
         for (var j = drawn[member].Op + 1; j < ops.Count; j++)

@@ -6,16 +6,16 @@ namespace PdfApp.Views;
 /// <summary>The objects a page is drawn with, for the content editor.</summary>
 internal sealed unsafe partial class PdfiumDocument
 {
-    /// <summary>One object of a page, in drawing order. Type is PDFium's (1 text, 2 path, 3 picture, 4 shading,
-    /// 5 form); Matrix maps the object into page space (for text, its glyph space at its pen, with horizontal
-    /// scale and rise); Bounds are in page space, Box in fractions of the page as shown. Text objects also
-    /// tell their text, size in points, fill colour (ARGB), font name, weight and italic angle, and render mode.</summary>
-    internal sealed record PageObject(int Type, Matrix Matrix, Rect Bounds, Rect Box, string Text, double FontSize,
+    /// <summary>One object of a page, in drawing order, as the content editor reads it. Matrix maps the object
+    /// into page space (for text, its glyph space at its pen, with horizontal scale and rise); Bounds are in page
+    /// space, Box in fractions of the page as shown. Text objects also tell their text, size in points, fill
+    /// colour (ARGB), font name, weight and italic angle, and render mode.</summary>
+    internal sealed record ContentObject(PageObjectKind Kind, Matrix Matrix, Rect Bounds, Rect Box, string Text, double FontSize,
         uint Color, string FontName, int Weight, int ItalicAngle, int Mode);
 
-    public List<PageObject> Objects(int index)
+    public List<ContentObject> ContentObjects(int index)
     {
-        var list = new List<PageObject>();
+        var list = new List<ContentObject>();
         var page = LoadPage(index);
         var textPage = FPDFText_LoadPage(page);
         // A font's name in the file (its /BaseFont) is told per character: by the first of each text object,
@@ -27,7 +27,7 @@ internal sealed unsafe partial class PdfiumDocument
         for (int i = 0, count = FPDFPage_CountObjects(page); i < count; i++)
         {
             var item = FPDFPage_GetObject(page, i);
-            var type = FPDFPageObj_GetType(item);
+            var kind = (PageObjectKind)FPDFPageObj_GetType(item);
             FPDFPageObj_GetBounds(item, out var left, out var bottom, out var right, out var top);
             FPDFPageObj_GetMatrix(item, out var m);
             var (x, y, w, h) = Place(page, new Rectangle { Left = left, Top = top, Right = right, Bottom = bottom });
@@ -35,7 +35,7 @@ internal sealed unsafe partial class PdfiumDocument
             float size = 0;
             int weight = -1, angle = 0, mode = 0;
             uint color = 0;
-            if (type == 1)
+            if (kind == PageObjectKind.Text)
             {
                 text = Text(true, (b, n) => FPDFTextObj_GetText(item, textPage, b, n));
                 FPDFTextObj_GetFontSize(item, out size);
@@ -49,7 +49,7 @@ internal sealed unsafe partial class PdfiumDocument
                 FPDFPageObj_GetFillColor(item, out var r, out var g, out var b, out var a);
                 color = a << 24 | r << 16 | g << 8 | b;
             }
-            list.Add(new PageObject(type, new Matrix(m.A, m.B, m.C, m.D, m.E, m.F),
+            list.Add(new ContentObject(kind, new Matrix(m.A, m.B, m.C, m.D, m.E, m.F),
                 new Rect(left, bottom, right - left, top - bottom), new Rect(x, y, w, h), text,
                 // The size set with Tf, scaled as the text's matrix scales its height.
                 size * Math.Sqrt(m.C * m.C + m.D * m.D), color, font, weight, angle, mode));
@@ -81,19 +81,12 @@ internal sealed unsafe partial class PdfiumDocument
         FPDFText_ClosePage(textPage);
         var saved = back == text && FPDFPage_GenerateContent(page) != 0;
         FPDF_ClosePage(page);
-        return saved ? WithoutSecurity() : null;
+        return saved ? Save() : null;
     }
 
     [StructLayout(LayoutKind.Sequential)]
     struct FsMatrix { public float A, B, C, D, E, F; }
 
-    [DllImport(Lib)] static extern int FPDFPage_CountObjects(nint page);
-    [DllImport(Lib)] static extern nint FPDFPage_GetObject(nint page, int index);
-    [DllImport(Lib)] static extern int FPDFPage_RemoveObject(nint page, nint item);
-    [DllImport(Lib)] static extern int FPDFPage_GenerateContent(nint page);
-    [DllImport(Lib)] static extern void FPDFPageObj_Destroy(nint item);
-    [DllImport(Lib)] static extern int FPDFPageObj_GetType(nint item);
-    [DllImport(Lib)] static extern int FPDFPageObj_GetBounds(nint item, out float left, out float bottom, out float right, out float top);
     [DllImport(Lib)] static extern int FPDFPageObj_GetMatrix(nint item, out FsMatrix matrix);
     [DllImport(Lib)] static extern int FPDFPageObj_GetFillColor(nint item, out uint r, out uint g, out uint b, out uint a);
     [DllImport(Lib)] static extern CULong FPDFTextObj_GetText(nint item, nint textPage, byte[]? buffer, CULong length);

@@ -22,9 +22,11 @@ public class ContentEditTests
     static RasterImage Picture(byte r, byte g, byte b, int width, int height) =>
         new(width, height, Enumerable.Range(0, width * height).SelectMany(_ => new[] { r, g, b }).ToArray(), null);
 
-    static ContentEdit Edit(ContentAction action, ContentItem item) => new()
+    static ContentEdit Edit(ContentAction action, ContentItem item, Vector shift = default, Rect target = default, string text = "",
+        RasterImage? picture = null) => new()
     {
         Action = action, Page = 0, Index = item.Index, Members = item.Members, Kind = item.Kind, Expected = item.Box,
+        Shift = shift, Target = target, Text = text, Picture = picture,
     };
 
     static void Near(Rect expected, Rect actual)
@@ -55,21 +57,17 @@ public class ContentEditTests
 
         Assert.Equal([ContentKind.Image], After(Edit(ContentAction.Delete, text)).Select(i => i.Kind));
         Assert.Equal([ContentKind.Text], After(Edit(ContentAction.Delete, picture)).Select(i => i.Kind));
-        var moved = After(new ContentEdit { Action = ContentAction.Move, Page = 0, Index = text.Index, Members = text.Members, Kind = text.Kind,
-            Expected = text.Box, Shift = new Vector(0.1, 0.2) })[0];
+        var moved = After(Edit(ContentAction.Move, text, shift: new Vector(0.1, 0.2)))[0];
         Near(text.Box.Translate(new Vector(0.1, 0.2)), moved.Box);
         Assert.Equal("Hello world", moved.Text);
         var target = new Rect(0.1, 0.6, 0.3, 0.1);
-        Near(target, After(new ContentEdit { Action = ContentAction.Resize, Page = 0, Index = picture.Index, Members = picture.Members,
-            Kind = picture.Kind, Expected = picture.Box, Target = target })[1].Box);
-        var retyped = After(new ContentEdit { Action = ContentAction.SetText, Page = 0, Index = text.Index, Members = text.Members,
-            Kind = text.Kind, Expected = text.Box, Text = "Goodbye" })[0];
+        Near(target, After(Edit(ContentAction.Resize, picture, target: target))[1].Box);
+        var retyped = After(Edit(ContentAction.SetText, text, text: "Goodbye"))[0];
         Assert.Equal(("Goodbye", 24.0, "Helvetica"), (retyped.Text, retyped.FontSize, retyped.FontName));
         Assert.Equal(text.Box.X, retyped.Box.X, 0.003);
 
         // A square blue picture in the 2:1 box is fitted to its height, in the middle.
-        var replaced = ContentEngine.Apply(pdf, new ContentEdit { Action = ContentAction.ReplaceImage, Page = 0, Index = picture.Index,
-            Members = picture.Members, Kind = picture.Kind, Expected = picture.Box, Picture = Picture(0, 0, 255, 4, 4) });
+        var replaced = ContentEngine.Apply(pdf, Edit(ContentAction.ReplaceImage, picture, picture: Picture(0, 0, 255, 4, 4)));
         Near(new Rect(325 / 595.0, 392 / 842.0, 50 / 595.0, 50 / 842.0), ContentEngine.Read(replaced, 0)[1].Box);
         lock (PdfiumDocument.Gate)
         {
@@ -95,8 +93,7 @@ public class ContentEditTests
 
         Assert.Equal("Edit.Stale", Refusal(Edit(ContentAction.Delete, text with { Box = text.Box.Translate(new Vector(0, 0.01)) })));
         Assert.Equal("Edit.Stale", Refusal(Edit(ContentAction.Delete, text with { Index = 1 })));
-        Assert.Equal("Edit.FontLacks", Refusal(new ContentEdit { Action = ContentAction.SetText, Page = 0, Index = text.Index,
-            Members = text.Members, Kind = text.Kind, Expected = text.Box, Text = "Ωmega" }));
+        Assert.Equal("Edit.FontLacks", Refusal(Edit(ContentAction.SetText, text, text: "Ωmega")));
         // Text that clips what follows it cannot be taken out of its text object.
         var clipping = Page("BT /F1 12 Tf 7 Tr 72 300 Td (Clip) Tj ET");
         Assert.Equal("Edit.Unsupported", Assert.Throws<ContentEditException>(() =>
@@ -118,13 +115,11 @@ public class ContentEditTests
         Assert.Equal(["Hello world", "", "Kern ed", "Name:", "Bob"], items.Select(i => i.Text.Trim()));
         Assert.Equal(2, items[3].Members.Count);
 
-        var moved = ContentEngine.Apply(pdf, new ContentEdit { Action = ContentAction.Move, Page = 0, Index = items[1].Index,
-            Members = items[1].Members, Kind = items[1].Kind, Expected = items[1].Box, Shift = new Vector(0.1, 0) });
+        var moved = ContentEngine.Apply(pdf, Edit(ContentAction.Move, items[1], shift: new Vector(0.1, 0)));
         Near(items[2].Box, ContentEngine.Read(moved, 0)[2].Box);
         // Text after a deleted or retyped run keeps its place.
         Near(items[4].Box, ContentEngine.Read(ContentEngine.Apply(moved, Edit(ContentAction.Delete, items[3])), 0)[3].Box);
-        var retyped = ContentEngine.Apply(moved, new ContentEdit { Action = ContentAction.SetText, Page = 0, Index = items[3].Index,
-            Members = items[3].Members, Kind = items[3].Kind, Expected = items[3].Box, Text = "Surname:" });
+        var retyped = ContentEngine.Apply(moved, Edit(ContentAction.SetText, items[3], text: "Surname:"));
         Assert.Equal(["Surname:", "Bob"], ContentEngine.Read(retyped, 0).Skip(3).Select(i => i.Text.Trim()));
         Near(items[4].Box, ContentEngine.Read(retyped, 0)[4].Box);
 
