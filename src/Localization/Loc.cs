@@ -17,6 +17,10 @@ public static class Loc
     public const string English = "en";
     public const string Arabic = "ar";
 
+    // Keys of the two common button labels, for code that names them with nameof.
+    public const string OK = nameof(OK);
+    public const string Set = nameof(Set);
+
     static ResourceInclude? _strings;
 
     public static string Language { get; private set; } = English;

@@ -153,7 +153,7 @@ public partial class MainWindow
         }
         catch (Exception ex) { ShowMessage(Loc.F("File.InfoFailed", ex.Message)); return; }
 
-        var dialog = new FormDialog(Loc.T("File.EditProperties"), Loc.T(""), FlowDirection);
+        var dialog = new FormDialog(Loc.T("File.EditProperties"), Loc.T("Dlg.OK"), FlowDirection);
         var title = dialog.Add<TextBox>(Loc.T("File.Title"), FormDialog.Text(info.Title));
         var author = dialog.Add<TextBox>(Loc.T("File.Author"), FormDialog.Text(info.Author));
         var subject = dialog.Add<TextBox>(Loc.T("File.Subject"), FormDialog.Text(info.Subject));
@@ -180,7 +180,7 @@ public partial class MainWindow
         var stack = new StackPanel { MaxWidth = 760, HorizontalAlignment = HorizontalAlignment.Left };
         stack.Children.Add(Heading(Loc.T("File.Open")));
 
-        var browse = PageButton(Loc.T("File.Browse"), primary: true);
+        var browse = PageButton(Loc.T("File.Browse"), accent: true);
         browse.Click += (_, _) => { CloseBackstage(); OnOpenClick(this, new RoutedEventArgs()); };
         stack.Children.Add(browse);
 

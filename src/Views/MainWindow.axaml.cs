@@ -181,7 +181,7 @@ public partial class MainWindow : Window
             // Encrypted and locked: ask for the password first.
             if (state == PdfiumDocument.LockState.NeedsPassword)
             {
-                OpenWithPasswordAsync(path, bytes);
+                OpenDocumentAsync(path, bytes);
                 return;
             }
 

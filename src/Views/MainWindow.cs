@@ -30,7 +30,7 @@ public partial class MainWindow : Window
             DefaultExtension = summary ? "txt" : "xfdf",
             SuggestedStartLocation = string.IsNullOrEmpty(folder) ? null
                 : await StorageProvider.TryGetFolderFromPathAsync(folder),
-            FileTypeChoices = [new FilePickerFileType(Loc.T(summary ? "Dlg.TextFiles" : ""))
+            FileTypeChoices = [new FilePickerFileType(Loc.T(summary ? "Dlg.TextFiles" : "Dlg.FilterXfdf"))
                 { Patterns = [summary ? "*.txt" : "*.xfdf"] }]
         });
         string? target = result?.TryGetLocalPath();
@@ -148,7 +148,7 @@ public partial class MainWindow : Window
             FileTypeFilter =
             [
                 new FilePickerFileType(Loc.T("Conv.PdfAndPictures")) { Patterns = [.. PicturePatterns.Prepend("*.pdf")] },
-                new FilePickerFileType(Loc.T("")) { Patterns = ["*.pdf"] },
+                new FilePickerFileType(Loc.T("Pdf.File")) { Patterns = ["*.pdf"] },
                 new FilePickerFileType(Loc.T("Conv.Pictures")) { Patterns = PicturePatterns },
             ],
         });
@@ -324,7 +324,7 @@ public partial class MainWindow : Window
             DefaultExtension = "pdf",
             SuggestedStartLocation = string.IsNullOrEmpty(folder) ? null
                 : await StorageProvider.TryGetFolderFromPathAsync(folder),
-            FileTypeChoices = [new FilePickerFileType(Loc.T("")) { Patterns = ["*.pdf"] }],
+            FileTypeChoices = [new FilePickerFileType(Loc.T("Pdf.File")) { Patterns = ["*.pdf"] }],
         });
         var path = result?.TryGetLocalPath();
         if (string.IsNullOrEmpty(path)) return null;

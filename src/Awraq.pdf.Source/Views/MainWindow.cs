@@ -273,11 +273,11 @@ public partial class MainWindow : Window
 
         Button open = StartButton("IconOpen", Loc.T("Start.Open"), true);
         ToolTip.SetTip(open, Loc.T("Tip.Open"));
-        open.Click += OnStartOpenClick;
+        open.Click += OnOpenClick;
         Button blank = StartButton("IconBlank", Loc.T("Start.Blank"), false);
-        blank.Click += OnStartBlankClick;
+        blank.Click += OnCreateBlankClick;
         Button fromFiles = StartButton("IconCreateFromFiles", Loc.T("Start.FromFiles"), false);
-        fromFiles.Click += OnStartFromFilesClick;
+        fromFiles.Click += OnCreateFromFilesClick;
         foreach (Button button in new[] { open, blank, fromFiles })
         {
             DockPanel.SetDock(button, Dock.Top);
@@ -297,11 +297,11 @@ public partial class MainWindow : Window
 
         var links = new StackPanel { Spacing = 2 };
         Button settings = SideLink("IconSettings", Loc.T("Cmd.Settings"));
-        settings.Click += OnStartSettingsClick;
+        settings.Click += OnSettingsClick;
         Button shortcuts = SideLink("IconShortcuts", Loc.T("Cmd.Shortcuts"));
-        shortcuts.Click += OnStartShortcutsClick;
+        shortcuts.Click += OnShortcutsClick;
         Button about = SideLink("IconAbout", Loc.T("Cmd.About"));
-        about.Click += OnStartAboutClick;
+        about.Click += OnAboutClick;
         links.Children.Add(settings);
         links.Children.Add(shortcuts);
         links.Children.Add(about);

@@ -129,6 +129,7 @@ public partial class MainWindow : Window
             lock (PdfDocumentView.PdfiumGate)
                 result = PdfiumDocument.Unlock(bytes, box.Text ?? string.Empty);
             if (result.Item1 == PdfiumDocument.LockState.Broken) return Loc.T("Prot.NotRecognized");
+            if (result.Item1 == PdfiumDocument.LockState.NeedsPassword) return Loc.T("Prot.WrongPassword");
             return null;
         };
         form.Opened += (_, _) => box.Focus();

@@ -22,7 +22,7 @@ namespace PdfApp.Views;
 
 public partial class MainWindow : Window
 {
-    internal static async Task<(int code, string output)?> RunToolAsync(string program,
+    internal static async Task<(int ExitCode, string Output)?> RunToolAsync(string program,
         params string[] arguments)
     {
         try
@@ -391,7 +391,7 @@ public partial class MainWindow : Window
             : await StorageProvider.TryGetFolderFromPathAsync(folder);
         options.FileTypeChoices = new[]
         {
-            new FilePickerFileType(Loc.T("")) { Patterns = new[] { "*.pdf" } },
+            new FilePickerFileType(Loc.T("Pdf.File")) { Patterns = new[] { "*.pdf" } },
         };
         var file = await StorageProvider.SaveFilePickerAsync(options);
         var path = file?.TryGetLocalPath();

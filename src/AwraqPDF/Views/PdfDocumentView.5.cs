@@ -32,7 +32,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
 
         var spec = field.Spec;
         var kind = spec.Kind;
-        var dialog = new FormDialog(Loc.T("Form.PropertiesTitle"), Loc.T(""), owner.FlowDirection, 420);
+        var dialog = new FormDialog(Loc.T("Form.PropertiesTitle"), Loc.T("Dlg.OK"), owner.FlowDirection, 420);
         dialog.AddNote(Loc.T(kind switch
         {
             FieldKind.Text => "Form.Kind.Text",

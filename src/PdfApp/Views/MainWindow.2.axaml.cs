@@ -498,11 +498,11 @@ public partial class MainWindow : Window
         Page("IconInfo", "File.Info", FilePage.Info, needsDocument: true);
         Page("IconOpen", "File.Open", FilePage.Open, needsDocument: false);
         NavSeparator();
-        NavItem("IconSave", "File.Save", true, () => SaveAsync(false));
-        NavItem("IconSaveAs", "File.SaveAs", true, () => SaveAsAsync());
+        NavItem("IconSave", "File.Save", true, () => CurrentView is { } view ? SaveAsync(view) : System.Threading.Tasks.Task.CompletedTask);
+        NavItem("IconSaveAs", "File.SaveAs", true, () => CurrentView is { } view ? SaveCopyAsync(view) : System.Threading.Tasks.Task.CompletedTask);
         NavItem("IconPrint", "File.Print", true, PrintAsync);
         NavSeparator();
-        NavItem("IconClose", "File.Close", true, () => CloseTabAsync());
+        NavItem("IconClose", "File.Close", true, () => Tabs.SelectedItem is TabItem tab ? CloseTabAsync(tab) : System.Threading.Tasks.Task.CompletedTask);
         NavItem("IconCloseAll", "File.CloseAll", true, CloseAllAsync);
         NavItem("IconExit", "File.Exit", false, () =>
         {

@@ -215,7 +215,7 @@ public partial class MainWindow
 
         var defaultApp = FormDialog.DialogButton(Loc.T("Cmd.DefaultApp"));
         defaultApp.HorizontalAlignment = HorizontalAlignment.Left;
-        defaultApp.Click += (_, _) => OnSetDefaultClick(this, new RoutedEventArgs());
+        defaultApp.Click += (_, _) => OnDefaultAppClick(this, new RoutedEventArgs());
         var folder = FormDialog.DialogButton(Loc.T("Cmd.SettingsFolder"));
         folder.HorizontalAlignment = HorizontalAlignment.Left;
         folder.Click += (_, _) => OnSettingsFolderClick(this, new RoutedEventArgs());
@@ -238,6 +238,15 @@ public partial class MainWindow
         var content = new ContentControl { Margin = new Thickness(24, 18, 24, 10) };
         var nav = new StackPanel { Margin = new Thickness(8, 12, 8, 12), Spacing = 2 };
         var navButtons = new List<Button>();
+
+        void ShowSection(int index)
+        {
+            content.Content = new ScrollViewer { HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled, Content = pages[index].Page };
+            for (var i = 0; i < navButtons.Count; i++)
+            {
+                navButtons[i].Background = i == index ? Resource<IBrush>("RibbonCheckedBrush") : Brushes.Transparent;
+            }
+        }
         for (var index = 0; index < pages.Count; index++)
         {
             var i = index;

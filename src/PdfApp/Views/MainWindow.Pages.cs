@@ -263,7 +263,7 @@ public partial class MainWindow
         {
             Title = title,
             AllowMultiple = allowMultiple,
-            FileTypeFilter = [new FilePickerFileType(Loc.T("")) { Patterns = ["*.pdf"] }],
+            FileTypeFilter = [new FilePickerFileType(Loc.T("Pdf.File")) { Patterns = ["*.pdf"] }],
         });
         return files.Select(f => f.TryGetLocalPath()).OfType<string>().ToList();
     }
@@ -279,7 +279,7 @@ public partial class MainWindow
             DefaultExtension = "pdf",
             SuggestedStartLocation = string.IsNullOrEmpty(folder) ? null
                 : await StorageProvider.TryGetFolderFromPathAsync(folder),
-            FileTypeChoices = [new FilePickerFileType(Loc.T("")) { Patterns = ["*.pdf"] }],
+            FileTypeChoices = [new FilePickerFileType(Loc.T("Pdf.File")) { Patterns = ["*.pdf"] }],
         };
         var picked = await StorageProvider.SaveFilePickerAsync(dialog);
         string? path = picked?.TryGetLocalPath();

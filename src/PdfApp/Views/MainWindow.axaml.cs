@@ -12,6 +12,7 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
+using Path = System.IO.Path;
 
 namespace PdfApp.Views;
 
@@ -459,7 +460,7 @@ public partial class MainWindow : Window
             DefaultExtension = "pdf",
             // Where the caller asked for, falling back to where the file already is.
             SuggestedStartLocation = string.IsNullOrEmpty(folder) ? null : await StorageProvider.TryGetFolderFromPathAsync(folder),
-            FileTypeChoices = [new FilePickerFileType(Localization.Loc.T("")) { Patterns = ["*.pdf"] }]
+            FileTypeChoices = [new FilePickerFileType(Localization.Loc.T("Pdf.File")) { Patterns = ["*.pdf"] }]
         });
 
         var path = file?.TryGetLocalPath();
