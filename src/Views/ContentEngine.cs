@@ -134,13 +134,27 @@ internal static class ContentEngine
             ContentAction.AddImage => $"q\n{content}\nQ\nq {map.UnitSquare(edit.Target)} cm {Picture(document, page, edit.Picture!)} Do Q\n",
             _ => Rewrite(document, page, content, objects, edit, Transform(map, edit), retyped),
         };
+        SetContent(page, content);
+        using var saved = new MemoryStream();
+        document.Save(saved, closeStream: false);
+        return saved.ToArray();
+    }
+
+    /// <summary>Takes the objects at <paramref name="members"/> of PDFium's <paramref name="objects"/> of a page,
+    /// of any kind, out of the page's content, as a deletion takes out an item; refused as an edit is.</summary>
+    internal static void Remove(PdfDocument document, PdfPage page, List<ContentObject> objects, List<int> members) =>
+        SetContent(page, Rewrite(document, page, Content(page), objects, new ContentEdit
+        {
+            Members = members,
+            Kind = members.Any(m => objects[m].Kind == PageObjectKind.Text) ? ContentKind.Text : ContentKind.Image,
+        }, null, string.Empty));
+
+    static void SetContent(PdfPage page, string content)
+    {
         page.Contents.Elements.Clear();
         var stream = page.Contents.AppendContent();
         stream.CreateStream(PdfAnnotationWriter.Deflate(Encoding.Latin1.GetBytes(content)));
         stream.Elements["/Filter"] = new PdfName("/FlateDecode");
-        using var saved = new MemoryStream();
-        document.Save(saved, closeStream: false);
-        return saved.ToArray();
     }
 
     /// <summary>The character codes, in hex, that the font of the item's first object draws a text with; null when
@@ -254,15 +268,16 @@ internal static class ContentEngine
         for (var k = 0; k < edit.Members.Count; k++)
         {
             var member = edit.Members[k];
-            var (_, at, st) = drawn[member];
+            var (kind, at, st) = drawn[member];
             var op = ops[at];
             var raw = s[op.Start..op.End];
             var moved = transform is { } t ? $"{Of(st.Ctm * t * st.Ctm.Invert())} cm " : string.Empty;
-            if (edit.Kind == ContentKind.Image)
+            if (kind != PageObjectKind.Text)
             {
                 splices.Add((op.Start, op.End, edit.Action switch
                 {
-                    ContentAction.Delete => string.Empty,
+                    // A path's construction is ended without painting.
+                    ContentAction.Delete => kind == PageObjectKind.Path ? "n" : string.Empty,
                     ContentAction.ReplaceImage => $"q {Of(Fit(st.Ctm, edit.Picture!))} cm {Picture(document, page, edit.Picture!)} Do Q",
                     _ => $"q {moved}{raw} Q",
                 }));

@@ -161,16 +161,16 @@ internal static partial class PageTools
     public static byte[] Redact(byte[] pdf, Dictionary<int, List<Avalonia.Rect>> areas, int dpi, out RedactReport report)
     {
         var boxes = new Dictionary<int, List<PdfAnnotationWriter.Box>>();
-        using (var source = PdfReader.Open(new MemoryStream(pdf, writable: false), PdfDocumentOpenMode.Import))
-            foreach (var (page, fractions) in areas)
-            {
-                var map = new PdfAnnotationWriter.PageMap(source.Pages[page]);
-                boxes[page] = fractions.Select(map.Box).ToList();
-            }
+        using var document = PdfReader.Open(new MemoryStream(pdf, writable: false), PdfDocumentOpenMode.Modify);
+        foreach (var (page, fractions) in areas)
+        {
+            var map = new PdfAnnotationWriter.PageMap(document.Pages[page]);
+            boxes[page] = fractions.Select(map.Box).ToList();
+        }
 
-        // Objects wholly under an area go; a page where one lies partly under an area is drawn instead.
+        // Objects wholly under an area go, taken out of the content by the content editor's rewriter so that the
+        // rest keeps its bytes; a page where one lies partly under an area, or that the rewriter refuses, is drawn instead.
         var pictures = new Dictionary<int, RasterImage>();
-        byte[] edited;
         lock (PdfiumDocument.Gate)
         {
             using var pdfium = new PdfiumDocument(pdf);
@@ -186,13 +186,13 @@ internal static partial class PageTools
                         case null: safe = false; break;
                     }
                 }
-                if (safe) pdfium.RemoveObjects(page, under);
-                else pictures[page] = Burnt(pdfium, page, areas[page], dpi);
+                if (safe && under.Count > 0)
+                    try { ContentEngine.Remove(document, document.Pages[page], pdfium.ContentObjects(page), under); }
+                    catch (ContentEditException) { safe = false; }
+                if (!safe) pictures[page] = Burnt(pdfium, page, areas[page], dpi);
             }
-            edited = pdfium.Save() ?? throw new InvalidDataException(Loc.T("Err.NotPdf"));
         }
 
-        using var document = PdfReader.Open(new MemoryStream(edited, writable: false), PdfDocumentOpenMode.Modify);
         foreach (var (index, pageBoxes) in boxes)
         {
             var page = document.Pages[index];

@@ -2,7 +2,7 @@ using System.Runtime.InteropServices;
 
 namespace PdfApp.Views;
 
-// The objects a page's content is drawn from, to read, remove and write back.
+// The objects a page's content is drawn from, to read, and the document to write back.
 internal sealed unsafe partial class PdfiumDocument
 {
     /// <summary>PDFium's page object types.</summary>
@@ -25,25 +25,6 @@ internal sealed unsafe partial class PdfiumDocument
                 objects.Add(new PageObject(i, (PageObjectKind)FPDFPageObj_GetType(item), left, bottom, right, top));
             }
             return objects;
-        }
-        finally
-        {
-            FPDF_ClosePage(page);
-        }
-    }
-
-    /// <summary>Takes the objects at <paramref name="indexes"/> (from <see cref="Objects"/>) off a page and
-    /// writes the page's content anew.</summary>
-    public void RemoveObjects(int index, IEnumerable<int> indexes)
-    {
-        var page = LoadPage(index);
-        try
-        {
-            var items = indexes.Select(i => FPDFPage_GetObject(page, i)).ToList();
-            foreach (var item in items)
-                if (FPDFPage_RemoveObject(page, item) != 0)
-                    FPDFPageObj_Destroy(item);
-            FPDFPage_GenerateContent(page);
         }
         finally
         {

@@ -186,6 +186,9 @@ public class PageToolsDocumentTests
     {
         using var document = PdfReader.Open(new MemoryStream(Samples.Pdf("Secret 1234", "Secret 5678 and more")), PdfDocumentOpenMode.Modify);
         Samples.AddText(document, document.Pages[0], "Visible", 72, 500, 24);
+        // A word under the area and, in the same text object, a kerned and spaced line outside it.
+        document.Pages[0].Contents.AppendContent().CreateStream(System.Text.Encoding.Latin1.GetBytes(
+            "BT /F1 24 Tf 3 Tc 230 742 Td (Key) Tj 0 -300 Td [(Hel) -2000 (lo)] TJ ET"));
         var pdf = Samples.Save(document);
         // On page 1 the area covers the whole first line; on page 2 only part of it.
         var areas = new Dictionary<int, List<Avalonia.Rect>>
@@ -201,6 +204,8 @@ public class PageToolsDocumentTests
         Assert.DoesNotContain("Secret", string.Concat(texts));
         Assert.Contains("Visible", texts[0]);
         Assert.DoesNotContain("Secret", Text(redacted));
+        Assert.DoesNotContain("Key", texts[0]);
+        Assert.Equal(Kerned(pdf), Kerned(redacted));
         // The black box is drawn over the place.
         lock (PdfiumDocument.Gate)
         {
@@ -208,6 +213,16 @@ public class PageToolsDocumentTests
             var (width, height, pixels) = pdfium.Render(0, 1, false, false);
             int at = ((int)(0.11 * height) * width + (int)(0.2 * width)) * 4;
             Assert.Equal((0, 0, 0, 255), (pixels[at], pixels[at + 1], pixels[at + 2], pixels[at + 3]));
+        }
+    }
+
+    // Where the kerned line's glyphs are drawn.
+    static Avalonia.Rect Kerned(byte[] pdf)
+    {
+        lock (PdfiumDocument.Gate)
+        {
+            using var pdfium = new PdfiumDocument(pdf);
+            return pdfium.ContentObjects(0).Single(o => o.Text.StartsWith("Hel")).Bounds;
         }
     }
 
