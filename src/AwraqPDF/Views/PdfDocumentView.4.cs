@@ -26,9 +26,6 @@ namespace PdfApp.Views;
 
 public sealed partial class PdfDocumentView : UserControl, IDisposable
 {
-    private double _pinchZoom;
-    private bool _panning;
-
     private void OnThumbnailCaptureLost(object? a, PointerCaptureLostEventArgs b) => EndThumbnailDrag();
     private void OnPanCaptureLost(object? a, PointerCaptureLostEventArgs b) => _panning = false;
     private void OnLensPointerExited(object? a, PointerEventArgs b) => HideLens();
@@ -195,7 +192,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
     private sealed class ImageAnnotation : PageAnnotation
     {
         public Rect Area;
-        public global::RasterImage? Image;
+        public RasterImage? Image;
         public string? Label;
         public override bool HasColor => false;
         public override Rect Bounds => Area;

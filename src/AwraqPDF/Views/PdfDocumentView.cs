@@ -161,7 +161,6 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
     const double DefaultThumbnailSize = 130;
     readonly Dictionary<SidePane, ToggleButton> _railButtons;
     readonly Dictionary<SidePane, Control> _paneFrames;
-    Border? _sideHost;
     bool _paneChosen;
     double _thumbnailSizeShown;
     int _thumbnailRun;

@@ -129,8 +129,6 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
       public string Search { get; } = Text.Replace('\r', ' ').Replace('\n', ' ');
    }
 
-   /// <summary>A page and how far down it the view is, in its own height.</summary>
-   private readonly record struct ViewPlace(int Page, double Fraction);
 
    private sealed partial class GridLines : Control
    {
