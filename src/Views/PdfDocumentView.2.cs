@@ -51,7 +51,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
     }
 
     /// <summary>Where a link points: a web address or a page of this document.</summary>
-    void EditLink(LinkAnnotation link, bool isNew)
+    void EditLink(LinkAnnotation link, bool isNew = false)
     {
         if (_disposed || !_annotations.Contains(link))
             return;
@@ -200,16 +200,13 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
     {
         if (_annotations.OfType<LinkAnnotation>().Any(a => a.Page == page && a.Area.Intersect(area) is var i && i.Width * i.Height > 0.8 * area.Width * area.Height))
             return true;
-        // The PDF's own links, compared both by their area in the view and by their rectangle on the page.
+        // The PDF's own links, by their rectangle on the page.
         var width = _widthPoints[page];
         var height = _heightPoints[page];
         return _fileLinks?[page]?.Any(f =>
         {
-            var display = new Rect(f.Left * _renderedFactor[page], (height - f.Top) * _renderedFactor[page],
-                (f.Right - f.Left) * _renderedFactor[page], (f.Top - f.Bottom) * _renderedFactor[page]);
-            var inApp = f.Area.Intersect(area);
-            return inApp.Width * inApp.Height > 0.8 * area.Width * area.Height
-                || display.Intersect(area) is var i && i.Width * i.Height > 0.8 * area.Width * area.Height;
+            var display = new Rect(f.Link.X * width, f.Link.Y * height, f.Link.Width * width, f.Link.Height * height);
+            return display.Intersect(area) is var i && i.Width * i.Height > 0.8 * area.Width * area.Height;
         }) == true;
     }
 
@@ -239,11 +236,11 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
     }
 
     /// <summary>Fired when the user has rearranged the thumbnails. (selected pages, insertion index)</summary>
-    public event EventHandler<(IReadOnlyList<int>, int)> PagesDropped;
+    public event EventHandler<(IReadOnlyList<int> Pages, int InsertAt)> PagesDropped;
     /// <summary>Asked for crop marks: (page index, the mark, in PDF points).</summary>
-    public event EventHandler<(int, Rect)> CropRequested;
+    public event EventHandler<(int Page, Rect Area)> CropRequested;
     /// <summary>Asked to place the signature (page index, mark in PDF points, mark in on-screen points).</summary>
-    public event EventHandler<(int, Rect, Size)> SignAreaRequested;
+    public event EventHandler<(int Page, Rect Area, Size ViewSize)> SignAreaRequested;
 
     void SetUpThumbnailDragging()
     {
@@ -253,7 +250,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
             RoutingStrategies.Bubble, handledEventsToo: true);
         _thumbnails.AddHandler(InputElement.PointerReleasedEvent, OnThumbnailReleased,
             RoutingStrategies.Bubble, handledEventsToo: true);
-        _thumbnails.AddHandler(InputElement.PointerCaptureLostEvent, (_, _) => EndThumbnailDrag(),
+        _thumbnails.AddHandler(InputElement.PointerCaptureLostEvent, OnThumbnailCaptureLost,
             RoutingStrategies.Bubble, handledEventsToo: true);
     }
 

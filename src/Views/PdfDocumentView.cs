@@ -23,7 +23,7 @@ namespace PdfApp.Views;
 
 public sealed partial class PdfDocumentView : UserControl, IDisposable
 {
-    private void EditCaret(CaretAnnotation caret, bool isNew)
+    private void EditCaret(CaretAnnotation caret, bool isNew = false)
     {
         if (_disposed || !_annotations.Contains(caret)) return;
         var box = new TextBox
@@ -57,7 +57,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
     private void FinishCallout(ArrowAnnotation arrow)
     {
         int page = arrow.Page;
-        if ((arrow.To - arrow.From).Length < 12)
+        if (((Vector)(arrow.To - arrow.From)).Length < 12)
         {
             arrow.From = ClampToPage(page, arrow.To + new Vector(40, -30));
             arrow.UpdateVisual();

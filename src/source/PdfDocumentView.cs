@@ -105,7 +105,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
             MenuItem Item(string key, Action action)
             {
                 var item = new MenuItem();
-                Bind(item, MenuItem.HeaderProperty, key);
+                Localization.Loc.Bind(item, MenuItem.HeaderProperty, key);
                 item.Click += (_, _) => action();
                 return item;
             }
@@ -122,7 +122,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
             }
             if (annotation is FieldAnnotation field)
             {
-                items.Add(Item("Form.Properties", () => EditFieldAsync(field)));
+                items.Add(Item("Form.Properties", () => _ = EditFieldPropertiesAsync(field)));
             }
             items.Add(Item("Cmd.Delete", () => RemoveGroup(annotation)));
             annotation.Visual.ContextMenu = new ContextMenu { ItemsSource = items };
@@ -175,6 +175,8 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
             var page = annotation.Page;
             var width = _widthPoints[page];
             var height = _heightPoints[page];
+            Rect PdfRect(Rect area) => new(area.X / width, area.Y / height, area.Width / width, area.Height / height);
+            Point PdfPoint(Point point) => new(point.X / width, point.Y / height);
             switch (annotation)
             {
                 case HighlightAnnotation markup:
@@ -469,14 +471,11 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
             OnBookmarkPointerReleased, RoutingStrategies.Tunnel,
             handledEventsToo: true);
         _bookmarkTree.AddHandler(InputElement.PointerCaptureLostEvent,
-            (_, _) => EndBookmarkDrag(), RoutingStrategies.Bubble);
+            OnBookmarkDragCaptureLost, RoutingStrategies.Bubble);
         _bookmarkTree.ContextMenu = CreateBookmarkMenu();
-        var expandAll = PaneButton("IconExpandAll", "Pane.ExpandAll", () =>
-            OpenAllBookmarks(true));
-        var collapseAll = PaneButton("IconCollapseAll", "Pane.CollapseAll", () =>
-            OpenAllBookmarks(false));
-        var add = PaneButton("IconBookmarkAdd", "Tip.AddBookmark", () =>
-            AddBookmark(false));
+        var expandAll = PaneButton("IconExpandAll", "Pane.ExpandAll", ExpandAllBookmarks);
+        var collapseAll = PaneButton("IconCollapseAll", "Pane.CollapseAll", CollapseAllBookmarks);
+        var add = PaneButton("IconBookmarkAdd", "Tip.AddBookmark", AddBookmarkHere);
         var remove = PaneButton("IconDelete", "Tip.DeleteBookmark", DeleteSelectedBookmark);
         _editTools.Add(add);
         _editTools.Add(remove);
@@ -488,7 +487,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
             FontSize = 11.5,
             Opacity = 0.7,
         };
-        Bind(_bookmarksEmpty, TextBlock.TextProperty, "Bm.None");
+        Localization.Loc.Bind(_bookmarksEmpty, TextBlock.TextProperty, "Bm.None");
         var body = new DockPanel { Children = { _bookmarksEmpty, _bookmarkTree } };
         DockPanel.SetDock(_bookmarksEmpty, Dock.Top);
         return PaneFrame(SidePane.Bookmarks, "Bm.Title", tools, null, body);

@@ -97,7 +97,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
                 fc.Refresh();
     }
 
-    private void SetFieldValue(FieldState state, string[] value, FieldControl? from)
+    private void SetFieldValue(FieldState state, string[] value, FieldControl? from = null)
     {
         value = Normalized(state.Field.Kind, value);
         if (FormField.Same(state.Value, value))
@@ -158,7 +158,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
     }
 
     private FieldControl BuildFieldControl(
-        FieldState state, string? onState, Color? border, Color? background, bool hasAppearance)
+        FieldState state, string? onState, Color? border = null, Color? background = null, bool hasAppearance = false)
     {
         var control = new FieldControl
         {

@@ -67,13 +67,13 @@ public partial class MainWindow : Window
         var list = dialog.Add(string.Empty, new RadioButton { Content = T("Opt.PageList"), GroupName = "pages" });
         _        = dialog.Add(string.Empty, new RadioButton { Content = T("Opt.CurrentPage"), GroupName = "pages" });
 
-        var box = dialog.Add(string.Empty, new TextBox { Text = (view.PageIndex + 1).ToString() });
+        var box = dialog.Add(string.Empty, new TextBox { Text = (view.CurrentPage + 1).ToString() });
 
         var names = new List<string> { T("Paper.Current") };
         names.AddRange(PaperSizes.Select(p => PaperName(p.Item1)));
         names.Add(T("Paper.Custom"));
 
-        var (pageWidth, pageHeight) = view.PageSizePoints(view.PageIndex);
+        var (pageWidth, pageHeight) = view.PageSizePoints(view.CurrentPage);
 
         var size        = dialog.Add($"{T("Page.Size")}:", new ComboBox { ItemsSource = names, SelectedIndex = 0 });
         var width       = dialog.Add($"{T("Print.Width")}:", new NumericUpDown { Value = (decimal)pageWidth, Minimum = 1 });
@@ -112,7 +112,7 @@ public partial class MainWindow : Window
                               ? Enumerable.Range(0, view.PageCount).ToList()
                               : list.IsChecked == true
                                 ? ParseRanges(box.Text ?? string.Empty, view.PageCount)
-                                : [view.PageIndex];
+                                : [view.CurrentPage];
 
         var choice = orientation.SelectedIndex;
 

@@ -68,8 +68,8 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         {
             TreeViewItem item = RowFor(bookmark);
             _bookmarkTree.Items.Add(item);
-            if (ReferenceEquals(bookmark, select)) selected = item;
         }
+        if (select is not null) selected = ItemFor(select);
         _bookmarksEmpty.IsVisible = _bookmarks.Count == 0;
 
         // Expand the path down to the one to select: a tree leaves it folded
@@ -119,11 +119,17 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
 
     /// <summary>The tree's item for a bookmark.</summary>
     private TreeViewItem? ItemFor(Bookmark bookmark)
-        => Find(_bookmarkTree.Items, bookmark);
+    {
+        BookmarkItemSearch search = new() { bookmark = bookmark };
+        return FindBookmarkItem(_bookmarkTree.Items, ref search);
+    }
 
     /// <summary>Where a bookmark lives: its parent's list (or the document's) and its index there.</summary>
     private (List<Bookmark> list, int index, Bookmark? parent) Locate(Bookmark bookmark)
-        => Locate(_bookmarks, null, bookmark) ?? (_bookmarks, -1, null);
+    {
+        BookmarkSlotSearch search = new() { bookmark = bookmark };
+        return FindBookmarkSlot(_bookmarks, null, ref search) ?? (_bookmarks, -1, null);
+    }
 
     /// <summary>
     /// The tree item an event's source lies in, or none. The event's `Source`

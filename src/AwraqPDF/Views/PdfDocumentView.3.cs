@@ -20,9 +20,9 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
     /// <summary>The per-tool paint styles, read from settings at startup.</summary>
     public static void LoadToolStyles()
     {
-        foreach ((AnnotationTool tool, string text) in ParseToolValues(Settings.Get("toolcolors")))
+        foreach ((AnnotationTool tool, string text) in ParseToolTexts(Settings.Get("toolcolors")))
             if (Color.TryParse(text, out Color color)) ToolColors[tool] = color;
-        foreach ((AnnotationTool tool, string text) in ParseToolValues(Settings.Get("toolwidths")))
+        foreach ((AnnotationTool tool, string text) in ParseToolTexts(Settings.Get("toolwidths")))
             if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out double width)
                 && width is > 0 and <= 50)
                 ToolWidths[tool] = width;
@@ -168,7 +168,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
     private void RecordMoved(IEnumerable<PageAnnotation> items, Vector distance)
     {
         if (distance != default)
-            _undo.Add(new UndoStep(items.ToList(), added: false, null, distance));
+            _undo.Add(new UndoStep(items.ToList(), Added: false, null, distance));
     }
 
     private void RecordAdded(PageAnnotation annotation)
@@ -185,7 +185,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         {
             last.Items.Add(annotation);
         }
-        else _undo.Add(new UndoStep([annotation], added: true));
+        else _undo.Add(new UndoStep([annotation], Added: true));
     }
 
     private bool CanStillUndo(UndoStep step)
@@ -259,7 +259,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         // One undo step for the whole import.
         if (added.Count > 0)
         {
-            _undo.Add(new UndoStep(added, added: true));
+            _undo.Add(new UndoStep(added, Added: true));
             MarkChanged();
         }
         return added_count;
@@ -330,7 +330,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
                 caret.Text = comment.Text;
                 break;
             case ImportedKind.FreeText:
-                TextAnnotation free = AddTextBox(page, area.TopLeft, false, styleFrom: null, text: comment.Text);
+                TextAnnotation free = AddTextBox(page, area.TopLeft, false, style: null, text: comment.Text);
                 free.Color = comment.Color;
                 free.ApplyStyle();
                 break;
@@ -397,7 +397,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         _selected is PolyAnnotation { Measure: not null } selected ? selected.Scale : Scale;
 
     /// <summary>The calibration for new measurements.</summary>
-    public MeasureScale? Scale { get; set; }
+    public MeasureScale? Scale { get; set; } = MeasureScale.Default;
 
     /// <summary>Make a scale the calibration for new measurements and apply it to the selected measurement.</summary>
     public bool SetScale(MeasureScale scale)
@@ -425,7 +425,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         poly.Points.RemoveAt(poly.Points.Count - 1);
         // Collapse the near-duplicate points that ordinary mouse wobble leaves behind.
         for (int i = poly.Points.Count - 1; i > 0; i--)
-            if ((poly.Points[i] - poly.Points[i - 1]).Length < 1.5) poly.Points.RemoveAt(i);
+            if (((Vector)(poly.Points[i] - poly.Points[i - 1])).Length < 1.5) poly.Points.RemoveAt(i);
         if (poly.Points.Count < (poly.Closed ? 3 : 2)) Remove(poly);
         else
         {
@@ -453,7 +453,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
 
     private void FinishErasing()
     {
-        if (_erased!.Count > 0) _undo.Add(new UndoStep(_erased, added: false));
+        if (_erased!.Count > 0) _undo.Add(new UndoStep(_erased, Added: false));
         _erased = [];
     }
 

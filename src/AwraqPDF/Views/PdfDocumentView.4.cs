@@ -227,7 +227,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
             double reach = Width / 2 + slack;
             if (Points.Count == 1)
             {
-                return (point - Points[0]).Length <= reach;
+                return ((Vector)(point - Points[0])).Length <= reach;
             }
             for (int i = 1; i < Points.Count; i++)
             {
@@ -332,7 +332,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
                 context.BeginFigure(From, false);
                 context.LineTo(To);
                 context.EndFigure(false);
-                double length = (To - From).Length;
+                double length = ((Vector)(To - From)).Length;
                 if (Head && length > 0.5)
                 {
                     double size = PdfAnnotationWriter.ArrowHeadLength(Width);

@@ -20,9 +20,9 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
 {
     private enum DropPlace
     {
-        Before,
+        Above,
         Under,
-        After,
+        Below,
     }
 
     private async Task EditFieldPropertiesAsync(FieldAnnotation field)

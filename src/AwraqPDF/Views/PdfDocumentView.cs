@@ -239,7 +239,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
     Border? _lens;
     Image? _lensImage;
     LayoutTransformControl? _lensTurner;
-    (int, Point)? _lensRequest;
+    (int Page, Point Point)? _lensRequest;
     bool _lensBusy;
     GridLines[]? _gridLines;
     DispatcherTimer? _autoScroll;

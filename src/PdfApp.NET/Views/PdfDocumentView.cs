@@ -272,7 +272,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         SelectAnnotation(field);
         MarkChanged();
         if (field.Spec.Kind is FieldKind.ComboBox or FieldKind.ListBox)
-            Dispatcher.UIThread.Post(() => _ = EditFieldAsync(field, true),
+            Dispatcher.UIThread.Post(() => _ = EditFieldPropertiesAsync(field),
                 DispatcherPriority.Background);
     }
 

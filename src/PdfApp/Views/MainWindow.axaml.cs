@@ -512,7 +512,7 @@ public partial class MainWindow : Window
         }
 
         // Taken from the document as it stands, edits included.
-        Task<byte[]> SaveForPrinting() => Task.Run(view.SaveAsBytes);
+        Task<byte[]> SaveForPrinting() => view.GetPrintableBytesAsync();
         Task<byte[]> printable = SaveForPrinting();
         var dialog = new PrintDialog(new PrintSource(view.PageCount, view.CurrentPage, view.SelectedPages, Path.GetFileName(view.FilePath), printable), FlowDirection);
         await dialog.ShowDialog(this);

@@ -440,7 +440,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
             var area = line.Inflate(new Thickness(0.5, 1.0));
             var markup = new HighlightAnnotation { Page = page, Kind = kind, Area = area, Group = group, Color = color };
             markup.Visual = MarkupVisual(kind, color);
-            Add(markup, addToDocument: true);
+            Add(markup, record: true);
             added.Add(markup);
         }
         ClearTextSelection();
@@ -459,10 +459,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         addLink.Click += (_, _) =>
         {
             if (HasTextSelection && _textLines.Count > 0)
-            {
-                EditLink(new LinkAnnotation { Page = page, Area = Union(_textLines), Text = SelectedText });
-                ClearTextSelection();
-            }
+                LinkSelection();
         };
 
         var menu = new ContextMenu

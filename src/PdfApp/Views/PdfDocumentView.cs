@@ -81,7 +81,7 @@ namespace PdfApp.Views
                     if (e.ClickCount >= 2)
                     {
                         e.Handled = true;
-                        EditFieldAsync(field);
+                        _ = EditFieldPropertiesAsync(field);
                         return;
                     }
                     _active = field;
@@ -115,7 +115,7 @@ namespace PdfApp.Views
                     rectangle.Visual = round
                         ? new Ellipse { Fill = Brushes.Transparent }
                         : new Rectangle { Fill = Brushes.Transparent };
-                    Add(rectangle, recordUndo: true);
+                    Add(rectangle, record: true);
                     _active = rectangle;
                     break;
                 }
@@ -142,9 +142,9 @@ namespace PdfApp.Views
                     {
                         Page = page, From = point, To = point, Head = Tool != AnnotationTool.Line
                     });
-                    arrow.Visual = new Path { StrokeLineCap = PenLineCap.Round, StrokeJoin = PenLineJoin.Round };
+                    arrow.Visual = new Avalonia.Controls.Shapes.Path { StrokeLineCap = PenLineCap.Round, StrokeJoin = PenLineJoin.Round };
                     _drawingCallout = Tool == AnnotationTool.Callout;
-                    Add(arrow, recordUndo: true);
+                    Add(arrow, record: true);
                     _active = arrow;
                     break;
                 }
@@ -177,7 +177,7 @@ namespace PdfApp.Views
                 {
                     var highlight = Styled(new HighlightAnnotation { Page = page, Area = new Rect(point, point) });
                     highlight.Visual = MarkupVisual(MarkupKind.Highlight, highlight.Color);
-                    Add(highlight, recordUndo: true);
+                    Add(highlight, record: true);
                     _active = highlight;
                     break;
                 }
@@ -187,7 +187,7 @@ namespace PdfApp.Views
                     var ink = Styled(new InkAnnotation { Page = page, Marker = Tool == AnnotationTool.Marker });
                     ink.Points.Add(point);
                     ink.Visual = new Polyline { StrokeLineCap = PenLineCap.Round, StrokeJoin = PenLineJoin.Round };
-                    Add(ink, recordUndo: true);
+                    Add(ink, record: true);
                     _active = ink;
                     break;
                 }
@@ -196,7 +196,7 @@ namespace PdfApp.Views
                     var distance = NewPoly(page, AnnotationTool.MeasureDistance);
                     distance.Points.Add(point);
                     distance.Points.Add(point);
-                    Add(distance, recordUndo: true);
+                    Add(distance, record: true);
                     _active = distance;
                     break;
                 }
@@ -226,7 +226,7 @@ namespace PdfApp.Views
                         var control = new Image { Source = _pendingBitmap, Stretch = Stretch.Fill };
                         RenderOptions.SetBitmapInterpolationMode(control, BitmapInterpolationMode.HighQuality);
                         image.Visual = control;
-                        Add(image, recordUndo: true);
+                        Add(image, record: true);
                         _active = image;
                         break;
                     }
@@ -518,7 +518,7 @@ namespace PdfApp.Views
             };
             // A small note glyph inside the chip, so it reads as a note rather than
             // a dot; the text itself lives in the popup opened on click.
-            chip.Child = new Path
+            chip.Child = new Avalonia.Controls.Shapes.Path
             {
                 Data = Geometry.Parse("M4,5.5 H14 M4,9 H14 M4,12.5 H10"),
                 Stroke = NoteLine,
@@ -526,7 +526,7 @@ namespace PdfApp.Views
             };
             note.Visual = chip;
             if (text.Length > 0) ToolTip.SetTip(note.Visual, text);
-            Add(note, recordUndo: true);
+            Add(note, record: true);
             return note;
         }
 

@@ -224,8 +224,8 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
     private void SetUpLens()
     {
         _scroll.AddHandler(PointerMovedEvent, OnLensPointerMoved, RoutingStrategies.Tunnel, true);
-        _scroll.PointerExited += (_, _) => HideLens();
-        _scroll.ScrollChanged += (_, _) => HideLens();   // it would stay behind
+        _scroll.PointerExited += OnLensPointerExited;
+        _scroll.ScrollChanged += OnLensScrollChanged;   // it would stay behind
     }
 
     private void OnLensPointerMoved(object? sender, PointerEventArgs e)

@@ -243,7 +243,7 @@ public sealed partial class PdfDocumentView
     {
         CloseContentEditor(true);
         var area = ToPoints(page, item.Box);
-        var rtl = ArabicShaping.HasRightToLeft(item.Text);
+        var rtl = LooksRightToLeft(item.Text);
         var editor = NewContentEditor(item.Text, item.FontSize, item.Color, rtl);
         editor.MinWidth = Math.Max(40, area.Width + 12);
         editor.FontWeight = item.Bold ? FontWeight.Bold : FontWeight.Normal;
