@@ -735,10 +735,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         byte[] edited;
         try
         {
-            edited = await Task.Run(() =>
-            {
-                lock (PdfiumGate) return ContentEngine.Apply(current, edit);
-            });
+            edited = await Task.Run(() => ContentEngine.Apply(current, edit));
         }
         catch (ContentEditException ex)
         {
@@ -790,10 +787,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
             {
                 try
                 {
-                    items = await Task.Run(() =>
-                    {
-                        lock (PdfiumGate) return ContentEngine.Read(bytes, page);
-                    });
+                    items = await Task.Run(() => ContentEngine.Read(bytes, page));
                 }
                 catch (Exception)
                 {

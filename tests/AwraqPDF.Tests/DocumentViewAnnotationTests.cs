@@ -195,4 +195,34 @@ public class DocumentViewAnnotationTests
         Assert.Equal(1, filled.ResetForm());
         Assert.Equal("", string.Concat(FormFields.Read(await filled.GetPrintableBytesAsync()).Single().Value));
     }
+
+    [AvaloniaFact]
+    public async Task EditContentFramesTheTextAndAMoveRoundTrips()
+    {
+        var (window, view) = await ShowAsync(Samples.Pdf("Page one"));
+        view.SetTool(AnnotationTool.EditContent);
+        List<Border> Frames(PdfDocumentView v) => Overlay(v, 0).Children.OfType<Border>().Where(b => b.ZIndex == 5).ToList();
+        await Until(() => Frames(view).Count > 0);
+        var frame = Assert.Single(Frames(view));
+        // The text's own box: 72 points in, its 24-point line 100 points down.
+        Assert.InRange(Canvas.GetLeft(frame), 65, 75);
+        Assert.InRange(Canvas.GetTop(frame) + frame.Height, 95, 110);
+
+        ContentEdit? asked = null;
+        view.ContentEditRequested += (_, edit) => asked = edit;
+        double left = Canvas.GetLeft(frame), middle = Canvas.GetTop(frame) + frame.Height / 2;
+        await Drag(window, view, 0, new Point(left + 10, middle), new Point(left + 60, middle), new Point(left + 110, middle));
+        Assert.Equal(ContentAction.Move, asked!.Action);
+        await view.EditContentAsync(asked);
+        Assert.Single(view.PageHistory);
+
+        // The window shows the edited document in place of the view, the moved text selected.
+        var moved = new PdfDocumentView("test.pdf", view.EditedBytes!, view);
+        window.Content = moved;
+        moved.SetTool(AnnotationTool.EditContent);
+        await Until(() => Frames(moved).Count > 0);
+        Assert.InRange(Canvas.GetLeft(Assert.Single(Frames(moved))), left + 98, left + 102);
+        Assert.Contains("Page one", await moved.PageTextAsync(0));
+        Assert.True(moved.DeleteSelected());
+    }
 }
