@@ -219,6 +219,7 @@ public class DocumentViewAnnotationTests
         // The window shows the edited document in place of the view, the moved text selected.
         var moved = new PdfDocumentView("test.pdf", view.EditedBytes!, view);
         window.Content = moved;
+        await Until(() => moved.Bounds.Height > 0);
         moved.SetTool(AnnotationTool.EditContent);
         await Until(() => Frames(moved).Count > 0);
         Assert.InRange(Canvas.GetLeft(Assert.Single(Frames(moved))), left + 98, left + 102);
