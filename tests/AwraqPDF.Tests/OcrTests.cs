@@ -14,7 +14,7 @@ namespace PdfApp.Tests;
 public class OcrTests
 {
     /// <summary>An A4 page showing a picture of printed words, upside down when <paramref name="turned"/>.</summary>
-    static byte[] ScannedPdf(string words, bool turned)
+    internal static byte[] ScannedPdf(string words, bool turned)
     {
         var bitmap = new RenderTargetBitmap(new PixelSize(2000, 300));
         using (var context = bitmap.CreateDrawingContext())

@@ -8,10 +8,48 @@ namespace PdfApp.Tests;
 
 public class PrintingTests
 {
-    private const string Queue = "AwraqTest";
+    internal const string Queue = "AwraqTest";
 
     [Fact, SupportedOSPlatform("linux")]
-    public async Task PrintsTwoPagesPerSheetInGrayThroughCups()
+    public Task PrintsTwoPagesPerSheetInGrayThroughCups() => WithTestQueueAsync(async pageLog =>
+    {
+        Assert.Contains(Queue, Printers.Installed());
+        Assert.Equal(Queue, Printers.Default());
+        Assert.Contains("A4", Printers.PaperSizes(Queue, out _));
+        var job = new PrintJob(Queue, null!, [0, 1, 2], 1, true, PrintDuplex.Printer, PrintSizing.Fit, 100,
+            2, PrintOrientation.Auto, Grayscale: true, Comments: true, "awraq print test", "A4");
+        var sheets = new List<(int, int)>();
+        await Printers.PrintAsync(Samples.Pdf("one", "two", "three"), job, null, (done, total) => sheets.Add((done, total)));
+
+        Assert.Equal([(1, 2), (2, 2)], sheets);
+        await Until(() => File.Exists(pageLog) && File.ReadAllText(pageLog).Contains("awraq print test"));
+        Assert.Contains($"{Queue} ", File.ReadAllText(pageLog));
+        Assert.Contains("total 2", File.ReadAllText(pageLog));
+    });
+
+    /// <summary>
+    /// Runs the body with a private cupsd on a loopback port whose default queue is
+    /// <see cref="Queue"/>, printing to a file; the body is given the path of its page log.
+    /// </summary>
+    [SupportedOSPlatform("linux")]
+    internal static async Task WithTestQueueAsync(Func<string, Task> body)
+    {
+        // CUPS_SERVER is one for the whole process: one test server at a time.
+        await OneServer.WaitAsync();
+        try
+        {
+            await OnTestServerAsync(body);
+        }
+        finally
+        {
+            OneServer.Release();
+        }
+    }
+
+    private static readonly SemaphoreSlim OneServer = new(1, 1);
+
+    [SupportedOSPlatform("linux")]
+    private static async Task OnTestServerAsync(Func<string, Task> body)
     {
         var dir = Directory.CreateTempSubdirectory("awraq-cups-").FullName;
         File.SetUnixFileMode(dir, (UnixFileMode)0b111_101_101);  // the filters run as lp
@@ -52,20 +90,7 @@ public class PrintingTests
             await Until(() => { using var c = new TcpClient(); try { c.Connect(IPAddress.Loopback, port); return true; } catch (SocketException) { return false; } });
             Tool("lpadmin", "-p", Queue, "-E", "-v", $"file://{dir}/out", "-P", "/usr/share/ppd/cups-pdf/CUPS-PDF_opt.ppd");
             Tool("lpadmin", "-d", Queue);
-
-            Assert.Contains(Queue, Printers.Installed());
-            Assert.Equal(Queue, Printers.Default());
-            Assert.Contains("A4", Printers.PaperSizes(Queue, out _));
-            var job = new PrintJob(Queue, null!, [0, 1, 2], 1, true, PrintDuplex.Printer, PrintSizing.Fit, 100,
-                2, PrintOrientation.Auto, Grayscale: true, Comments: true, "awraq print test", "A4");
-            var sheets = new List<(int, int)>();
-            await Printers.PrintAsync(Samples.Pdf("one", "two", "three"), job, null, (done, total) => sheets.Add((done, total)));
-
-            Assert.Equal([(1, 2), (2, 2)], sheets);
-            var log = Path.Combine(dir, "log/page_log");
-            await Until(() => File.Exists(log) && File.ReadAllText(log).Contains("awraq print test"));
-            Assert.Contains($"{Queue} ", File.ReadAllText(log));
-            Assert.Contains("total 2", File.ReadAllText(log));
+            await body(Path.Combine(dir, "log/page_log"));
         }
         finally
         {

@@ -26,9 +26,6 @@ namespace PdfApp.Views;
 
 public sealed partial class PdfDocumentView : UserControl, IDisposable
 {
-    private double _pinchZoom;
-    private bool _panning;
-
     private void OnThumbnailCaptureLost(object? a, PointerCaptureLostEventArgs b) => EndThumbnailDrag();
     private void OnPanCaptureLost(object? a, PointerCaptureLostEventArgs b) => _panning = false;
     private void OnLensPointerExited(object? a, PointerEventArgs b) => HideLens();
@@ -195,7 +192,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
     private sealed class ImageAnnotation : PageAnnotation
     {
         public Rect Area;
-        public global::RasterImage? Image;
+        public RasterImage? Image;
         public string? Label;
         public override bool HasColor => false;
         public override Rect Bounds => Area;
@@ -230,7 +227,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
             double reach = Width / 2 + slack;
             if (Points.Count == 1)
             {
-                return (point - Points[0]).Length <= reach;
+                return ((Vector)(point - Points[0])).Length <= reach;
             }
             for (int i = 1; i < Points.Count; i++)
             {
@@ -335,7 +332,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
                 context.BeginFigure(From, false);
                 context.LineTo(To);
                 context.EndFigure(false);
-                double length = (To - From).Length;
+                double length = ((Vector)(To - From)).Length;
                 if (Head && length > 0.5)
                 {
                     double size = PdfAnnotationWriter.ArrowHeadLength(Width);
