@@ -2,18 +2,16 @@ using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Markup.Xaml.Styling;
-using Avalonia.Themes.Fluent;
 using PdfApp.Tests;
 
 [assembly: AvaloniaTestApplication(typeof(TestApp))]
 
 namespace PdfApp.Tests;
 
-/// <summary>The application the view tests run under: Fluent, drawn by Skia, with no display.</summary>
-public class TestApp : Application
+/// <summary>The application the view tests run under: the program's own App (Fluent, its theme
+/// resources and strings), drawn by Skia, with no display.</summary>
+public class TestApp : App
 {
-    public override void Initialize() => Styles.Add(new FluentTheme());
-
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<TestApp>()
         .UseSkia()
         .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
