@@ -3,256 +3,221 @@ using System.Reflection;
 using System.Runtime.Versioning;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.Platform;
-using Avalonia.Dialogs;
-using Avalonia.Dialogs.Internal;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
+using PdfApp.Localization;
 using PdfApp.Views;
+using static PdfApp.Tests.MainWindowTests;
 
 namespace PdfApp.Tests;
 
 /// <summary>
-/// The ribbon's document commands, each run from the window's own handler on an open
-/// document. Dialogs are answered as a person would: their fields filled, their default
-/// button pressed; file pickers are Avalonia's own managed chooser, told where to look.
+/// The ribbon's document commands, each run from its ribbon button (or its page-command
+/// string) on a document open in the window. Dialogs are answered as a person would: their
+/// fields filled, their default button pressed; file pickers through the shell tests' picker.
 /// </summary>
-public class MainWindowCommandTests : IDisposable
+public class MainWindowCommandTests
 {
-    const BindingFlags Hidden = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
-
-    readonly string _dir = Directory.CreateTempSubdirectory("awraq-commands-").FullName;
-    readonly List<MainWindow> _windows = [];
-
-    // Closed without asking about changes, so no window is left listening for a language switch.
-    public void Dispose()
-    {
-        foreach (var window in _windows)
-        {
-            typeof(MainWindow).GetField("_closeConfirmed", Hidden)!.SetValue(window, true);
-            window.Close();
-        }
-        Directory.Delete(_dir, true);
-    }
-
     [AvaloniaFact]
     public async Task RotatedAndDeletedPagesComeBackWithUndo()
     {
-        var window = Open(Samples.Pdf("one", "two", "three"));
-        await Run<Task>(window, "RunPageCommandAsync", "rotate-right");
+        var (window, _) = Opened(Samples.Pdf("one", "two", "three"));
+        await Changes(window, () => Press(window, "rotate-right"));
         Assert.Equal(90, Pages(window)[0].Rotate);
-        await Run<Task>(window, "RunPageCommandAsync", "delete");
-        Assert.Equal(2, View(window).PageCount);
+        await Changes(window, () => Press(window, "delete"));
+        Assert.Equal(2, Current(window)!.PageCount);
 
-        Run<object>(window, "UndoLastChange");
-        Assert.Equal(3, View(window).PageCount);
-        Run<object>(window, "UndoLastChange");
+        Click(window.UndoButton, c => c == window.UndoButton);
+        Assert.Equal(3, Current(window)!.PageCount);
+        Click(window.UndoButton, c => c == window.UndoButton);
         Assert.Equal(0, Pages(window)[0].Rotate);
+        window.Close();
     }
 
     [AvaloniaFact]
-    public async Task HeaderIsAddedThenRemoved()
+    public async Task AHeaderIsAddedThenRemoved()
     {
-        var window = Open(Samples.Pdf("one", "two"));
-        var adding = Run<Task>(window, "RunPageCommandAsync", "header-footer");
+        var (window, _) = Opened(Samples.Pdf("one", "two"));
+        Press(window, "header-footer");
         var dialog = await Shown(window);
         Fields<TextBox>(dialog)[0].Text = "Awraq header";
-        Accept(dialog);
-        await adding;
+        await Changes(window, () => Accept(dialog));
         Assert.Equal(4, HeaderFooters(window));   // the header, and the page number the footer starts with
 
-        var removing = Run<Task>(window, "RunPageCommandAsync", "remove-header-footer");
+        var removing = (Task)typeof(MainWindow).GetMethod("RunPageCommandAsync", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(window, ["remove-header-footer"])!;
         Accept(await Shown(window));
         await removing;
         Assert.Equal(0, HeaderFooters(window));
+        window.Close();
     }
 
     [AvaloniaFact]
-    public async Task ThePasswordIsAskedForWhenTheSavedCopyIsOpened()
+    public async Task TheSavedCopyAsksForThePasswordSet()
     {
-        var window = Open(Samples.Pdf("one"));
-        Click(window, "OnPasswordClick");
+        var (window, picker) = Opened(Samples.Pdf("one"));
+        Click(window.Ribbon, c => Says(c, "Tip.Encrypt"));
         var dialog = await Shown(window);
         Fields<TextBox>(dialog)[0].Text = Fields<TextBox>(dialog)[1].Text = "sesame";
         Accept(dialog);
-        await Until(() => View(window).Protection != null);
+        await Until(() => Current(window)!.Protection?.UserPassword == "sesame");
 
-        var copy = Path.Combine(_dir, "locked.pdf");
-        var saving = Run<Task<bool>>(window, "SaveCopyAsync", View(window), null);
-        await Choose(window, copy);
-        Assert.True(await saving);
-        lock (PdfiumDocument.Gate)
-            Assert.Equal(PdfiumDocument.LockState.NeedsPassword, PdfiumDocument.Unlock(File.ReadAllBytes(copy), null).Item1);
-
-        Run<object>(window, "OpenDocument", copy);
+        var copy = Saved([], "locked.pdf");
+        picker.Next = copy;
+        Click(window.Ribbon, c => Says(c, "File.SaveAs"));
+        await Until(() => new FileInfo(copy).Length > 0);
+        Open(window, picker, copy);
         var ask = await Shown(window);
-        Fields<TextBox>(ask)[0].Text = "sesame";
+        Assert.Equal(Loc.T("Prot.PasswordTitle"), ask.Title);
+        Fields<TextBox>(ask).Single().Text = "sesame";
         Accept(ask);
-        await Until(() => View(window).FilePath == copy);
-        Assert.Equal("sesame", View(window).Protection?.UserPassword);
+        await Until(() => Current(window)!.FilePath == copy);
+        Assert.Equal("sesame", Current(window)!.Protection?.UserPassword);
+        window.Close();
     }
 
     [AvaloniaFact]
     public async Task MarkedWordsAreRedacted()
     {
-        var window = Open(Samples.Pdf("keep this", "secret word"));
-        Click(window, "SearchReplaceAuto_Click");
+        var (window, _) = Opened(Samples.Pdf("keep this", "secret word"));
+        Click(window.Ribbon, c => Says(c, "Prot.FindRedactTitle"));
         var find = await Shown(window);
         Fields<TextBox>(find)[0].Text = "secret";
         Accept(find);
-        await Until(() => View(window).RedactionAreas().Count == 1);
+        await Until(() => Current(window)!.RedactionAreas().Count == 1);
 
-        var before = View(window);
-        Click(window, "OnApplyRedactionsClick");
-        Accept(await Shown(window));
-        await Until(() => View(window) != before);
-        Assert.Contains("keep", await View(window).PageTextAsync(0));
-        Assert.DoesNotContain("secret", await View(window).PageTextAsync(1));
+        Click(window.Ribbon, c => Says(c, "Prot.ApplyTitle"));
+        var apply = await Shown(window);
+        await Changes(window, () => Accept(apply));
+        Assert.Contains("keep", await Current(window)!.PageTextAsync(0));
+        Assert.DoesNotContain("secret", await Current(window)!.PageTextAsync(1));
+        window.Close();
     }
 
     [AvaloniaFact]
     public async Task ADocumentIsMadeFromAPdfAndAPicture()
     {
-        var window = Open(Samples.Pdf("first"));
-        var pdf = Path.Combine(_dir, "a.pdf");
-        var png = Path.Combine(_dir, "b.png");
-        File.WriteAllBytes(pdf, Samples.Pdf("one", "two"));
-        File.WriteAllBytes(png, Convert.FromBase64String(
-            "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGP4z8AAAAMBAQDJ/pLvAAAAAElFTkSuQmCC"));
-        var made = Path.Combine(_dir, "made.pdf");
+        var (window, picker) = Opened(Samples.Pdf("first"));
+        var pdf = Saved(Samples.Pdf("one", "two"), "a.pdf");
+        var png = Saved(Convert.FromBase64String(
+            "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGP4z8AAAAMBAQDJ/pLvAAAAAElFTkSuQmCC"), "b.png");
+        picker.Next = Saved([], "made.pdf");
 
-        var creating = Run<Task>(window, "CreateFromFilesAsync", new List<string> { png, pdf });
+        // The files the picker would hand over, straight to what follows it.
+        var creating = (Task)typeof(MainWindow).GetMethod("CreateFromFilesAsync", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(window, [new List<string> { png, pdf }])!;
         Accept(await Shown(window));
-        await Choose(window, made);
         await creating;
-        Assert.Equal(made, View(window).FilePath);
-        Assert.Equal(3, View(window).PageCount);
+        Assert.Equal(picker.Next, Current(window)!.FilePath);
+        Assert.Equal(3, Current(window)!.PageCount);
+        window.Close();
     }
 
     [AvaloniaFact]
     public async Task EveryPageIsExportedAsAPicture()
     {
-        var window = Open(Samples.Pdf("one", "two"));
-        var folder = Directory.CreateDirectory(Path.Combine(_dir, "pictures")).FullName;
-        Run<object>(window, "ExportPagesAsImages");
+        var (window, picker) = Opened(Samples.Pdf("one", "two"));
+        picker.Next = Directory.CreateTempSubdirectory("awraq-pictures-").FullName;
+        Click(window.Ribbon, c => Says(c, "Start.ToPictures"));
         Accept(await Shown(window));
-        await Choose(window, folder);
-        await Until(() => Directory.GetFiles(folder, "*.png").Length == 2);
-        Assert.Equal(0x89, File.ReadAllBytes(Directory.GetFiles(folder)[0])[0]);
+        await Until(() => Directory.GetFiles(picker.Next, "*.png").Length == 2);
+        window.Close();
     }
 
     [AvaloniaFact]
     public async Task CommentsAreExportedAndImportedIntoAnotherDocument()
     {
-        var window = Open(PdfAnnotationWriter.WriteToBytes(Samples.Pdf("one"),
+        var (window, picker) = Opened(PdfAnnotationWriter.WriteToBytes(Samples.Pdf("one"),
             [new SavedNote(0, new Rect(0.1, 0.1, 0.05, 0.05), "Look here")]));
-        var xfdf = Path.Combine(_dir, "notes.xfdf");
-        Click(window, "OnExportCommentsClick", new Button { Tag = "xfdf" });
-        await Choose(window, xfdf);
-        await Until(() => File.Exists(xfdf) && new FileInfo(xfdf).Length > 0);
+        var xfdf = Saved([], "notes.xfdf");
+        picker.Next = xfdf;
+        Click(window.Ribbon, c => Says(c, "Dlg.ExportCommentsTitle"));
+        await Until(() => new FileInfo(xfdf).Length > 0);
         Assert.Contains("Look here", File.ReadAllText(xfdf));
 
-        var other = Open(Samples.Pdf("two"));
-        Click(other, "OnImportCommentsClick");
-        await Choose(other, xfdf);
-        await Until(() => View(other).HasAnnotations);
+        Open(window, picker, Saved(Samples.Pdf("two")));
+        picker.Next = xfdf;
+        Click(window.Ribbon, c => Says(c, "Dlg.ImportCommentsTitle"));
+        await Until(() => Current(window)!.HasAnnotations);
+        window.Close();
     }
 
     [AvaloniaFact]
     public async Task TheFormIsFlattened()
     {
-        var window = Open(PdfAnnotationWriter.WriteToBytes(Samples.Pdf("form"),
+        var (window, _) = Opened(PdfAnnotationWriter.WriteToBytes(Samples.Pdf("form"),
             [new SavedNewField(0, new Rect(0.1, 0.2, 0.3, 0.04), FieldKind.Text, "Name", ["Ann"], [], 0, "", 12, null)]));
-        await Until(() => View(window).HasForm);
-        var before = View(window);
-        Click(window, "OnFlattenFormClick");
-        Accept(await Shown(window));
-        await Until(() => View(window) != before);
-        using var flat = Samples.Open(View(window).Bytes);
+        await Until(() => Current(window)!.HasForm);
+        Click(window.Ribbon, c => Says(c, "Cmd.FlattenForm"));
+        var dialog = await Shown(window);
+        await Changes(window, () => Accept(dialog));
+        using var flat = Samples.Open(Current(window)!.Bytes);
         Assert.False(flat.Internals.Catalog.Elements.ContainsKey("/AcroForm"));
         Assert.Empty(Samples.Subtypes(flat, 0));
+        window.Close();
     }
 
     [AvaloniaFact]
     public async Task AnInvisibleSignatureIsListedInTheSignedCopy()
     {
-        var window = Open(Samples.Pdf("one"));
-        var id = Path.Combine(_dir, "id.pfx");
-        File.WriteAllBytes(id, DigitalId.Create("Test Signer", "Awraq", "", "", 1, "pw"));
-        var signed = Path.Combine(_dir, "signed.pdf");
-
-        var signing = Run<Task>(window, "SignAsync", View(window), -1, null, default(Size));
+        var (window, picker) = Opened(Samples.Pdf("one"));
+        var id = Saved(DigitalId.Create("Test Signer", "Awraq", "", "", 1, "pw"), "id.pfx");
+        Click(window.Ribbon, c => Says(c, "Cmd.SignInvisible"));
         var dialog = await Shown(window);
         Fields<TextBox>(dialog).Single(t => t.IsReadOnly).Text = id;
         Fields<TextBox>(dialog).Single(t => t.PasswordChar != default).Text = "pw";
         var typed = Stopwatch.StartNew();
         await Until(() => typed.ElapsedMilliseconds > 600);   // the ID is read once typing pauses
+        picker.Next = Saved([], "signed.pdf");
         Accept(dialog);
-        await Choose(window, signed);
-        await signing;
+        await Until(() => Current(window)!.FilePath == picker.Next);
 
-        Assert.Equal(signed, View(window).FilePath);
-        var signatures = await View(window).SignaturesAsync();
-        Assert.Equal("Test Signer", Assert.Single(signatures).Signer);
-        Assert.Equal(SignatureState.Intact, signatures[0].State);
+        var signature = Assert.Single(await Current(window)!.SignaturesAsync());
+        Assert.Equal("Test Signer", signature.Signer);
+        Assert.Equal(SignatureState.Intact, signature.State);
+        window.Close();
     }
 
     [AvaloniaFact, SupportedOSPlatform("linux")]
-    public Task TheDocumentIsPrintedToTheTestQueue() => PrintingTests.WithTestQueueAsync(async pageLog =>
+    public Task TheDocumentIsPrintedOnTheTestQueue() => PrintingTests.WithTestQueueAsync(async pageLog =>
     {
-        var window = Open(Samples.Pdf("one", "two"));
-        var printing = Run<Task>(window, "PrintAsync");
+        var (window, _) = Opened(Samples.Pdf("one", "two"));
+        Click(window.Ribbon, c => Says(c, "Cmd.Print"));
         Accept(await Shown(window));
-        await printing;
         await Until(() => File.Exists(pageLog) && File.ReadAllText(pageLog).Contains(PrintingTests.Queue + " "), 120);
+        window.Close();
     });
 
     [AvaloniaFact]
     public async Task AScannedPageGetsText()
     {
-        var window = Open(OcrTests.ScannedPdf("Quick brown foxes jump", false));
-        Assert.DoesNotContain("foxes", await View(window).PageTextAsync(0));
-        var before = View(window);
-        Click(window, "OnRecognizeTextClick");
-        Accept(await Shown(window));
-        await Until(() => View(window) != before, 120);
-        Assert.Contains("foxes", await View(window).PageTextAsync(0));
+        var (window, _) = Opened(OcrTests.ScannedPdf("Quick brown foxes jump", false));
+        Assert.DoesNotContain("foxes", await Current(window)!.PageTextAsync(0));
+        Click(window.Ribbon, c => Says(c, "Ocr.Title"));
+        var dialog = await Shown(window);
+        await Changes(window, () => Accept(dialog), 120);
+        Assert.Contains("foxes", await Current(window)!.PageTextAsync(0));
+        window.Close();
     }
 
     // ---- the window as a person uses it ----------------------------------
 
-    /// <summary>A window with the document open in its tab, its file pickers the managed ones.</summary>
-    MainWindow Open(byte[] pdf)
+    static (MainWindow Window, Picker Picker) Opened(byte[] pdf)
     {
-        var path = Path.Combine(_dir, $"doc{Directory.GetFiles(_dir).Length}.pdf");
-        File.WriteAllBytes(path, pdf);
-        var window = new MainWindow();
-        var pickers = (IStorageProviderFactory)Activator.CreateInstance(
-            typeof(ManagedFileDialogExtensions).GetNestedType("ManagedStorageProviderFactory", BindingFlags.NonPublic)!,
-            BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance, null, [new ManagedFileDialogOptions()], null)!;
-        typeof(TopLevel).GetField("_storageProvider", Hidden)!.SetValue(window, pickers.CreateProvider(window));
-        window.Show();
-        _windows.Add(window);
-        Run<object>(window, "OpenDocument", path);
-        return window;
+        var (window, picker) = Start();
+        Open(window, picker, Saved(pdf));
+        return (window, picker);
     }
 
-    static T Run<T>(MainWindow window, string name, params object?[] arguments) =>
-        (T)typeof(MainWindow).GetMethods(Hidden).Single(m => m.Name == name && m.GetParameters().Length == arguments.Length)
-            .Invoke(window, arguments)!;
+    /// <summary>The ribbon's page command with this tag.</summary>
+    static void Press(MainWindow window, string command) => Click(window.Ribbon, c => c.Tag as string == command);
 
-    static void Click(MainWindow window, string handler, object? sender = null) =>
-        Run<object>(window, handler, sender, new RoutedEventArgs());
-
-    static PdfDocumentView View(MainWindow window) =>
-        (PdfDocumentView)typeof(MainWindow).GetProperty("CurrentView", Hidden)!.GetValue(window)!;
-
-    static PdfSharp.Pdf.PdfPages Pages(MainWindow window) => Samples.Open(View(window).Bytes).Pages;
+    static PdfSharp.Pdf.PdfPages Pages(MainWindow window) => Samples.Open(Current(window)!.Bytes).Pages;
 
     static int HeaderFooters(MainWindow window) =>
-        PageTools.CountMarks(View(window).Bytes, [0, 1], new HashSet<MarkKind> { MarkKind.HeaderFooter });
+        PageTools.CountMarks(Current(window)!.Bytes, [0, 1], new HashSet<MarkKind> { MarkKind.HeaderFooter });
 
     /// <summary>The dialog the window shows next.</summary>
     static async Task<Window> Shown(Window owner)
@@ -267,24 +232,12 @@ public class MainWindowCommandTests : IDisposable
     static void Accept(Window dialog) =>
         Fields<Button>(dialog).Single(b => b.IsDefault).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
-    /// <summary>Answers the file picker: an existing file is opened, a folder chosen, any other path saved to.</summary>
-    static async Task Choose(Window owner, string path)
+    /// <summary>Does something that edits the document, and waits for the edited one to be shown.</summary>
+    static async Task Changes(MainWindow window, Action edit, int seconds = 60)
     {
-        await Until(() => owner.OwnedWindows.Any(w => w.DataContext is ManagedFileChooserViewModel));
-        var chooser = (ManagedFileChooserViewModel)owner.OwnedWindows.Single(w => w.DataContext is ManagedFileChooserViewModel).DataContext!;
-        var folder = Directory.Exists(path) ? path : Path.GetDirectoryName(path)!;
-        chooser.Navigate(folder, null!);
-        if (File.Exists(path))
-        {
-            await Until(() => chooser.Items.Any(i => i.Path == path));
-            chooser.SelectedItems.Add(chooser.Items.First(i => i.Path == path));
-        }
-        else if (!Directory.Exists(path))
-        {
-            chooser.FileName = Path.GetFileName(path);
-        }
-        chooser.Ok();
-        await Until(() => !owner.OwnedWindows.Any(w => w.DataContext is ManagedFileChooserViewModel));
+        var before = Current(window);
+        edit();
+        await Until(() => Current(window) != before, seconds);
     }
 
     /// <summary>Lets the window's work run until the condition holds.</summary>

@@ -33,12 +33,14 @@ public class MainWindowTests
                 nameof(IStorageProvider.OpenFilePickerAsync) =>
                     Task.FromResult<IReadOnlyList<IStorageFile>>(file is null ? [] : [file]),
                 nameof(IStorageProvider.SaveFilePickerAsync) => Task.FromResult(file),
+                nameof(IStorageProvider.OpenFolderPickerAsync) => Task.FromResult<IReadOnlyList<IStorageFolder>>(
+                    Next is not null && Inner.TryGetFolderFromPathAsync(new Uri(Next)).Result is { } folder ? [folder] : []),
                 _ => method.Invoke(Inner, args),
             };
         }
     }
 
-    static (MainWindow Window, Picker Picker) Start()
+    internal static (MainWindow Window, Picker Picker) Start()
     {
         var window = new MainWindow();
         var picker = DispatchProxy.Create<IStorageProvider, Picker>();
@@ -48,7 +50,7 @@ public class MainWindowTests
         return (window, (Picker)picker);
     }
 
-    static string Saved(byte[] pdf, string name = "doc.pdf")
+    internal static string Saved(byte[] pdf, string name = "doc.pdf")
     {
         var path = Path.Combine(Directory.CreateTempSubdirectory("awraq-shell-").FullName, name);
         File.WriteAllBytes(path, pdf);
@@ -56,23 +58,23 @@ public class MainWindowTests
     }
 
     // A ribbon (or flyout) command, found by its handler's label or tag, clicked.
-    static void Click(Control root, Func<Control, bool> which)
+    internal static void Click(Control root, Func<Control, bool> which)
     {
         var control = root.GetSelfAndLogicalDescendants().OfType<Control>().Where(c => c is Button or MenuItem).First(which);
         control.RaiseEvent(new RoutedEventArgs(control is MenuItem ? MenuItem.ClickEvent : Button.ClickEvent));
         Dispatcher.UIThread.RunJobs();
     }
 
-    static bool Says(Control c, string key) => c is ContentControl { Content: var content } && Equals(content, Loc.T(key))
+    internal static bool Says(Control c, string key) => c is ContentControl { Content: var content } && Equals(content, Loc.T(key))
         || c.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == Loc.T(key));
 
-    static void Open(MainWindow window, Picker picker, string path)
+    internal static void Open(MainWindow window, Picker picker, string path)
     {
         picker.Next = path;
         Click(window.Ribbon, c => Says(c, "File.Open"));
     }
 
-    static PdfDocumentView? Current(MainWindow window) => (window.Tabs.SelectedItem as TabItem)?.Content as PdfDocumentView;
+    internal static PdfDocumentView? Current(MainWindow window) => (window.Tabs.SelectedItem as TabItem)?.Content as PdfDocumentView;
 
     static Window Dialog(MainWindow window, string titleKey)
     {
