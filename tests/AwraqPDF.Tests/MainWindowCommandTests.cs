@@ -160,6 +160,24 @@ public class MainWindowCommandTests
     }
 
     [AvaloniaFact]
+    public async Task DeletedContentIsShownWithTheEditToolStillOn()
+    {
+        var (window, _) = Opened(Samples.Pdf("Page one"));
+        Click(window.Ribbon, c => c.Tag as string == "EditContent");
+        var text = Assert.Single(ContentEngine.Read(Current(window)!.Bytes, 0));
+        var edit = new ContentEdit
+        {
+            Action = ContentAction.Delete, Page = 0, Index = text.Index, Members = text.Members, Kind = text.Kind, Expected = text.Box,
+        };
+        // What the view asks of the window when the frame's Delete is chosen.
+        await Changes(window, () => typeof(MainWindow).GetMethod("EditContentAsync", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(window, [Current(window), edit]));
+        Assert.Equal(AnnotationTool.EditContent, Current(window)!.Tool);
+        Assert.DoesNotContain("Page one", await Current(window)!.PageTextAsync(0));
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task AnInvisibleSignatureIsListedInTheSignedCopy()
     {
         var (window, picker) = Opened(Samples.Pdf("one"));

@@ -95,8 +95,8 @@ public partial class MainWindow : Window
 
             if (size.SelectedIndex >= 1 && !custom)
             {
-                width.Value  = (decimal)PaperSizes[size.SelectedIndex - 1].Item2;
-                height.Value = (decimal)PaperSizes[size.SelectedIndex - 1].Item3;
+                width.Value  = (decimal)(PaperSizes[size.SelectedIndex - 1].W * PointsPerMm);
+                height.Value = (decimal)(PaperSizes[size.SelectedIndex - 1].H * PointsPerMm);
             }
         }
 
@@ -564,7 +564,7 @@ public partial class MainWindow : Window
     {
         var savedSize = Settings.Get(BlankSizeKey);
 
-        var sizeIndex = PaperSizes.ToList().FindIndex(p => p.Item1 == savedSize);
+        var sizeIndex = PaperSizes.ToList().FindIndex(p => p.Key == savedSize);
 
         var sizeBox = new ComboBox
                       {
@@ -657,7 +657,7 @@ public partial class MainWindow : Window
 
         if (accepted && sizeBox.SelectedIndex >= 0)
         {
-            Settings.Set(BlankSizeKey, PaperSizes[sizeBox.SelectedIndex].Item1);
+            Settings.Set(BlankSizeKey, PaperSizes[sizeBox.SelectedIndex].Key);
         }
     }
 
