@@ -9,7 +9,7 @@ public static class Settings
     static readonly object Lock = new();
 
     public static string Folder =>
-        System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "AwraqPDF");
+        System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "AwraqPDF");
 
     static string File => System.IO.Path.Combine(Folder, "settings.json");
 
