@@ -509,15 +509,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         }
     }
 
-    static WriteableBitmap ToBitmap(RawPage raw)
-    {
-        WriteableBitmap bitmap = new(new PixelSize(raw.Width, raw.Height), new Vector(96, 96),
-            PixelFormat.Bgra8888, AlphaFormat.Opaque);
-        using ILockedFramebuffer framebuffer = bitmap.Lock();
-        for (int row = 0; row < raw.Height; row++)
-            Marshal.Copy(raw.Pixels, row * raw.Width * 4, framebuffer.Address + row * framebuffer.RowBytes, raw.Width * 4);
-        return bitmap;
-    }
+    static WriteableBitmap ToBitmap(RawPage raw) => PrintDialog.ToBitmap((raw.Width, raw.Height, raw.Pixels));
 
     /// <summary>Shows a picture in place of the one before, which is let go.</summary>
     static void SetImage(Image image, Bitmap? bitmap)

@@ -720,7 +720,7 @@ internal sealed class PrintDialog : Window
         });
     }
 
-    private static WriteableBitmap ToBitmap((int Width, int Height, byte[] Pixels) raw)
+    internal static WriteableBitmap ToBitmap((int Width, int Height, byte[] Pixels) raw)
     {
         WriteableBitmap bitmap = new(new PixelSize(raw.Width, raw.Height), new Vector(96, 96),
             PixelFormat.Bgra8888, AlphaFormat.Opaque);
