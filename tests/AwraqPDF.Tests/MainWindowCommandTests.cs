@@ -63,6 +63,8 @@ public class MainWindowCommandTests
         Fields<TextBox>(dialog)[0].Text = Fields<TextBox>(dialog)[1].Text = "sesame";
         Accept(dialog);
         await Until(() => Current(window)!.Protection?.UserPassword == "sesame");
+        // Every box left ticked restricts nothing.
+        Assert.Equal(PdfRights.All, Current(window)!.Protection!.Allowed);
 
         var copy = Saved([], "locked.pdf");
         picker.Next = copy;

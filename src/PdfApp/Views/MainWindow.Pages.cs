@@ -419,7 +419,7 @@ public partial class MainWindow
             return;
 
         PdfRights chosen =
-              (print.IsChecked == true ? PdfRights.Print : 0)
+              (print.IsChecked == true ? PdfRights.Print | PdfRights.PrintHigh : 0)
             | (copy.IsChecked == true ? PdfRights.Copy : 0)
             | (comment.IsChecked == true ? PdfRights.Comment : 0)
             | (fill.IsChecked == true ? PdfRights.FillForms : 0)
