@@ -149,7 +149,7 @@ internal static class ContentEngine
             Kind = members.Any(m => objects[m].Kind == PageObjectKind.Text) ? ContentKind.Text : ContentKind.Image,
         }, null, string.Empty));
 
-    static void SetContent(PdfPage page, string content)
+    internal static void SetContent(PdfPage page, string content)
     {
         page.Contents.Elements.Clear();
         var stream = page.Contents.AppendContent();
@@ -196,7 +196,7 @@ internal static class ContentEngine
     }
 
     /// <summary>A page's content streams joined, one character per byte.</summary>
-    static string Content(PdfPage page) => string.Join("\n", Enumerable.Range(0, page.Contents.Elements.Count)
+    internal static string Content(PdfPage page) => string.Join("\n", Enumerable.Range(0, page.Contents.Elements.Count)
         .Select(i => Encoding.Latin1.GetString(page.Contents.Elements.GetDictionary(i)?.Stream?.UnfilteredValue ?? [])));
 
     /// <summary>What the graphics state holds at an operator: the CTM and the text state the editor needs.</summary>
@@ -383,13 +383,13 @@ internal static class ContentEngine
     // -------------------------------------------------- Reading a content stream
 
     /// <summary>One operand: where it is, and whether it is (or holds) a string with something in it.</summary>
-    readonly record struct Token(int Start, int End, bool Text);
+    internal readonly record struct Token(int Start, int End, bool Text);
 
     /// <summary>One operator with its operands, from its first operand to its end. An inline image is one
     /// operator, <c>BI</c>, from <c>BI</c> to <c>EI</c>.</summary>
-    sealed record Op(string Name, List<Token> Operands, int Start, int End);
+    internal sealed record Op(string Name, List<Token> Operands, int Start, int End);
 
-    static List<Op> Parse(string s)
+    internal static List<Op> Parse(string s)
     {
         var ops = new List<Op>();
         var operands = new List<Token>();

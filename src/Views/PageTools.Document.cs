@@ -315,7 +315,7 @@ internal static partial class PageTools
         return stream.ToArray();
     }
 
-    private static PdfItem? Resolve(PdfItem? item) => item is PdfReference reference ? reference.Value : item;
+    internal static PdfItem? Resolve(PdfItem? item) => item is PdfReference reference ? reference.Value : item;
 
     /// <summary>Whether an action, or one chained after it by /Next, runs JavaScript.</summary>
     private static bool IsScript(PdfItem? item) => Resolve(item) switch

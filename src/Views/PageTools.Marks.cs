@@ -9,6 +9,7 @@ using PdfSharp.Pdf;
 using PdfSharp.Pdf.Advanced;
 using PdfSharp.Pdf.IO;
 using static PdfApp.Views.PdfAnnotationWriter;
+using static PdfApp.Views.PageTools;
 
 namespace PdfApp.Views;
 
@@ -139,8 +140,8 @@ internal static partial class PageTools
         using var document = PdfParts.Read(pdf);
         return PdfParts.Valid(document, pages).Sum(p =>
         {
-            string text = PdfParts.ContentText(document.Pages[p]);
-            return PdfParts.FindMarks(text, PdfParts.Lex(text)).Count(m => kinds.Contains(m.Kind));
+            string text = ContentEngine.Content(document.Pages[p]);
+            return PdfParts.FindMarks(text, ContentEngine.Parse(text)).Count(m => kinds.Contains(m.Kind));
         });
     }
 
@@ -153,8 +154,8 @@ internal static partial class PageTools
         foreach (int p in PdfParts.Valid(document, pages))
         {
             var page = document.Pages[p];
-            string text = PdfParts.ContentText(page);
-            var ops = PdfParts.Lex(text);
+            string text = ContentEngine.Content(page);
+            var ops = ContentEngine.Parse(text);
             var found = PdfParts.FindMarks(text, ops).Where(m => kinds.Contains(m.Kind)).ToList();
             if (found.Count == 0) continue;
             var cuts = new List<(int Start, int End)>();
@@ -163,7 +164,7 @@ internal static partial class PageTools
             // The outermost wrapper recorded the boxes from before them all, so it is put back last.
             foreach (var mark in Enumerable.Reverse(found).Where(m => m.Kind is MarkKind.Scale or MarkKind.Rotate))
                 PdfParts.RestoreBoxes(page, mark.Properties);
-            PdfParts.SetContent(page, PdfParts.Cut(text, cuts));
+            ContentEngine.SetContent(page, PdfParts.Cut(text, cuts));
             removed += found.Count;
         }
         return PdfParts.Save(document);
@@ -215,7 +216,7 @@ internal static partial class PageTools
                 if (PdfParts.ColorText(PdfParts.Numbers(a.Elements["/C"])) is { } color) e.SetAttributeValue("color", color);
                 foreach (var (key, attribute) in new[] { ("/T", "title"), ("/M", "date"), ("/NM", "name"), ("/Subj", "subject") })
                     if (PdfParts.Text(a, key) is { Length: > 0 } value) e.SetAttributeValue(attribute, value);
-                if (PdfParts.Resolve(a.Elements["/BS"]) is PdfDictionary border && PdfParts.Number(border.Elements["/W"]) is { } width)
+                if (Resolve(a.Elements["/BS"]) is PdfDictionary border && PdfParts.Number(border.Elements["/W"]) is { } width)
                     e.SetAttributeValue("width", N(width));
                 switch (name)
                 {
@@ -228,10 +229,10 @@ internal static partial class PageTools
                             e.SetAttributeValue("start", PdfParts.Join(l[..2], ","));
                             e.SetAttributeValue("end", PdfParts.Join(l[2..], ","));
                         }
-                        if (PdfParts.Resolve(a.Elements["/LE"]) is PdfArray { Elements.Count: 2 } ends)
+                        if (Resolve(a.Elements["/LE"]) is PdfArray { Elements.Count: 2 } ends)
                         {
-                            e.SetAttributeValue("head", (PdfParts.Resolve(ends.Elements[0]) as PdfName)?.Value.TrimStart('/'));
-                            e.SetAttributeValue("tail", (PdfParts.Resolve(ends.Elements[1]) as PdfName)?.Value.TrimStart('/'));
+                            e.SetAttributeValue("head", (Resolve(ends.Elements[0]) as PdfName)?.Value.TrimStart('/'));
+                            e.SetAttributeValue("tail", (Resolve(ends.Elements[1]) as PdfName)?.Value.TrimStart('/'));
                         }
                         break;
                     case "polygon" or "polyline":
@@ -239,7 +240,7 @@ internal static partial class PageTools
                             e.Add(new XElement(x + "vertices", PdfParts.PointsText(vertices)));
                         break;
                     case "ink":
-                        if (PdfParts.Resolve(a.Elements["/InkList"]) is PdfArray strokes)
+                        if (Resolve(a.Elements["/InkList"]) is PdfArray strokes)
                             e.Add(new XElement(x + "inklist", strokes.Elements.Select(s => PdfParts.Numbers(s)).OfType<double[]>()
                                 .Select(s => new XElement(x + "gesture", PdfParts.PointsText(s)))));
                         break;
@@ -298,7 +299,7 @@ internal static partial class PageTools
                 if (!PdfParts.Draw(document, page, a, drawn)) { skipped++; continue; }
                 flattened++;
                 gone.Add(a);
-                if (PdfParts.Resolve(a.Elements["/Popup"]) is PdfDictionary popup) gone.Add(popup);
+                if (Resolve(a.Elements["/Popup"]) is PdfDictionary popup) gone.Add(popup);
             }
             PdfParts.Drop(page, gone.Contains);
             PdfParts.AddContent(page, "", drawn.ToString());
@@ -382,7 +383,6 @@ file static class PdfParts
     public static IEnumerable<int> Valid(PdfDocument document, IReadOnlyList<int> pages) =>
         pages.Where(p => p >= 0 && p < document.PageCount).Distinct();
 
-    public static PdfItem? Resolve(PdfItem? item) => item is PdfReference reference ? reference.Value : item;
 
     public static string Text(PdfDictionary dictionary, string key) =>
         Resolve(dictionary.Elements[key]) is PdfString text ? text.Value : "";
@@ -724,84 +724,12 @@ file static class PdfParts
             page.Contents.AppendContent().CreateStream(Encoding.Latin1.GetBytes("Q\n" + over));
     }
 
-    /// <summary>The page's content streams, decoded and joined, one byte a character.</summary>
-    public static string ContentText(PdfPage page) => string.Join("\n", page.Contents.Elements.Select(Resolve)
-        .OfType<PdfDictionary>().Select(d => d.Stream is { } s ? Encoding.Latin1.GetString(s.UnfilteredValue) : ""));
-
-    public static void SetContent(PdfPage page, string text)
-    {
-        page.Contents.Elements.Clear();
-        page.Contents.AppendContent().CreateStream(Encoding.Latin1.GetBytes(text));
-    }
-
-    /// <summary>An operator of a content stream: its name, where its operands start and where it ends.</summary>
-    public readonly record struct Op(string Name, int Start, int End);
-
     /// <summary>A mark the program added: its kind, the index of its BDC and EMC operators, and its properties.</summary>
     public sealed record Found(MarkKind Kind, int Begin, int End, string Properties);
 
-    static bool IsWhite(char c) => c is ' ' or '\t' or '\r' or '\n' or '\f' or '\0';
-
-    static bool IsDelimiter(char c) => c is '(' or ')' or '<' or '>' or '[' or ']' or '{' or '}' or '/' or '%';
-
-    /// <summary>The operators of a content stream, skipping strings, comments and inline picture data.</summary>
-    public static List<Op> Lex(string s)
-    {
-        var ops = new List<Op>();
-        int i = 0, operands = -1;
-        while (i < s.Length)
-        {
-            char c = s[i];
-            if (IsWhite(c)) { i++; continue; }
-            if (c == '%')
-            {
-                while (i < s.Length && s[i] is not ('\r' or '\n')) i++;
-                continue;
-            }
-            if (operands < 0) operands = i;
-            if (c == '(')
-            {
-                for (int depth = 0; i < s.Length; i++)
-                {
-                    if (s[i] == '\\') i++;
-                    else if (s[i] == '(') depth++;
-                    else if (s[i] == ')' && --depth == 0) break;
-                }
-                i++;
-            }
-            else if (c == '<' && i + 1 < s.Length && s[i + 1] != '<')
-                i = s.IndexOf('>', i) is var close and >= 0 ? close + 1 : s.Length;
-            else if (c is '<' or '>')
-                i += i + 1 < s.Length && s[i + 1] == c ? 2 : 1;
-            else if (c is '[' or ']' or '{' or '}' or ')')
-                i++;
-            else
-            {
-                int start = i++;
-                while (i < s.Length && !IsWhite(s[i]) && !IsDelimiter(s[i])) i++;
-                if (c == '/' || c is >= '0' and <= '9' or '+' or '-' or '.' || s[start..i] is "true" or "false" or "null")
-                    continue;
-                string word = s[start..i];
-                if (word == "ID")
-                {
-                    // Inline picture data runs to an EI standing alone.
-                    int end = i + 1;
-                    while ((end = s.IndexOf("EI", end, StringComparison.Ordinal)) >= 0
-                        && !(IsWhite(s[end - 1]) && (end + 2 == s.Length || IsWhite(s[end + 2]) || IsDelimiter(s[end + 2]))))
-                        end += 2;
-                    i = end < 0 ? s.Length : end + 2;
-                    word = "EI";
-                }
-                ops.Add(new Op(word, operands, i));
-                operands = -1;
-            }
-        }
-        return ops;
-    }
-
     static readonly Regex MarkKey = new(@"/AwraqMark\s*/(\w+)", RegexOptions.CultureInvariant);
 
-    public static List<Found> FindMarks(string text, List<Op> ops)
+    public static List<Found> FindMarks(string text, List<ContentEngine.Op> ops)
     {
         var found = new List<Found>();
         for (int k = 0; k < ops.Count; k++)
@@ -825,7 +753,7 @@ file static class PdfParts
     }
 
     /// <summary>The text a mark takes up: all of a drawn mark; a wrapper's opening (BDC q … cm) and closing (Q EMC).</summary>
-    public static IEnumerable<(int Start, int End)> Spans(List<Op> ops, Found mark)
+    public static IEnumerable<(int Start, int End)> Spans(List<ContentEngine.Op> ops, Found mark)
     {
         if (mark.Kind is not (MarkKind.Scale or MarkKind.Rotate))
         {

@@ -319,7 +319,6 @@ internal static partial class PageTools
         return stream.ToArray();
     }
 
-    private static PdfItem? Deref(PdfItem? item) => item is PdfReference reference ? reference.Value : item;
 
     private static PdfRectangle Rectangle(double x1, double y1, double x2, double y2) =>
         new(new XPoint(x1, y1), new XPoint(x2, y2));
@@ -348,7 +347,7 @@ internal static partial class PageTools
 
         var gone = new Dictionary<PdfDictionary, PdfItem?>(ReferenceEqualityComparer.Instance);
         for (int p = 0; p < pages.Count; p++)
-            if (!order.Contains(p) && Deref(pages[p]) is PdfDictionary page)
+            if (!order.Contains(p) && Resolve(pages[p]) is PdfDictionary page)
                 gone[page] = replacements?.TryGetValue(p, out int to) == true ? pages[to] : null;
         if (gone.Count == 0)
             return;
@@ -356,10 +355,10 @@ internal static partial class PageTools
         // False when the item's destination is a dropped page with no replacement.
         bool Aimed(PdfDictionary item)
         {
-            var dest = Deref(item.Elements["/Dest"]) as PdfArray
-                ?? (Deref(item.Elements["/A"]) is PdfDictionary action && action.Elements.GetName("/S") == "/GoTo"
-                    ? Deref(action.Elements["/D"]) as PdfArray : null);
-            if (dest is not { Elements.Count: > 0 } || Deref(dest.Elements[0]) is not PdfDictionary target
+            var dest = Resolve(item.Elements["/Dest"]) as PdfArray
+                ?? (Resolve(item.Elements["/A"]) is PdfDictionary action && action.Elements.GetName("/S") == "/GoTo"
+                    ? Resolve(action.Elements["/D"]) as PdfArray : null);
+            if (dest is not { Elements.Count: > 0 } || Resolve(dest.Elements[0]) is not PdfDictionary target
                 || !gone.TryGetValue(target, out var replacement))
                 return true;
             if (replacement is null)
@@ -369,13 +368,13 @@ internal static partial class PageTools
         }
 
         foreach (var page in document.Pages)
-            if (Deref(page.Elements["/Annots"]) is PdfArray annots)
+            if (Resolve(page.Elements["/Annots"]) is PdfArray annots)
                 for (int i = annots.Elements.Count - 1; i >= 0; i--)
-                    if (Deref(annots.Elements[i]) is PdfDictionary link && link.Elements.GetName("/Subtype") == "/Link"
+                    if (Resolve(annots.Elements[i]) is PdfDictionary link && link.Elements.GetName("/Subtype") == "/Link"
                         && !Aimed(link))
                         annots.Elements.RemoveAt(i);
 
-        if (Deref(document.Internals.Catalog.Elements["/Outlines"]) is PdfDictionary outlines)
+        if (Resolve(document.Internals.Catalog.Elements["/Outlines"]) is PdfDictionary outlines)
             Prune(outlines, Aimed, true);
     }
 
@@ -421,9 +420,9 @@ internal static partial class PageTools
     private static List<PdfDictionary> Children(PdfDictionary parent)
     {
         var list = new List<PdfDictionary>();
-        for (var item = Deref(parent.Elements["/First"]) as PdfDictionary;
+        for (var item = Resolve(parent.Elements["/First"]) as PdfDictionary;
              item is not null && !list.Contains(item);
-             item = Deref(item.Elements["/Next"]) as PdfDictionary)
+             item = Resolve(item.Elements["/Next"]) as PdfDictionary)
             list.Add(item);
         return list;
     }
@@ -440,10 +439,10 @@ internal static partial class PageTools
     /// <summary>Names an XObject in the page's resources and returns the name.</summary>
     private static string AddXObject(PdfPage page, PdfDictionary xobject)
     {
-        if (Deref(page.Resources.Elements["/XObject"]) is not PdfDictionary names)
+        if (Resolve(page.Resources.Elements["/XObject"]) is not PdfDictionary names)
             page.Resources.Elements["/XObject"] = names = new PdfDictionary();
         int n = 0;
-        while (names.Elements.ContainsKey($"/Pg{n}") && Deref(names.Elements[$"/Pg{n}"]) != xobject)
+        while (names.Elements.ContainsKey($"/Pg{n}") && Resolve(names.Elements[$"/Pg{n}"]) != xobject)
             n++;
         names.Elements[$"/Pg{n}"] = xobject.Reference;
         return $"/Pg{n}";
@@ -461,7 +460,7 @@ internal static partial class PageTools
         var map = Map(page);
         using var content = new MemoryStream();
         foreach (var item in page.Contents.Elements)
-            if (Deref(item) is PdfDictionary { Stream: { } stream })
+            if (Resolve(item) is PdfDictionary { Stream: { } stream })
             {
                 content.Write(stream.UnfilteredValue);
                 content.WriteByte((byte)'\n');
@@ -522,17 +521,17 @@ internal static partial class PageTools
                 points.Elements[i + 1] = new PdfReal(s * points.Elements.GetReal(i + 1) + ty);
             }
         }
-        if (Deref(page.Elements["/Annots"]) is not PdfArray annots)
+        if (Resolve(page.Elements["/Annots"]) is not PdfArray annots)
             return;
         foreach (var item in annots.Elements)
         {
-            if (Deref(item) is not PdfDictionary annotation)
+            if (Resolve(item) is not PdfDictionary annotation)
                 continue;
             foreach (string key in new[] { "/Rect", "/QuadPoints", "/Vertices", "/L", "/CL" })
-                Move(Deref(annotation.Elements[key]) as PdfArray);
-            if (Deref(annotation.Elements["/InkList"]) is PdfArray ink)
+                Move(Resolve(annotation.Elements[key]) as PdfArray);
+            if (Resolve(annotation.Elements["/InkList"]) is PdfArray ink)
                 foreach (var stroke in ink.Elements)
-                    Move(Deref(stroke) as PdfArray);
+                    Move(Resolve(stroke) as PdfArray);
         }
     }
 

@@ -41,20 +41,8 @@ internal static class Printers
     /// for gray, all three channels take the pixel's Rec. 601 luma.</summary>
     public static void Blend(byte[] bgra, bool gray)
     {
-        for (var i = 0; i + 3 < bgra.Length; i += 4)
-        {
-            int alpha = bgra[i + 3], white = 255 * (255 - alpha);
-            int b = (bgra[i] * alpha + white + 127) / 255;
-            int g = (bgra[i + 1] * alpha + white + 127) / 255;
-            int r = (bgra[i + 2] * alpha + white + 127) / 255;
-            if (gray)
-            {
-                b = g = r = (int)Math.Round(0.114 * b + 0.587 * g + 0.299 * r);
-            }
-            bgra[i] = (byte)b;
-            bgra[i + 1] = (byte)g;
-            bgra[i + 2] = (byte)r;
-            bgra[i + 3] = 255;
-        }
+        PdfDocumentView.FlattenOntoWhite(bgra);
+        for (var i = 0; gray && i + 3 < bgra.Length; i += 4)
+            bgra[i] = bgra[i + 1] = bgra[i + 2] = (byte)Math.Round(0.114 * bgra[i] + 0.587 * bgra[i + 1] + 0.299 * bgra[i + 2]);
     }
 }
