@@ -443,7 +443,8 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
 
     /// <summary>The current bookmark tree when it differs from the file's
     /// outline, otherwise nothing.</summary>
-    List<Bookmark>? BookmarksToWrite() => !BookmarksChanged
+    List<Bookmark>? BookmarksToWrite() => !_bookmarksLoaded
+        || Bookmark.Signature(_bookmarks) == _bookmarksInFile
         ? null
         : Bookmark.CloneAll(_bookmarks);
 

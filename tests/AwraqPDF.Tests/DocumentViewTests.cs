@@ -181,6 +181,24 @@ public class DocumentViewTests
     }
 
     [AvaloniaFact]
+    public async Task AnAddedBookmarkStaysAfterALaterSave()
+    {
+        using var document = PdfSharp.Pdf.IO.PdfReader.Open(new MemoryStream(Samples.Pdf(Five)), PdfSharp.Pdf.IO.PdfDocumentOpenMode.Modify);
+        document.Outlines.Add("Chapter", document.Pages[0]);
+        var (window, view) = await ShowAsync(Samples.Save(document));
+        await Until(() => view.BookmarksVisible);
+        view.AddBookmark(false);
+        var path = Path.Combine(Directory.CreateTempSubdirectory("awraq-bookmarks-").FullName, "saved.pdf");
+        await view.SaveCopyAsync(path);
+        view.SetTool(AnnotationTool.Note);
+        await Drag(window, view, 0, new Point(200, 300));
+        await view.SaveCopyAsync(path);
+        using var saved = Samples.Open(File.ReadAllBytes(path));
+        Assert.Equal(2, saved.Outlines.Count);
+        Assert.Equal("/Text", Samples.Subtypes(saved, 0).Single());
+    }
+
+    [AvaloniaFact]
     public async Task FindSaysFoundWrappedAndNotFound()
     {
         var (_, view) = await ShowAsync(Samples.Pdf(Five));

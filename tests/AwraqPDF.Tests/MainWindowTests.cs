@@ -236,6 +236,19 @@ public class MainWindowTests
         window.Close();
     }
 
+    [AvaloniaFact]
+    public void SettingsSectionsShowAgain()
+    {
+        var (window, _) = Start();
+        Click(window.Ribbon, c => Says(c, "Cmd.Settings"));
+        var settings = Dialog(window, "Set.Title");
+        foreach (var section in new[] { "Set.General", "Set.Documents", "Set.General" })
+            Click(settings, c => Says(c, section));
+        Assert.True(settings.IsVisible);
+        settings.Close();
+        window.Close();
+    }
+
     // The help texts ship inside the program, in the language shown; a file named
     // *.ar.txt must not end up in a satellite assembly where Notices can't find it.
     [AvaloniaFact]

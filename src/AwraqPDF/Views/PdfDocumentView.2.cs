@@ -48,7 +48,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
 
         if (_disposed) return;
         _bookmarks = found;
-        _bookmarksSaved = Bookmark.Signature(found);
+        _bookmarksSaved = _bookmarksInFile = Bookmark.Signature(found);
         _bookmarksLoaded = true;
         RebuildBookmarkTree();
         if (!_paneChosen && !Compact && found.Count > 0) ShowPaneCore(SidePane.Bookmarks);

@@ -59,6 +59,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
     TextBlock? _bookmarksEmpty;
     List<Bookmark> _bookmarks = [];   // What the PDF had, until the editor shows it.
     string _bookmarksSaved = "";      // What was written when the file was last saved.
+    string _bookmarksInFile = "";     // What _fileBytes holds.
     bool _bookmarksLoaded;
     Bookmark? _bookmarkPressed;       // Where a drag started.
     Point _bookmarkPressAt;

@@ -241,6 +241,7 @@ public partial class MainWindow
 
         void ShowSection(int index)
         {
+            if (content.Content is ScrollViewer shown) shown.Content = null;
             content.Content = new ScrollViewer { HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled, Content = pages[index].Page };
             for (var i = 0; i < navButtons.Count; i++)
             {
