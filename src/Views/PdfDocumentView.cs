@@ -310,6 +310,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
     private void ShowComment(CommentEntry entry)
     {
         int page = entry.Page;
+        if (Paged && _rowOf[page] != _shownRow) ShowRow(_rowOf[page]);
         double top = Math.Max(0, TopOfPage(page) + ScreenOffsetY(page, 0.5, entry.Top) - 60);
         _scroll.Offset = new Vector(_scroll.Offset.X, top);
         UpdateVisiblePages();

@@ -210,6 +210,16 @@ public class DocumentViewTests
     }
 
     [AvaloniaFact]
+    public async Task FindInTwoPagesShowsTheFoundPagesSpread()
+    {
+        var (_, view) = await ShowAsync(Samples.Pdf(Five));
+        view.SetLayout(PageLayout.TwoPages, coverAlone: false);
+        await Settle();
+        await view.FindAsync("five", false);
+        Assert.Equal(4, view.CurrentPage);
+    }
+
+    [AvaloniaFact]
     public async Task DraggedTextIsSelectedAndCopied()
     {
         var (window, view) = await ShowAsync(Samples.Pdf(Five));

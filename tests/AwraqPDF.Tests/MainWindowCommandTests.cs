@@ -180,6 +180,24 @@ public class MainWindowCommandTests
     }
 
     [AvaloniaFact]
+    public async Task AContentEditInTwoPagesKeepsThePage()
+    {
+        var (window, _) = Opened(Samples.Pdf(DocumentViewTests.Five));
+        Current(window)!.SetLayout(PageLayout.TwoPages, coverAlone: true);
+        Current(window)!.GoToPage(2);
+        var text = Assert.Single(ContentEngine.Read(Current(window)!.Bytes, 2));
+        var edit = new ContentEdit
+        {
+            Action = ContentAction.Delete, Page = 2, Index = text.Index, Members = text.Members, Kind = text.Kind, Expected = text.Box,
+        };
+        await Changes(window, () => typeof(MainWindow).GetMethod("EditContentAsync", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(window, [Current(window), edit]));
+        await DocumentViewTests.Settle();
+        Assert.Equal(2, Current(window)!.CurrentPage);
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task AnInvisibleSignatureIsListedInTheSignedCopy()
     {
         var (window, picker) = Opened(Samples.Pdf("one"));

@@ -122,6 +122,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         // Our own comment: scroll it into view and select it like any other comment.
         if (entry.Annotation is { } own && _annotations.Contains(own) && CommentsVisible)
         {
+            if (Paged && _rowOf[own.Page] != _shownRow) ShowRow(_rowOf[own.Page]);
             var top = TopOfPage(own.Page)
                       + ScreenOffsetY(own.Page, 0.5, own.Position.Y / _heightPoints[own.Page]) - 60;
             _scroll.Offset = new(_scroll.Offset.X, Math.Max(0, top));

@@ -123,6 +123,7 @@ public partial class MainWindow
     private void ReplaceView(TabItem tab, PdfDocumentView old, byte[] bytes, int focusPage, bool keepPlace = false)
     {
         var offset = old.ScrollOffset;
+        int page = old.CurrentPage;
         var view = new PdfDocumentView(old.FilePath, bytes, old);
         WireView(view);
         double zoom = old.Zoom;
@@ -144,8 +145,11 @@ public partial class MainWindow
         // After the layout, so the page is found where it now is.
         Avalonia.Threading.Dispatcher.UIThread.Post(() =>
         {
-            if (keepPlace) view.ScrollOffset = offset;
-            else view.GoToPage(focusPage);
+            // A paged layout shows the page's band first; the offset is set again only when
+            // it is not the page's top, so the page kept stays the current one.
+            if (keepPlace && old.Layout is PageLayout.SinglePage or PageLayout.TwoPages) view.GoToPage(page);
+            if (!keepPlace) view.GoToPage(focusPage);
+            else if (view.ScrollOffset != offset) view.ScrollOffset = offset;
         }, Avalonia.Threading.DispatcherPriority.Background);
 
         UpdateToolbar();

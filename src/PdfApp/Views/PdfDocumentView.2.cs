@@ -570,6 +570,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         var line = _textLines[0];
         double fraction = (line.X + line.Width / 2) / _widthPoints[page];
         double listFraction = (line.Y + line.Height / 2) / _heightPoints[page];
+        if (Paged && _rowOf[page] != _shownRow) ShowRow(_rowOf[page]);
         double target = TopOfPage(page) + ScreenOffsetY(page, fraction, listFraction) - _scroll.Viewport.Height / 3;
         _scroll.Offset = new Vector(_scroll.Offset.X, Math.Max(0, target));
         UpdateVisiblePages();
