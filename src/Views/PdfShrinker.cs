@@ -142,7 +142,7 @@ internal static class PdfShrinker
             using var codec = SKCodec.Create(new MemoryStream(image.Stream.Value));
             return codec?.Info.Width == width && codec.Info.Height == height ? SKBitmap.Decode(codec, info) : null;
         }
-        if (filter != "/FlateDecode" || image.Elements.GetInteger("/BitsPerComponent") != 8) return null;
+        if (filter is not ("/FlateDecode" or "") || image.Elements.GetInteger("/BitsPerComponent") != 8) return null;
 
         // Samples whose length does not match were not fully decoded (a predictor, say).
         var samples = image.Stream.UnfilteredValue;

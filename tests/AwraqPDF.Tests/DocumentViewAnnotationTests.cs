@@ -4,6 +4,7 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Media;
+using Avalonia.VisualTree;
 using PdfApp.Views;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.Advanced;
@@ -194,6 +195,18 @@ public class DocumentViewAnnotationTests
         Assert.Equal(["Alice"], FormFields.Read(await filled.GetPrintableBytesAsync()).Single().Value);
         Assert.Equal(1, filled.ResetForm());
         Assert.Equal("", string.Concat(FormFields.Read(await filled.GetPrintableBytesAsync()).Single().Value));
+    }
+
+    [AvaloniaFact]
+    public async Task ACheckBoxTurnedOnShowsItsTick()
+    {
+        var (window, view) = await ShowAsync(PdfAnnotationWriter.WriteToBytes(Samples.Pdf("form"),
+            [new SavedNewField(0, new Rect(0.1, 0.3, 0.04, 0.04), FieldKind.CheckBox, "Agree", ["Off"], [], 0, "Yes", 0, null)]));
+        await Until(() => view.HasForm);
+        await Click(window, view, 0.12 * 595, 0.32 * 842);
+        Assert.Equal(["Yes"], FormFields.Read(await view.GetPrintableBytesAsync()).Single().Value);
+        var tick = Overlay(view, 0).GetVisualDescendants().OfType<Avalonia.Controls.Shapes.Path>().Single(p => p.IsVisible);
+        Assert.True(tick.StrokeThickness > 0);
     }
 
     [AvaloniaFact]

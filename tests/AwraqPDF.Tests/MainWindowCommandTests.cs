@@ -206,8 +206,6 @@ public class MainWindowCommandTests
         var dialog = await Shown(window);
         Fields<TextBox>(dialog).Single(t => t.IsReadOnly).Text = id;
         Fields<TextBox>(dialog).Single(t => t.PasswordChar != default).Text = "pw";
-        var typed = Stopwatch.StartNew();
-        await Until(() => typed.ElapsedMilliseconds > 600);   // the ID is read once typing pauses
         picker.Next = Saved([], "signed.pdf");
         Accept(dialog);
         await Until(() => Current(window)!.FilePath == picker.Next);

@@ -239,6 +239,29 @@ public class PageToolsDocumentTests
     }
 
     [Fact]
+    public void AnUnfilteredPictureIsReduced()
+    {
+        using var document = new PdfDocument();
+        var page = document.AddPage();
+        var image = Dict(document, true, ("/Subtype", new PdfName("/Image")), ("/ColorSpace", new PdfName("/DeviceRGB")),
+            ("/Width", new PdfInteger(600)), ("/Height", new PdfInteger(600)), ("/BitsPerComponent", new PdfInteger(8)));
+        var samples = new byte[600 * 600 * 3];
+        new Random(1).NextBytes(samples);
+        image.CreateStream(samples);
+        page.Resources.Elements["/XObject"] = Dict(document, false, ("/Im1", image.Reference!));
+        // 600 pixels over 2 inches is 300 dpi.
+        page.Contents.AppendContent().CreateStream("q 144 0 0 144 72 600 cm /Im1 Do Q"u8.ToArray());
+        var pdf = Samples.Save(document);
+
+        var small = PdfShrinker.Shrink(pdf, new ShrinkOptions(150, 75, false, false), new ShrinkReport(0, 0));
+
+        Assert.True(small.Length < pdf.Length / 4, $"{small.Length} of {pdf.Length}");
+        using var result = Samples.Open(small);
+        var reduced = (PdfDictionary)((PdfReference)result.Pages[0].Resources.Elements.GetDictionary("/XObject")!.Elements["/Im1"]!).Value;
+        Assert.Equal(300, reduced.Elements.GetInteger("/Width"));
+    }
+
+    [Fact]
     public void ShrunkFileWithALargePictureIsSmallerAndOpens()
     {
         using var document = new PdfDocument();

@@ -278,6 +278,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         {
             Data = CheckGeometry,
             Stroke = Brushes.Black,
+            StrokeThickness = 2,
             Stretch = Avalonia.Media.Stretch.Uniform,
             StrokeLineCap = Avalonia.Media.PenLineCap.Round,
             StrokeJoin = Avalonia.Media.PenLineJoin.Round

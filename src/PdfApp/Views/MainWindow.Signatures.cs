@@ -311,6 +311,16 @@ public partial class MainWindow
 
             ok.Click += (_, _) =>
             {
+                // The password may have been typed too recently for the timer to have read the ID.
+                peek.Stop();
+                Peek();
+                if (chosen == null)
+                {
+                    problem.Text = problem.IsVisible ? problem.Text : Loc.T("Sig.NeedFile");
+                    problem.IsVisible = true;
+                    return;
+                }
+
                 accepted = true;
                 window.Close();
             };
