@@ -316,7 +316,7 @@ public partial class MainWindow
                 Peek();
                 if (chosen == null)
                 {
-                    problem.Text = problem.IsVisible ? problem.Text : Loc.T("Sig.NeedFile");
+                    if (!problem.IsVisible) problem.Text = Loc.T("Sig.NeedFile");
                     problem.IsVisible = true;
                     return;
                 }
