@@ -124,6 +124,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
                 BoxShadow = BoxShadows.Parse("0 1 4 0 #40000000"),
                 HorizontalAlignment = HorizontalAlignment.Left,
                 VerticalAlignment = VerticalAlignment.Top,
+                FlowDirection = FlowDirection.LeftToRight,
                 Child = new Panel { ClipToBounds = true, Children = { _pageImages[i], _overlays[i] } },
             };
             _turners[i] = new LayoutTransformControl { Child = _papers[i], VerticalAlignment = VerticalAlignment.Top };
@@ -280,8 +281,8 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         get => _scroll.Offset;
         set
         {
+            if (value.Y != _scroll.Offset.Y) _preferredPage = -1;
             _scroll.Offset = value;
-            _preferredPage = -1;
             UpdateVisiblePages();
         }
     }

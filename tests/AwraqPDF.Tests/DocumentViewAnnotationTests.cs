@@ -45,6 +45,22 @@ public class DocumentViewAnnotationTests
     }
 
     [AvaloniaFact]
+    public async Task ANoteInARightToLeftWindowIsSavedWhereItWasPut()
+    {
+        var (window, view) = await ShowAsync(Samples.Pdf("Page one"));
+        window.FlowDirection = FlowDirection.RightToLeft;
+        await Settle();
+        view.SetTool(AnnotationTool.Note);
+        var image = PageImages(view)[0];
+        var point = image.TranslatePoint(new Point(image.Bounds.Width * 0.9, 150), window)!.Value;
+        window.MouseDown(point, MouseButton.Left);
+        window.MouseUp(point, MouseButton.Left);
+        await Settle();
+        // On the right half of the page, as it shows.
+        Assert.InRange(Assert.Single(await SavedAnnotations(view)).Elements.GetRectangle("/Rect").X1, 300, 595);
+    }
+
+    [AvaloniaFact]
     public async Task EachDrawingToolSavesItsKind()
     {
         var (window, view) = await ShowAsync(Samples.Pdf("Page one"));

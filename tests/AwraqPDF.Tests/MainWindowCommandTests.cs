@@ -7,6 +7,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using PdfApp.Localization;
 using PdfApp.Views;
 using static PdfApp.Tests.MainWindowTests;
@@ -65,6 +66,13 @@ public class MainWindowCommandTests
         await Until(() => Current(window)!.Protection?.UserPassword == "sesame");
         // Every box left ticked restricts nothing.
         Assert.Equal(PdfRights.All, Current(window)!.Protection!.Allowed);
+        // Saved in place, the Info page describes the file as it now is.
+        window.Ribbon.SelectedIndex = 0;
+        Click(window.Backstage, c => Says(c, "File.Save"));
+        Accept(await Shown(window));   // Replace
+        await Until(() => !Current(window)!.HasUnsavedChanges);
+        window.Ribbon.SelectedIndex = 0;
+        await Until(() => Says(window.Backstage, "Prot.NeedsOpenPassword"));
 
         var copy = Saved([], "locked.pdf");
         picker.Next = copy;
@@ -185,16 +193,29 @@ public class MainWindowCommandTests
         var (window, _) = Opened(Samples.Pdf(DocumentViewTests.Five));
         Current(window)!.SetLayout(PageLayout.TwoPages, coverAlone: true);
         Current(window)!.GoToPage(2);
-        var text = Assert.Single(ContentEngine.Read(Current(window)!.Bytes, 2));
-        var edit = new ContentEdit
-        {
-            Action = ContentAction.Delete, Page = 2, Index = text.Index, Members = text.Members, Kind = text.Kind, Expected = text.Box,
-        };
-        await Changes(window, () => typeof(MainWindow).GetMethod("EditContentAsync", BindingFlags.NonPublic | BindingFlags.Instance)!
-            .Invoke(window, [Current(window), edit]));
         await DocumentViewTests.Settle();
+        var place = Scrolled(new Vector(300, 0));   // The spread is wider than the window.
+        await DeleteText(2);
         Assert.Equal(2, Current(window)!.CurrentPage);
+        Assert.Equal(place, Current(window)!.ScrollOffset);
+        place = Scrolled(new Vector(0, 20));
+        await DeleteText(1);
+        Assert.Equal(place, Current(window)!.ScrollOffset);
         window.Close();
+
+        Vector Scrolled(Vector by) => DocumentViewTests.PageImages(Current(window)!)[2].FindAncestorOfType<ScrollViewer>()!.Offset += by;
+
+        async Task DeleteText(int page)
+        {
+            var text = Assert.Single(ContentEngine.Read(Current(window)!.Bytes, page));
+            var edit = new ContentEdit
+            {
+                Action = ContentAction.Delete, Page = page, Index = text.Index, Members = text.Members, Kind = text.Kind, Expected = text.Box,
+            };
+            await Changes(window, () => typeof(MainWindow).GetMethod("EditContentAsync", BindingFlags.NonPublic | BindingFlags.Instance)!
+                .Invoke(window, [Current(window), edit]));
+            await DocumentViewTests.Settle();
+        }
     }
 
     [AvaloniaFact]

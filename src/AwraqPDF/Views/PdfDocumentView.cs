@@ -430,6 +430,11 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
             if (File.Exists(temp)) File.Delete(temp);
         }
         _exactCopy = null;
+        if (SecurityChanged)   // The file now holds the protection it was saved with.
+        {
+            OriginalProtection = Protection;
+            SecurityRevision = Protection is { Aes256: false } ? 4 : 6;
+        }
         MarkSaved(before);
         await ReloadSignaturesAsync();   // New field values and signatures may come with the save.
     }

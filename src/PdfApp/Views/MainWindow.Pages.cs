@@ -147,7 +147,8 @@ public partial class MainWindow
         {
             // A paged layout shows the page's band first; the offset is set again only when
             // it is not the page's top, so the page kept stays the current one.
-            if (keepPlace && old.Layout is PageLayout.SinglePage or PageLayout.TwoPages) view.GoToPage(page);
+            // The band is measured before the offset is set, so its width is not cut back to 0.
+            if (keepPlace && old.Layout is PageLayout.SinglePage or PageLayout.TwoPages) { view.GoToPage(page); view.UpdateLayout(); }
             if (!keepPlace) view.GoToPage(focusPage);
             else if (view.ScrollOffset != offset) view.ScrollOffset = offset;
         }, Avalonia.Threading.DispatcherPriority.Background);
