@@ -277,8 +277,11 @@ internal static partial class PageTools
             double y1 = Math.Min(r.Elements.GetReal(1), r.Elements.GetReal(3)), y2 = Math.Max(r.Elements.GetReal(1), r.Elements.GetReal(3));
             if (!boxes.Any(b => x1 < b.X2 && b.X1 < x2 && y1 < b.Y2 && b.Y1 < y2)) continue;
             annots.Elements.RemoveAt(i);
-            // A field goes from the form with its widget, and with it the value it holds.
-            var owner = annotation.Elements.GetDictionary("/Parent")?.Elements.GetArray("/Kids") ?? fields;
+            // A field goes from the form with its widget, and with it the value it holds; a widget
+            // under a parent field takes the parent's value with it.
+            var parent = annotation.Elements.GetDictionary("/Parent");
+            parent?.Elements.Remove("/V");
+            var owner = parent?.Elements.GetArray("/Kids") ?? fields;
             for (int k = (owner?.Elements.Count ?? 0) - 1; k >= 0; k--)
                 if (ReferenceEquals(Resolve(owner!.Elements[k]), annotation)) owner.Elements.RemoveAt(k);
         }

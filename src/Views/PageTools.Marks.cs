@@ -760,9 +760,10 @@ file static class PdfParts
             yield return (ops[mark.Begin].Start, ops[mark.End].End);
             yield break;
         }
+        // The wrapper opens with one q and one cm (see WrapContent); what follows is the page's own.
         int j = mark.Begin + 1, saves = 0;
-        for (; j < mark.End && ops[j].Name is "q" or "cm"; j++)
-            if (ops[j].Name == "q") saves++;
+        if (j < mark.End && ops[j].Name == "q") { saves++; j++; }
+        if (j < mark.End && ops[j].Name == "cm") j++;
         yield return (ops[mark.Begin].Start, ops[j - 1].End);
         int k = mark.End - 1;
         for (; saves > 0 && k >= j && ops[k].Name == "Q"; k--) saves--;

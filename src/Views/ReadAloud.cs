@@ -15,11 +15,12 @@ sealed class ReadAloud : IDisposable
     readonly SpeechSynthesizer _synth = new();
     CancellationTokenSource? _reading;
     TaskCompletionSource? _spoken;
+    Prompt? _speaking;
 
     public ReadAloud()
     {
         _synth.SetOutputToDefaultAudioDevice();
-        _synth.SpeakCompleted += (_, _) => _spoken?.TrySetResult();
+        _synth.SpeakCompleted += (_, e) => { if (e.Prompt == _speaking) _spoken?.TrySetResult(); };
     }
 
     // Fires when the reading starts/stops/pauses, so the UI can show its state
@@ -93,7 +94,7 @@ sealed class ReadAloud : IDisposable
     {
         ChooseVoice(text, noVoice);
         _spoken = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        _synth.SpeakAsync(text);
+        _speaking = _synth.SpeakAsync(text);
         using (cancel.Register(() => _spoken.TrySetResult()))
             await _spoken.Task;
     }

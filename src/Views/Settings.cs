@@ -15,29 +15,34 @@ public static class Settings
 
     public static string? Get(string key)
     {
-        lock (Lock) return Read().TryGetValue(key, out var value) ? value : null;
+        lock (Lock) return Read() is { } values && values.TryGetValue(key, out var value) ? value : null;
     }
 
     public static void Set(string key, string value)
     {
         lock (Lock)
         {
-            var values = Read();
+            // What could not be read is not written over.
+            if (Read() is not { } values) return;
             values[key] = value;
             Directory.CreateDirectory(Folder);
             System.IO.File.WriteAllText(File, JsonSerializer.Serialize(values));
         }
     }
 
-    static Dictionary<string, string> Read()
+    static Dictionary<string, string>? Read()
     {
         try
         {
             return JsonSerializer.Deserialize<Dictionary<string, string>>(System.IO.File.ReadAllText(File)) ?? new();
         }
-        catch (Exception e) when (e is IOException or JsonException or UnauthorizedAccessException)
+        catch (Exception e) when (e is FileNotFoundException or DirectoryNotFoundException or JsonException)
         {
             return new();
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            return null;
         }
     }
 }

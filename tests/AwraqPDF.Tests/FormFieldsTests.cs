@@ -15,6 +15,7 @@ public class FormFieldsTests
             new SavedNewField(0, new Rect(0.1, 0.3, 0.04, 0.04), FieldKind.CheckBox, "Agree", ["Off"], [], 0, "Yes", 0, null),
             new SavedNewField(0, new Rect(0.1, 0.4, 0.3, 0.04), FieldKind.ComboBox, "Size",
                 ["S"], [new FieldOption("S", "Small"), new FieldOption("L", "Large")], FormField.ComboFlag, "", 12, null),
+            new SavedNewField(0, new Rect(0.5, 0.3, 0.04, 0.04), FieldKind.Radio, "Pick", ["Off"], [], 0, "On", 0, null),
         ];
         var form = PdfAnnotationWriter.WriteToBytes(blank, fields);
         var read = FormFields.Read(form).ToDictionary(f => f.Name);
@@ -23,6 +24,7 @@ public class FormFieldsTests
         Assert.Equal(FieldKind.CheckBox, read["Agree"].Kind);
         Assert.Equal(FieldKind.ComboBox, read["Size"].Kind);
         Assert.Equal("Large", read["Size"].Display("L"));
+        Assert.Equal(["Off"], read["Pick"].Value);
         Assert.Equal(0.2, read["Name"].Widgets[0].Area.Y, 2);
 
         var filled = PdfAnnotationWriter.WriteToBytes(form,

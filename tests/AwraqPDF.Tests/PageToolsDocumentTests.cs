@@ -189,6 +189,13 @@ public class PageToolsDocumentTests
         // A word under the area and, in the same text object, a kerned and spaced line outside it.
         document.Pages[0].Contents.AppendContent().CreateStream(System.Text.Encoding.Latin1.GetBytes(
             "BT /F1 24 Tf 3 Tc 230 742 Td (Key) Tj 0 -300 Td [(Hel) -2000 (lo)] TJ ET"));
+        // A field under the area whose value its parent holds.
+        var field = Dict(document, true, ("/FT", new PdfName("/Tx")), ("/T", new PdfString("Card")), ("/V", new PdfString("Secret 4111")));
+        var widget = Dict(document, true, ("/Subtype", new PdfName("/Widget")), ("/Parent", field.Reference!),
+            ("/Rect", new PdfArray(document, new PdfReal(100), new PdfReal(740), new PdfReal(200), new PdfReal(760))));
+        field.Elements["/Kids"] = new PdfArray(document, widget.Reference!);
+        document.Pages[0].Elements["/Annots"] = new PdfArray(document, widget.Reference!);
+        document.Internals.Catalog.Elements["/AcroForm"] = Dict(document, false, ("/Fields", new PdfArray(document, field.Reference!)));
         var pdf = Samples.Save(document);
         // On page 1 the area covers the whole first line; on page 2 only part of it.
         var areas = new Dictionary<int, List<Avalonia.Rect>>

@@ -59,6 +59,9 @@ public class PageToolsMarksTests
     public void RemovingTheProgramsScalingPutsContentAndPageSizeBack()
     {
         using var document = PdfReader.Open(new MemoryStream(Samples.Pdf("one")), PdfDocumentOpenMode.Modify);
+        // The page's own content begins with q and cm of its own.
+        document.Pages[0].Contents.PrependContent().CreateStream(Encoding.Latin1.GetBytes("q 1 0 0 1 5 5 cm\n"));
+        document.Pages[0].Contents.AppendContent().CreateStream(Encoding.Latin1.GetBytes("\nQ\n"));
         PageTools.WrapContent(document.Pages[0], MarkKind.Scale, "0.5 0 0 0.5 0 0");
         document.Pages[0].MediaBox = new PdfRectangle(new PdfSharp.Drawing.XPoint(0, 0), new PdfSharp.Drawing.XPoint(297.5, 421));
         var scaled = Samples.Save(document);
@@ -66,7 +69,8 @@ public class PageToolsMarksTests
 
         var back = PageTools.RemoveMarks(scaled, [0], new HashSet<MarkKind> { MarkKind.Scale }, out int removed);
         Assert.Equal(1, removed);
-        Assert.DoesNotContain("cm", Content(back, 0));
+        Assert.DoesNotContain("0.5 0 0 0.5 0 0 cm", Content(back, 0));
+        Assert.Contains("q 1 0 0 1 5 5 cm", Content(back, 0));
         Assert.Contains("(one) Tj", Content(back, 0));
         using var read = Samples.Open(back);
         Assert.Equal(595, read.Pages[0].MediaBox.Width, 3);

@@ -19,12 +19,29 @@ public class PrintingTests
         var job = new PrintJob(Queue, null!, [0, 1, 2], 1, true, PrintDuplex.Printer, PrintSizing.Fit, 100,
             2, PrintOrientation.Auto, Grayscale: true, Comments: true, "awraq print test", "A4");
         var sheets = new List<(int, int)>();
-        await Printers.PrintAsync(Samples.Pdf("one", "two", "three"), job, null, (done, total) => sheets.Add((done, total)));
+        // Black pages, on paper whose printer leaves two inches free at the bottom.
+        using var black = Samples.Open(Samples.Pdf("one", "two", "three"));
+        using var pdf = new PdfSharp.Pdf.PdfDocument();
+        foreach (var page in black.Pages)
+            pdf.AddPage(page).Contents.AppendContent().CreateStream("0 g 0 0 595 842 re f"u8.ToArray());
+        var paper = Printers.Paper(Queue, null, "A4")! with { Printable = new Box(25, 25, 777, 944) };
+        await Printers.PrintAsync(Samples.Save(pdf), job, paper, (done, total) => sheets.Add((done, total)));
 
         Assert.Equal([(1, 2), (2, 2)], sheets);
         await Until(() => File.Exists(pageLog) && File.ReadAllText(pageLog).Contains("awraq print test"));
         Assert.Contains($"{Queue} ", File.ReadAllText(pageLog));
         Assert.Contains("total 2", File.ReadAllText(pageLog));
+        // The landscape sheet is turned onto the paper with its left edge at the bottom, so the
+        // pages keep clear of the bottom two inches.
+        var picture = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".pgm");
+        Tool("gs", "-q", "-dSAFER", "-dBATCH", "-dNOPAUSE", "-sDEVICE=pgmraw", "-r20", "-dLastPage=1",
+            "-sOutputFile=" + picture, Path.Combine(Path.GetDirectoryName(pageLog)!, "../out"));
+        var pixels = File.ReadAllBytes(picture);
+        File.Delete(picture);
+        var size = System.Text.Encoding.ASCII.GetString(pixels, 0, 100).Split('\n').Where(l => !l.StartsWith('#')).ElementAt(1)
+            .Split(' ').Select(int.Parse).ToArray();
+        var rows = pixels[^(size[0] * size[1])..].Chunk(size[0]).ToList();
+        Assert.InRange(rows.Count - 1 - rows.FindLastIndex(row => row.Any(v => v < 128)), 35, 45);
     });
 
     /// <summary>

@@ -260,9 +260,10 @@ public partial class MainWindow : Window
         };
 
         var brand = new StackPanel { Spacing = 10, Margin = new Thickness(4, 0, 4, 22) };
+        using Stream logo = AssetLoader.Open(new Uri("avares://AwraqPDF/Assets/awraq-logo.png"));
         brand.Children.Add(new Image
         {
-            Source = new Bitmap(AssetLoader.Open(new Uri("avares://AwraqPDF/Assets/awraq-logo.png"))),
+            Source = new Bitmap(logo),
             Width = 52,
             Height = 52,
             HorizontalAlignment = HorizontalAlignment.Left,

@@ -35,7 +35,7 @@ internal static class FormFields
     public static List<FormField> Read(byte[] pdf)
     {
         using var document = PdfReader.Open(new MemoryStream(pdf, false), PdfDocumentOpenMode.Import);
-        return Walk(document).Select(f => f.Field).ToList();
+        return Walk(document).Where(f => f.Widgets.Count > 0).Select(f => f.Field).ToList();
     }
 
     static List<FoundField> Walk(PdfDocument document)
@@ -153,7 +153,7 @@ internal static class FormFields
             owners.Add(widget);
         }
 
-        if (field.Widgets.Count > 0) found.Add(new(field, dictionary, owners));
+        found.Add(new(field, dictionary, owners));
     }
 
     /// <summary>Some producers leave a widget out of every page's /Annots and name its page only through /P.</summary>
@@ -299,8 +299,9 @@ internal static class FormFields
             parent.Elements["/T"] = PdfText(Unique(run.Key));
             SavedNewField first = run.First();
             parent.Elements["/Ff"] = new PdfInteger(first.Flags | Radio | NoToggle);
-            string? value = run.Select(f => f.Value.FirstOrDefault()).FirstOrDefault(v => v is { Length: > 0 } and not "Off") ?? "Off";
-            parent.Elements["/V"] = new PdfName($"/{StateName(value)}");
+            string value = run.Select(f => f.Value.FirstOrDefault()).FirstOrDefault(v => v is { Length: > 0 } and not "Off") is { } carried
+                ? StateName(carried) : "Off";
+            parent.Elements["/V"] = new PdfName($"/{value}");
 
             PdfArray kids = new(document);
             foreach (SavedNewField button in run)
@@ -308,7 +309,7 @@ internal static class FormFields
                 PdfDictionary widget = NewWidget(document, button);
                 widget.Elements["/Parent"] = parent.Reference;
                 string state = StateName(button.OnState);
-                widget.Elements["/AS"] = new PdfName($"/{(state == StateName(value) ? state : "Off")}");
+                widget.Elements["/AS"] = new PdfName($"/{(state == value ? state : "Off")}");
                 widget.Elements["/MK"] = Look(document, button, "l");
                 SetStates(document, widget, button, state, round: true);
                 kids.Elements.Add(widget.Reference);

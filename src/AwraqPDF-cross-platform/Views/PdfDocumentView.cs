@@ -326,7 +326,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
             var line = LineBrush(control, opaque);
 
             var on = control.State.Value.Contains(control.OnState);
-            mark.IsVisible = on;
+            mark.IsVisible = on && opaque;
             mark.Opacity = 1;
             border.Background = PaperBrush(control, opaque);
             border.BorderBrush = line;

@@ -165,6 +165,7 @@ internal sealed class TextRecognizer : IDisposable
             }
             catch (EntryPointNotFoundException)
             {
+                NativeLibrary.Free(_library);
                 _library = nint.Zero;
                 return OcrProblem.NotInstalled;
             }

@@ -34,6 +34,7 @@ public partial class MainWindow : Window
             using var process = System.Diagnostics.Process.Start(info);
             if (process == null) return null;
             using var limit = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+            using var stop = limit.Token.Register(() => process.Kill(entireProcessTree: true));
             var output = await process.StandardOutput.ReadToEndAsync(limit.Token);
             await process.WaitForExitAsync(limit.Token);
             return (process.ExitCode, output.Trim());

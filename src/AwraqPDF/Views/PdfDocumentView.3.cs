@@ -380,7 +380,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
             poly.Label = new Border
             {
                 Background = Brushes.White, BorderThickness = new Thickness(0.6), CornerRadius = new CornerRadius(1.5),
-                Padding = new Thickness(LensMagnification, 0.5),
+                Padding = new Thickness(2.5, 0.5),
                 Child = new TextBlock { FontSize = 9, FlowDirection = FlowDirection.LeftToRight },
             };
             poly.Visual = new Canvas

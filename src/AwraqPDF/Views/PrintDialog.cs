@@ -500,7 +500,10 @@ internal sealed class PrintDialog : Window
             }
         }).ContinueWith(task => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
         {
-            _papers[key] = task.Result;
+            if (task.Result is not null)
+            {
+                _papers[key] = task.Result;
+            }
             ShowPaper();
         }));
     }
@@ -598,6 +601,11 @@ internal sealed class PrintDialog : Window
     {
         _closed = true;
         _drawing++;
+        foreach (WriteableBitmap thumb in _thumbs.Values)
+        {
+            thumb.Dispose();
+        }
+        _thumbs.Clear();
         PdfiumDocument document = _preview;
         _preview = null;
         if (document is not null)
@@ -635,7 +643,7 @@ internal sealed class PrintDialog : Window
         bool landscape = PrintLayout.Landscape(SheetOrientation, PerSheet, PageSize(onSheet[0]));
         (double width, double height) = landscape ? (paper.Height, paper.Width) : (paper.Width, paper.Height);
         Box printable = landscape
-            ? new Box(paper.Printable.Y, paper.Printable.X, paper.Printable.Height, paper.Printable.Width)
+            ? new Box(paper.Height - paper.Printable.Y - paper.Printable.Height, paper.Printable.X, paper.Printable.Height, paper.Printable.Width)
             : paper.Printable;
         Size outer = host.Bounds.Size;
         if (outer.Width < 20 || outer.Height < 20)

@@ -176,8 +176,10 @@ internal static class CupsPrinter
                     sizes[rows[0]]);
                 var (sheetWidth, sheetHeight) = landscape
                     ? (paper.Height, paper.Width) : (paper.Width, paper.Height);
+                // A landscape sheet is turned a quarter anticlockwise onto the paper: its left
+                // edge lies on the paper's bottom edge, its top edge on the paper's left edge.
                 var area = landscape
-                    ? new Box(paper.Printable.Y, paper.Printable.X,
+                    ? new Box(paper.Height - paper.Printable.Y - paper.Printable.Height, paper.Printable.X,
                         paper.Printable.Height, paper.Printable.Width)
                     : paper.Printable;
 

@@ -28,7 +28,7 @@ public partial class MainWindow : Window
                 int index = done;
                 Dispatcher.UIThread.Post(() => ShowMessage(Loc.F("Conv.Exporting", index + 1, total)));
 
-                int width, height;
+                int width, height, dpi;
                 byte[] pixels;
                 lock (PdfDocumentView.PdfiumGate)
                 {
@@ -39,13 +39,14 @@ public partial class MainWindow : Window
                         scale = Math.Sqrt(MaxExportPixels / (pageWidth * pageHeight));
                     }
 
+                    dpi = (int)Math.Round(scale * 72);
                     (width, height, pixels) = document.Render(page, scale, true, true);
                 }
 
                 PdfDocumentView.FlattenOntoWhite(pixels);
                 string path = UniquePath(Path.Combine(folder,
                     name + " - " + (page + 1).ToString(CultureInfo.InvariantCulture).PadLeft(digits, '0') + extension));
-                SavePicture(pixels, width, height, resolution, path, jpeg ? jpegQuality : null);
+                SavePicture(pixels, width, height, dpi, path, jpeg ? jpegQuality : null);
                 written.Add(path);
             }
         }

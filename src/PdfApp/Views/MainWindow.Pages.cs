@@ -191,10 +191,11 @@ public partial class MainWindow
 
         byte[] other = await File.ReadAllBytesAsync(files[0]);
         int added = 0;
+        string baked = view.HasAnnotations ? " " + Loc.T("Pages.AnnotationsBaked") : "";
         await EditPagesAsync(tab, view,
             pdf => PageTools.Insert(pdf, index, other, out added),
             "", index);   // the count is only said once it's known
-        ShowMessage(Loc.F("Pages.Inserted", added, index));
+        ShowMessage(Loc.F("Pages.Inserted", added, index) + baked);
     }
 
     private async Task MergeAsync(TabItem tab, PdfDocumentView view)
@@ -209,10 +210,11 @@ public partial class MainWindow
 
         int added = 0;
         int first = view.PageCount;   // the new pages start where the old ones ended
+        string baked = view.HasAnnotations ? " " + Loc.T("Pages.AnnotationsBaked") : "";
         await EditPagesAsync(tab, view,
             pdf => PageTools.Append(pdf, others, out added),
             "", first);
-        ShowMessage(Loc.F("Pages.Merged", added, files.Count));
+        ShowMessage(Loc.F("Pages.Merged", added, files.Count) + baked);
     }
 
     private async Task ExtractAsync(PdfDocumentView view, IReadOnlyList<int> pages)
@@ -470,7 +472,7 @@ public partial class MainWindow
         dialog.Add(Loc.T("Prot.ThisFile"), Info(file is null ? Loc.T("Prot.FileNotProtected")
             : Loc.F("Prot.FileProtected",
                 Loc.T(file.UserPassword.Length > 0 ? "Prot.NeedsOpenPassword" : "Prot.OpensWithout"),
-                view.SecurityRevision >= 6 ? "AES-256" : view.SecurityRevision == 4 ? "AES-128 / RC4-128" : "RC4")));
+                view.SecurityRevision >= 5 ? "AES-256" : view.SecurityRevision == 4 ? "AES-128 / RC4-128" : "RC4")));
         dialog.Add(Loc.T("Prot.Allowed"), Info(view.IsRestricted
             ? Loc.F("Prot.NotAllowedList", DescribeLimits(view.Rights))
             : Loc.T("Prot.Everything")));

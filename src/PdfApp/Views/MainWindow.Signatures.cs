@@ -212,6 +212,10 @@ public partial class MainWindow
                         DrawSignaturePreview(preview, picked, points, reason.Text ?? string.Empty, (place.Text ?? string.Empty).Trim(),
                             Math.Max(0, look.SelectedIndex), frame.IsChecked == true, logoBox.IsChecked == true);
                     }
+                    else
+                    {
+                        DrawSignaturePreview(preview, null);
+                    }
 
                     chosen?.Dispose();
                     chosen = picked;

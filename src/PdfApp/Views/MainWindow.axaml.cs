@@ -242,7 +242,7 @@ public partial class MainWindow : Window
         flyout.Opening += (_, _) =>
         {
             var current = CurrentView?.LineWidth;
-            foreach (var child in flyout.Items)
+            foreach (var child in flyout.Items.Concat(flyout.Items.OfType<MenuItem>().SelectMany(m => m.Items)))
             {
                 if (child is MenuItem row && row.Header is Grid g
                     && g.Children.OfType<Ellipse>().FirstOrDefault() is { } dot)

@@ -97,6 +97,7 @@ public sealed partial class PdfDocumentView
             if (_contentSelected is not var (_, _, selected)) return;
             if (!e.GetCurrentPoint(_overlays[page]).Properties.IsLeftButtonPressed) return;
             _resizing = true;
+            _dragMoved = false;
             _dragStart = e.GetPosition(_overlays[page]);
             _dragBox = new Rect(Canvas.GetLeft(selected), Canvas.GetTop(selected),
                 selected.Width, selected.Height);
