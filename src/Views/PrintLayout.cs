@@ -23,7 +23,7 @@ internal static class PrintLayout
         return perSheet is 2 or 6 != pageIsLandscape;
     }
 
-    public static (int R, int C) Grid(int perSheet, bool landscape) =>
+    public static (int Columns, int Rows) Grid(int perSheet, bool landscape) =>
         perSheet switch
         {
             2 => landscape ? (2, 1) : (1, 2),
@@ -47,9 +47,9 @@ internal static class PrintLayout
             int col = i % cols;
             if (rightToLeft) col = cols - 1 - col; // Arabic/RTL document order
             int row = i / cols;
-            var (pw, ph) = pageSize(sheet[i]);
-            double wIn = pw / 72 * 100, hIn = ph / 72 * 100;
-            double fit = Math.Min(cellW / wIn, cellH / hIn);
+            var (pageWidth, pageHeight) = pageSize(sheet[i]);
+            double width = pageWidth / 72 * 100, height = pageHeight / 72 * 100;
+            double fit = Math.Min(cellW / width, cellH / height);
             double scale = sizing switch
             {
                 PrintSizing.ShrinkLarge => Math.Min(1, fit),
@@ -57,9 +57,9 @@ internal static class PrintLayout
                 PrintSizing.Custom when perSheet == 1 => customScale / 100,
                 _ => fit,
             };
-            wIn *= scale; hIn *= scale;
+            width *= scale; height *= scale;
             double x = printable.X + col * (cellW + gap), y = printable.Y + row * (cellH + gap);
-            result.Add((sheet[i], new Box(x + (cellW - wIn) / 2, y + (cellH - hIn) / 2, wIn, hIn)));
+            result.Add((sheet[i], new Box(x + (cellW - width) / 2, y + (cellH - height) / 2, width, height)));
         }
         return result;
     }
