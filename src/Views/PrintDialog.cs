@@ -178,8 +178,8 @@ internal sealed class PrintDialog : Window
             MinHeight = 26,
             Height = 26
         };
-        int pp = Array.IndexOf(PrintLayout.PerSheetChoices, _lastPerSheet);
-        _perSheet = Choice(PrintLayout.PerSheetChoices.Select(static n => n.ToString()).ToArray(), Math.Max(0, pp));
+        int perSheetIndex = Array.IndexOf(PrintLayout.PerSheetChoices, _lastPerSheet);
+        _perSheet = Choice(PrintLayout.PerSheetChoices.Select(static n => n.ToString()).ToArray(), Math.Max(0, perSheetIndex));
         _orientation = Choice([Loc.T("Print.Auto"), Loc.T("Print.Portrait"), Loc.T("Print.Landscape")], (int)_lastOrientation);
         _sizing.SelectionChanged += (_, _) => Refresh();
         _scale.ValueChanged += (_, _) => Refresh();
@@ -353,28 +353,28 @@ internal sealed class PrintDialog : Window
             {
                 return null;
             }
-            if (!int.TryParse(bounds[0], out int a))
+            if (!int.TryParse(bounds[0], out int first))
             {
                 return null;
             }
-            int b = a;
+            int last = first;
             if (bounds.Length == 2)
             {
                 if (bounds[1].Length == 0)
                 {
-                    b = pageCount;
+                    last = pageCount;
                 }
-                else if (!int.TryParse(bounds[1], out b))
+                else if (!int.TryParse(bounds[1], out last))
                 {
                     return null;
                 }
             }
-            if (a < 1 || b < 1 || a > pageCount || b > pageCount)
+            if (first < 1 || last < 1 || first > pageCount || last > pageCount)
             {
                 return null;
             }
-            int step = b >= a ? 1 : -1;
-            for (int p = a; p != b + step; p += step)
+            int step = last >= first ? 1 : -1;
+            for (int p = first; p != last + step; p += step)
             {
                 list.Add(p - 1);
             }
@@ -577,7 +577,6 @@ internal sealed class PrintDialog : Window
                 }
             });
             document = loaded.Document;
-            List<(double, double)> sizes = loaded.Sizes;
             if (_closed)
             {
                 lock (PdfiumDocument.Gate)
@@ -587,7 +586,7 @@ internal sealed class PrintDialog : Window
                 return;
             }
             _preview = document;
-            _sizes = sizes;
+            _sizes = loaded.Sizes;
             _ready = true;
             Refresh();
         }
@@ -675,15 +674,15 @@ internal sealed class PrintDialog : Window
                 BorderThickness = new(0.5)
             };
             _sheetCanvas.Children.Add(Placed(frame, box, scale));
-            int w = Math.Max(8, (int)Math.Ceiling(box.Width * scale * renderScale));
-            var key = (page, w, comments, gray);
+            int pixelWidth = Math.Max(8, (int)Math.Ceiling(box.Width * scale * renderScale));
+            var key = (page, pixelWidth, comments, gray);
             if (_thumbs.TryGetValue(key, out WriteableBitmap hit))
             {
                 image.Source = hit;
             }
             else
             {
-                _ = RenderThumbAsync(page, w, comments, gray).ContinueWith(task => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+                _ = RenderThumbAsync(page, pixelWidth, comments, gray).ContinueWith(task => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
                 {
                     if (task.IsCompletedSuccessfully && task.Result is { } raw)
                     {
