@@ -36,10 +36,10 @@ internal static class CupsPrinter
             return [.. Lines(good.Output).Distinct()];
         }
 
-        var accepting = Run("lpstat", "-p");
-        return accepting is null
-            ? (IReadOnlyList<string>)[]
-            : [.. Lines(accepting.Value.Output)
+        var printers = Run("lpstat", "-p");
+        return printers is null
+            ? []
+            : [.. Lines(printers.Value.Output)
                 .Where(l => l.StartsWith("printer ", StringComparison.Ordinal))
                 .Select(l => l.Split(' ')[1]).Distinct()];
     }
@@ -165,15 +165,15 @@ internal static class CupsPrinter
 
         var sheets = PrintLayout.Sheets(job.Pages, job.PagesPerSheet);
         using var writer = new PdfStreamWriter(file);
-        PdfiumDocument? rendered = null;
+        PdfiumDocument? renderer = null;
         try
         {
             for (var s = 0; s < sheets.Count; s++)
             {
                 sheetStarted(s + 1, sheets.Count);
-                var rows = sheets[s];
+                var sheet = sheets[s];
                 var landscape = PrintLayout.Landscape(job.Orientation, job.PagesPerSheet,
-                    sizes[rows[0]]);
+                    sizes[sheet[0]]);
                 var (sheetWidth, sheetHeight) = landscape
                     ? (paper.Height, paper.Width) : (paper.Width, paper.Height);
                 // A landscape sheet is turned a quarter anticlockwise onto the paper: its left
@@ -183,7 +183,7 @@ internal static class CupsPrinter
                         paper.Printable.Height, paper.Printable.Width)
                     : paper.Printable;
 
-                var pages = PrintLayout.Place(rows, p => sizes[p], area, landscape,
+                var pages = PrintLayout.Place(sheet, p => sizes[p], area, landscape,
                     job.PagesPerSheet, job.Sizing, job.CustomScale, false);
                 var images = new List<(int Image, Box Area)>();
                 foreach (var (pageIndex, pageArea) in pages)
@@ -199,8 +199,8 @@ internal static class CupsPrinter
                     (int Width, int Height, byte[] Bgra) bitmap;
                     lock (PdfiumDocument.Gate)
                     {
-                        rendered ??= new PdfiumDocument(pdf, password: null);
-                        bitmap = rendered.Render(pageIndex, scale, annotations: true, job.Comments);
+                        renderer ??= new PdfiumDocument(pdf, password: null);
+                        bitmap = renderer.Render(pageIndex, scale, annotations: true, job.Comments);
                     }
                     Printers.Blend(bitmap.Bgra, job.Grayscale);
                     images.Add((writer.Image(bitmap.Width, bitmap.Height, bitmap.Bgra, job.Grayscale), pageArea));
@@ -220,11 +220,11 @@ internal static class CupsPrinter
         }
         finally
         {
-            if (rendered is not null)
+            if (renderer is not null)
             {
                 lock (PdfiumDocument.Gate)
                 {
-                    rendered.Dispose();
+                    renderer.Dispose();
                 }
             }
         }
