@@ -129,9 +129,9 @@ internal static class PdfSignatures
         var signer = cms.SignerInfos[0];
         foreach (var attribute in signer.SignedAttributes)
         {
-            if (attribute.Values.Count > 0 && attribute.Values[0] is Pkcs9SigningTime at)
+            if (attribute.Values.Count > 0 && attribute.Values[0] is Pkcs9SigningTime signingTime)
             {
-                signed = new DateTimeOffset(DateTime.SpecifyKind(at.SigningTime, DateTimeKind.Utc));
+                signed = new DateTimeOffset(DateTime.SpecifyKind(signingTime.SigningTime, DateTimeKind.Utc));
             }
         }
 
