@@ -33,7 +33,7 @@ internal static class OcrEngine
 
         var read = new Dictionary<int, OcrPage>();
         int withText = 0;
-        IDocReader? text = null;
+        IDocReader? textReader = null;
         PdfiumDocument? renderer = null;
         try
         {
@@ -44,8 +44,8 @@ internal static class OcrEngine
                 int width, height;
                 lock (PdfiumDocument.Gate)
                 {
-                    text ??= DocLib.Instance.GetDocReader(pdf, new PageDimensions(1.0));
-                    using (var reader = text.GetPageReader(page))
+                    textReader ??= DocLib.Instance.GetDocReader(pdf, new PageDimensions(1.0));
+                    using (var reader = textReader.GetPageReader(page))
                         if (!string.IsNullOrWhiteSpace(reader.GetText()))
                         {
                             withText++;
@@ -62,7 +62,7 @@ internal static class OcrEngine
         {
             lock (PdfiumDocument.Gate)
             {
-                text?.Dispose();
+                textReader?.Dispose();
                 renderer?.Dispose();
             }
         }
