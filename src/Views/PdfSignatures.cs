@@ -67,17 +67,17 @@ internal static class PdfSignatures
     private static PdfSignatureInfo Check(byte[] file, RawSignature raw)
     {
         var signed = ParsePdfDate(raw.Time);
-        var named = new PdfSignatureInfo(string.Empty, string.Empty, signed, raw.Reason, raw.SubFilter,
+        var unverified = new PdfSignatureInfo(string.Empty, string.Empty, signed, raw.Reason, raw.SubFilter,
             SignatureState.Unchecked, false, false, false, false, false, null, null);
         if (!TryRanges(file, raw.ByteRange, out var plain, out var whole))
         {
-            return named with { State = SignatureState.Broken };
+            return unverified with { State = SignatureState.Broken };
         }
 
         var der = TrimDer(raw.Contents);
         if (der is null)
         {
-            return named with { State = SignatureState.Broken, WholeDocument = whole };
+            return unverified with { State = SignatureState.Broken, WholeDocument = whole };
         }
 
         SignedCms cms;
@@ -117,10 +117,10 @@ internal static class PdfSignatures
         }
         catch (Exception)
         {
-            return named with { WholeDocument = whole };
+            return unverified with { WholeDocument = whole };
         }
 
-        var result = named with { State = state, WholeDocument = whole };
+        var result = unverified with { State = state, WholeDocument = whole };
         if (cms.SignerInfos.Count == 0 || cms.SignerInfos[0].Certificate is not { } certificate)
         {
             return result;
