@@ -54,7 +54,7 @@ public partial class MainWindow
         string unit, IReadOnlyList<string> units)
     {
         var layout = new FormLayout { units = units.ToList() };
-        return ALengthRow(dialog, label, value, max, unit, ref layout);
+        return LengthRow(dialog, label, value, max, unit, ref layout);
     }
 
     // ---- digital IDs and signing -------------------------------------
@@ -235,10 +235,10 @@ public partial class MainWindow
                 },
                 size = size,
             };
-            AAdd(Loc.F("Sig.ApSignedByName", Name), 1, Teal, FontWeight.SemiBold, ref lines);
+            AddLine(Loc.F("Sig.ApSignedByName", Name), 1, Teal, FontWeight.SemiBold, ref lines);
             foreach (var fact in Facts)
             {
-                AAdd(fact, 1, Ink, FontWeight.Normal, ref lines);
+                AddLine(fact, 1, Ink, FontWeight.Normal, ref lines);
             }
 
             return lines.lines;
@@ -262,11 +262,11 @@ public partial class MainWindow
         margin = FormDialog.Number(8, 0, 100, 1, "0.#");
         start = FormDialog.Number(1, 0, 999_999_999, 1, "0");
         skipTitle = new CheckBox { Content = Loc.T("Mark.SkipTitle"), FontSize = 12 };
-        var grid = ATwoColumn();
-        ARow(grid, ALabel("Org.Position"), position);
-        ARow(grid, ALabel("Org.MarginMm"), margin);
-        ARow(grid, ALabel("Org.StartNumber"), start);
-        ARow(grid, null, skipTitle, true);
+        var grid = TwoColumnGrid();
+        AddGridRow(grid, FieldLabel("Org.Position"), position);
+        AddGridRow(grid, FieldLabel("Org.MarginMm"), margin);
+        AddGridRow(grid, FieldLabel("Org.StartNumber"), start);
+        AddGridRow(grid, null, skipTitle, true);
         return grid;
     }
 

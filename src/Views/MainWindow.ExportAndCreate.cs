@@ -186,7 +186,7 @@ public partial class MainWindow : Window
             ("Conv.SortByName", (Action)(() => { paths.Sort((a, b) => NaturalCompare(Path.GetFileName(a), Path.GetFileName(b))); refresh(); })),
         })
         {
-            var button = AButton(key, action);
+            var button = ActionButton(key, action);
             button.Margin = new Thickness(0, 0, 6, 4);
             buttons.Children.Add(button);
         }

@@ -66,28 +66,28 @@ public partial class MainWindow : Window
     private static bool _signFrame = true;
     private static bool _signLogo = true;
 
-    private void AFocusFindBox()
+    private void FocusFindBox()
     {
         FindBox.Focus();
         FindBox.SelectAll();
     }
 
-    private static int ASelectByValue(string unit, ref FormLayout a)
+    private static int UnitIndex(string unit, ref FormLayout layout)
     {
-        return Math.Max(0, a.units.IndexOf(unit));
+        return Math.Max(0, layout.units.IndexOf(unit));
     }
 
-    private static (NumericUpDown, ComboBox) ALengthRow(
+    private static (NumericUpDown, ComboBox) LengthRow(
         FormDialog form,
         string label,
         double value,
         double maximum,
         string unit,
-        ref FormLayout a
+        ref FormLayout layout
     )
     {
         var box = FormDialog.Number(value, 0.001, maximum, 1, "0.###");
-        ComboBox choice = FormDialog.Choice(a.units, ASelectByValue(unit, ref a));
+        ComboBox choice = FormDialog.Choice(layout.units, UnitIndex(unit, ref layout));
         choice.Width = 90;
         choice.HorizontalAlignment = HorizontalAlignment.Left;
         StackPanel panel = new()
@@ -101,7 +101,7 @@ public partial class MainWindow : Window
         return (box, choice);
     }
 
-    internal static Button AButton(string key, Action action)
+    internal static Button ActionButton(string key, Action action)
     {
         var confirm = FormDialog.DialogButton(Loc.T(key));
         confirm.MinWidth = 0.0;
@@ -109,12 +109,12 @@ public partial class MainWindow : Window
         return confirm;
     }
 
-    private static void ARow(Control left, Control? right, ref RowLayout a)
+    private static void AddGridRow(Control left, Control? right, ref RowLayout layout)
     {
-        int row = a.grid.RowDefinitions.Count;
-        a.grid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+        int row = layout.grid.RowDefinitions.Count;
+        layout.grid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
         Grid.SetRow(left, row);
-        a.grid.Children.Add(left);
+        layout.grid.Children.Add(left);
         if (right == null)
         {
             Grid.SetColumnSpan(left, 2);
@@ -122,27 +122,27 @@ public partial class MainWindow : Window
         }
         Grid.SetRow(right, row);
         Grid.SetColumn(right, 1);
-        a.grid.Children.Add(right);
+        layout.grid.Children.Add(right);
     }
 
-    internal static double AMeasure(NumericUpDown box)
+    internal static double PointsFromMm(NumericUpDown box)
     {
         return (double)box.Value.GetValueOrDefault() * PointsPerMm;
     }
 
-    private async void ASaveCopyClick(object? _, RoutedEventArgs _1)
+    private async void OnSaveCopyClick(object? sender, RoutedEventArgs e)
     {
         if (CurrentView is PdfDocumentView v)
             await SaveCopyAsync(v, null);
     }
 
-    private static void AAdd(string name, string path, ref DictionaryLists a)
+    private static void AddFolder(string name, string path, ref DictionaryLists folders)
     {
-        if (!string.IsNullOrWhiteSpace(path) && Directory.Exists(path) && a.seen.Add(Path.GetFullPath(path)))
-            a.found.Add((name, path));
+        if (!string.IsNullOrWhiteSpace(path) && Directory.Exists(path) && folders.seen.Add(Path.GetFullPath(path)))
+            folders.found.Add((name, path));
     }
 
-    internal static TextBlock ALabel(string key, double indent = 0.0)
+    internal static TextBlock FieldLabel(string key, double indent = 0.0)
     {
         return new TextBlock
         {
@@ -152,7 +152,7 @@ public partial class MainWindow : Window
         };
     }
 
-    internal static Border ASection(string titleKey, Control content)
+    internal static Border DialogSection(string titleKey, Control content)
     {
         StackPanel stackPanel = new() { Spacing = 9 };
         stackPanel.Children.Add(new TextBlock { Text = Loc.T(titleKey), FontWeight = FontWeight.SemiBold });
@@ -167,7 +167,7 @@ public partial class MainWindow : Window
         };
     }
 
-    internal static Grid ATwoColumn()
+    internal static Grid TwoColumnGrid()
     {
         return new Grid
         {
@@ -177,7 +177,7 @@ public partial class MainWindow : Window
         };
     }
 
-    internal static void ARow(Grid grid, Control? label, Control control, bool wide = false)
+    internal static void AddGridRow(Grid grid, Control? label, Control control, bool wide = false)
     {
         int row = grid.RowDefinitions.Count;
         grid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
@@ -193,7 +193,7 @@ public partial class MainWindow : Window
         grid.Children.Add(control);
     }
 
-    internal static RadioButton ACertIdOption(string key)
+    internal static RadioButton DigitalIdOption(string key)
     {
         return new RadioButton
         {
@@ -207,7 +207,7 @@ public partial class MainWindow : Window
         };
     }
 
-    internal static TextBlock AAlternateInfo(string key)
+    internal static TextBlock SideNote(string key)
     {
         return new TextBlock
         {
@@ -218,7 +218,7 @@ public partial class MainWindow : Window
         };
     }
 
-    internal static string AGroupHex(string hex)
+    internal static string GroupHex(string hex)
     {
         return string.Join(
             " ",
@@ -227,19 +227,19 @@ public partial class MainWindow : Window
         );
     }
 
-    private static void AAdd(
+    private static void AddLine(
         string text,
         double factor,
         IBrush? brush,
         FontWeight weight,
-        ref ASignLine a
+        ref ASignLine target
     )
     {
-        a.lines.Children.Add(
+        target.lines.Children.Add(
             new TextBlock
             {
                 Text = text,
-                FontSize = a.size * factor,
+                FontSize = target.size * factor,
                 Foreground = brush,
                 FontWeight = weight,
                 TextWrapping = TextWrapping.Wrap,
@@ -247,7 +247,7 @@ public partial class MainWindow : Window
         );
     }
 
-    internal static string AInvariant(double value)
+    internal static string Invariant(double value)
     {
         return value.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture);
     }
@@ -258,7 +258,7 @@ public partial class MainWindow : Window
             v.SetZoom(e.NewValue / 100.0);
     }
 
-    private void AOnClosing(object? _, WindowClosingEventArgs a)
+    private void OnWindowClosing(object? sender, WindowClosingEventArgs e)
     {
         if (OperatingSystem.IsWindows())
             _reader?.Dispose();

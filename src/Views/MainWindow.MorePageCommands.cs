@@ -332,10 +332,10 @@ public partial class MainWindow : Window
         var scope = dialog.Add<ComboBox>(Loc.T("Org.Pages"), Scope(pages));
         if (!await dialog.ShowAsync(this)) return;
         var targets = Targets(view, pages, scope);
-        var l = AMeasure(left);
-        var t = AMeasure(top);
-        var r = AMeasure(right);
-        var b = AMeasure(bottom);
+        var l = PointsFromMm(left);
+        var t = PointsFromMm(top);
+        var r = PointsFromMm(right);
+        var b = PointsFromMm(bottom);
         await EditPagesAsync(tab, view,
             pdf => PageTools.AddMargins(pdf, targets, l, t, r, b),
             Loc.F("Org.MarginsAdded", targets.Count), targets[0], false);

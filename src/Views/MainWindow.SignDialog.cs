@@ -37,8 +37,8 @@ public partial class MainWindow
                 WindowStartupLocation = WindowStartupLocation.CenterOwner,
             };
 
-            RadioButton fromComputer = ACertIdOption("Sig.FromComputer");
-            RadioButton useFile = ACertIdOption("Sig.FromFile");
+            RadioButton fromComputer = DigitalIdOption("Sig.FromComputer");
+            RadioButton useFile = DigitalIdOption("Sig.FromFile");
             fromComputer.IsEnabled = stored.Count > 0;
             ComboBox storeBox = FormDialog.Choice((IEnumerable<string>)(stored.Count <= 0 ? new[] { Loc.T("Sig.NoStoreIds") } : stored.Select(DescribeCertificate)), 0);
             TextBox file = FormDialog.Text(_digitalIdFile ?? string.Empty, null);
@@ -52,7 +52,7 @@ public partial class MainWindow
             fileRow.Children.Add(file);
             TextBox password = FormDialog.Text("", null);
             password.PasswordChar = '•';
-            TextBlock passwordLabel = ALabel("Sig.Password", 26);
+            TextBlock passwordLabel = FieldLabel("Sig.Password", 26);
             Button details = FormDialog.DialogButton(Loc.T("Sig.CertDetails"));
             Button create = FormDialog.DialogButton(Loc.T("Sig.MenuCreateId"));
             StackPanel choiceActions = new()
@@ -64,11 +64,11 @@ public partial class MainWindow
             choiceActions.Children.Add(details);
             choiceActions.Children.Add(create);
 
-            Grid id = ATwoColumn();
-            ARow(id, fromComputer, storeBox);
-            ARow(id, useFile, fileRow);
-            ARow(id, passwordLabel, password);
-            ARow(id, null, choiceActions);
+            Grid id = TwoColumnGrid();
+            AddGridRow(id, fromComputer, storeBox);
+            AddGridRow(id, useFile, fileRow);
+            AddGridRow(id, passwordLabel, password);
+            AddGridRow(id, null, choiceActions);
 
             TextBox reason = FormDialog.Text("", Loc.T("Sig.Optional"));
             TextBox place = FormDialog.Text("", Loc.T("Sig.Optional"));
@@ -140,14 +140,14 @@ public partial class MainWindow
                 Child = preview,
             };
 
-            Grid reasons = ATwoColumn();
-            ARow(reasons, ALabel("Sig.ReasonLabel", 0), reasonRow);
-            ARow(reasons, ALabel("Sig.LocationLabel", 0), place);
-            ARow(reasons, ALabel("Sig.ContactLabel", 0), contact);
+            Grid reasons = TwoColumnGrid();
+            AddGridRow(reasons, FieldLabel("Sig.ReasonLabel", 0), reasonRow);
+            AddGridRow(reasons, FieldLabel("Sig.LocationLabel", 0), place);
+            AddGridRow(reasons, FieldLabel("Sig.ContactLabel", 0), contact);
             if (visible)
             {
-                ARow(reasons, ALabel("Sig.Look", 0), appearanceRow);
-                ARow(reasons, null, previewFrame, true);
+                AddGridRow(reasons, FieldLabel("Sig.Look", 0), appearanceRow);
+                AddGridRow(reasons, null, previewFrame, true);
             }
 
             TextBlock problem = new() { Foreground = new SolidColorBrush(Color.FromRgb(0xC4, 0x2B, 0x1C)), TextWrapping = TextWrapping.Wrap, IsVisible = false };
@@ -163,17 +163,17 @@ public partial class MainWindow
             actions.Children.Add(no);
 
             StackPanel content = new() { Margin = new Thickness(14, 12), Spacing = 9 };
-            content.Children.Add(ASection("Sig.Group1", id));
-            content.Children.Add(ASection("Sig.Group2", reasons));
+            content.Children.Add(DialogSection("Sig.Group1", id));
+            content.Children.Add(DialogSection("Sig.Group2", reasons));
             if (!visible)
             {
-                content.Children.Add(AAlternateInfo("Sig.NoteInvisible"));
+                content.Children.Add(SideNote("Sig.NoteInvisible"));
             }
 
-            content.Children.Add(AAlternateInfo("Sig.NoteNewFile"));
+            content.Children.Add(SideNote("Sig.NoteNewFile"));
             if (existingNote != null)
             {
-                content.Children.Add(AAlternateInfo(existingNote));
+                content.Children.Add(SideNote(existingNote));
             }
 
             content.Children.Add(problem);

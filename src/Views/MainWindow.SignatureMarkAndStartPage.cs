@@ -97,12 +97,12 @@ public partial class MainWindow : Window
             if (!beside)
             {
                 grid = new Grid();
-                grid.RowDefinitions = new RowDefinitions($"{AInvariant(split)},{AInvariant(gap)},{AInvariant(length - split)}");
+                grid.RowDefinitions = new RowDefinitions($"{Invariant(split)},{Invariant(gap)},{Invariant(length - split)}");
             }
             else
             {
                 grid = new Grid();
-                grid.ColumnDefinitions = new ColumnDefinitions($"{AInvariant(split)},{AInvariant(gap)},{AInvariant(length - split)}");
+                grid.ColumnDefinitions = new ColumnDefinitions($"{Invariant(split)},{Invariant(gap)},{Invariant(length - split)}");
             }
 
             Control nameBlock = parts.NameText(TextAlignment.Start)(nameSize);
