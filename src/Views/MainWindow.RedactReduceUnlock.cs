@@ -123,25 +123,25 @@ public partial class MainWindow : Window
         var form = new FormDialog(Loc.T("Prot.PasswordTitle"), Loc.T("Prot.Open"), FlowDirection, 400);
         form.AddNote(Loc.F("Prot.PasswordNote", Path.GetFileName(path)));
         var box = form.Add(Loc.T("Prot.Password"), PasswordBox());
-        var result = default((PdfiumDocument.LockState, byte[], uint, uint, int));
+        var result = default((PdfiumDocument.LockState State, byte[] Plain, uint Permissions, uint UserPermissions, int Revision));
         form.Validate = () =>
         {
             lock (PdfDocumentView.PdfiumGate)
                 result = PdfiumDocument.Unlock(bytes, box.Text ?? string.Empty);
-            if (result.Item1 == PdfiumDocument.LockState.Broken) return Loc.T("Prot.NotRecognized");
-            if (result.Item1 == PdfiumDocument.LockState.NeedsPassword) return Loc.T("Prot.WrongPassword");
+            if (result.State == PdfiumDocument.LockState.Broken) return Loc.T("Prot.NotRecognized");
+            if (result.State == PdfiumDocument.LockState.NeedsPassword) return Loc.T("Prot.WrongPassword");
             return null;
         };
         form.Opened += (_, _) => box.Focus();
 
-        if (await form.ShowAsync(this) && result.Item1 == PdfiumDocument.LockState.Unlocked)
+        if (await form.ShowAsync(this) && result.State == PdfiumDocument.LockState.Unlocked)
         {
             PdfDocumentView document;
             try
             {
-                document = new PdfDocumentView(path, result.Item2, null);
-                ApplyOpenedProtection(document, box.Text ?? string.Empty, result.Item2,
-                    result.Item3, result.Item4, result.Item5);
+                document = new PdfDocumentView(path, result.Plain, null);
+                ApplyOpenedProtection(document, box.Text ?? string.Empty, result.Plain,
+                    result.Permissions, result.UserPermissions, result.Revision);
                 document.SetSignatureSource(bytes, box.Text ?? string.Empty);
             }
             catch (Exception ex)

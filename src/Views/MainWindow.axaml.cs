@@ -171,11 +171,11 @@ public partial class MainWindow : Window
             PdfiumDocument.LockState state;
             byte[]? decrypted;
             uint permissions;
-            uint revision;
-            int keyLength;
+            uint userPermissions;
+            int revision;
             lock (PdfDocumentView.PdfiumGate)
             {
-                (state, decrypted, permissions, revision, keyLength) = PdfiumDocument.Unlock(bytes, null);
+                (state, decrypted, permissions, userPermissions, revision) = PdfiumDocument.Unlock(bytes, null);
             }
 
             // Encrypted and locked: ask for the password first.
@@ -188,7 +188,7 @@ public partial class MainWindow : Window
             document = new PdfDocumentView(path, decrypted ?? bytes, null);
             if (state == PdfiumDocument.LockState.Unlocked)
             {
-                ApplyOpenedProtection(document, string.Empty, decrypted, permissions, revision, keyLength);
+                ApplyOpenedProtection(document, string.Empty, decrypted, permissions, userPermissions, revision);
                 document.SetSignatureSource(bytes, null);
             }
         }
