@@ -390,7 +390,7 @@ public partial class MainWindow : Window
                 return;
             }
 
-            if (Ribbon.SelectedIndex == 0)
+            if (Ribbon.SelectedIndex == FileTabIndex)
             {
                 ShowBackstage(CurrentView is null ? FilePage.Open : FilePage.Info);
                 return;
@@ -419,7 +419,7 @@ public partial class MainWindow : Window
 
     private void CloseBackstage()
     {
-        if (Ribbon.SelectedIndex == 0)
+        if (Ribbon.SelectedIndex == FileTabIndex)
         {
             Ribbon.SelectedIndex = _ribbonBeforeFile;
         }

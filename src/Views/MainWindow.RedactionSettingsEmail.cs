@@ -406,15 +406,15 @@ public partial class MainWindow
         if (OperatingSystem.IsLinux())
         {
             var mail = await RunToolAsync("xdg-email", ["--subject", Path.GetFileNameWithoutExtension(view.FilePath), "--attach", file]);
-            ShowMessage(Loc.T(mail is { Item1: 0 } ? "Share.MailOpened" : "Share.NoMailProgram"));
+            ShowMessage(Loc.T(mail is { ExitCode: 0 } ? "Share.MailOpened" : "Share.NoMailProgram"));
         }
         else if (OperatingSystem.IsWindows())
         {
             var result = await SimpleMapi.SendAsync(file, Path.GetFileNameWithoutExtension(view.FilePath));
             ShowMessage(Loc.T(result switch
             {
-                0 => "Share.MailOpened",
-                1 => "Share.MailCancelled",
+                SimpleMapi.Success => "Share.MailOpened",
+                SimpleMapi.UserAbort => "Share.MailCancelled",
                 _ => "Share.NoMailProgram"
             }));
         }
