@@ -513,8 +513,7 @@ public partial class MainWindow : Window
         }
 
         // Taken from the document as it stands, edits included.
-        Task<byte[]> SaveForPrinting() => view.GetPrintableBytesAsync();
-        Task<byte[]> printable = SaveForPrinting();
+        Task<byte[]> printable = view.GetPrintableBytesAsync();
         var dialog = new PrintDialog(new PrintSource(view.PageCount, view.CurrentPage, view.SelectedPages, Path.GetFileName(view.FilePath), printable), FlowDirection);
         await dialog.ShowDialog(this);
 

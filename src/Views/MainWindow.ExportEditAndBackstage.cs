@@ -109,7 +109,6 @@ public partial class MainWindow : Window
 
         var suggested = Path.GetFileNameWithoutExtension(view.FilePath);
         var folder = Path.GetDirectoryName(view.FilePath);
-        var provider = StorageProvider;
         var dialog = new FilePickerSaveOptions
         {
             Title = Loc.T("Conv.ToTextTitle"),
@@ -124,7 +123,7 @@ public partial class MainWindow : Window
                 },
             ],
         };
-        var file = await provider.SaveFilePickerAsync(dialog);
+        var file = await StorageProvider.SaveFilePickerAsync(dialog);
         var path = file?.TryGetLocalPath();
         if (string.IsNullOrEmpty(path) || !OpenViews().Contains(view))
         {

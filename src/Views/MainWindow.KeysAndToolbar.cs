@@ -333,8 +333,7 @@ public partial class MainWindow : Window
     {
         if (CurrentView is not { } view) return;
 
-        var provider = StorageProvider;
-        var files = await provider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
+        var files = await StorageProvider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
         {
             Title = Loc.T("Dlg.ImportCommentsTitle"),
             AllowMultiple = false,

@@ -205,10 +205,8 @@ public partial class MainWindow : Window
             page = (int)first.Value.GetValueOrDefault(1) - 1;
             other = (int)second.Value.GetValueOrDefault(1) - 1;
         }
-        var a = page;
-        var b = other;
-        await EditPagesAsync(tab, view, pdf => PageTools.Swap(pdf, a, b),
-            Loc.F("Org.Swapped", a + 1, b + 1), Math.Min(a, b), false);
+        await EditPagesAsync(tab, view, pdf => PageTools.Swap(pdf, page, other),
+            Loc.F("Org.Swapped", page + 1, other + 1), Math.Min(page, other), false);
     }
 
     /// <summary>Stamps the pages of another document over or under the selection.</summary>

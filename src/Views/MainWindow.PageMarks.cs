@@ -184,7 +184,6 @@ public partial class MainWindow
 
     private async Task NormalizeAsync(TabItem tab, PdfDocumentView view, IReadOnlyList<int> pages)
     {
-        var view0 = view;
         var form = new FormDialog(Loc.T("Org.NormalizeTitle"), Loc.T("Cmd.Normalize"), FlowDirection, width: 440);
         var target = form.Add(Loc.T("Org.Size"), FormDialog.Choice([
             Loc.T("Org.MostCommon"), Loc.T("Org.Largest"), Loc.T("Org.Smallest"), Loc.T("Org.SameAsFirst")]));
@@ -193,30 +192,30 @@ public partial class MainWindow
         var content = form.Add(Loc.T("Org.Content"), FormDialog.Choice([
             Loc.T("Org.ScaleToFit"), Loc.T("Org.KeepContentSize")]));
         var scope = form.Add(Loc.T("Org.Pages"), Scope(pages));
-        if (!await form.ShowAsync(this) || CurrentView != view0)
+        if (!await form.ShowAsync(this) || CurrentView != view)
             return;
-        var targets = Targets(view0, pages, scope);
+        var targets = Targets(view, pages, scope);
         bool keepOrientation = turn.SelectedIndex == 0;
 
         (double W, double H) Upright((double W, double H) s) =>
             keepOrientation && s.W > s.H ? (s.H, s.W) : s;
 
-        var sizes = targets.ToDictionary(p => p, p => view0.PageSizePoints(p));
+        var sizes = targets.ToDictionary(p => p, p => view.PageSizePoints(p));
         var values = sizes.Values.Select(s => Upright(s)).ToList();
         (double W, double H) goal = target.SelectedIndex switch
         {
             1 => values.MaxBy(s => s.W * s.H),
             2 => values.MinBy(s => s.W * s.H),
-            3 => Upright(view0.PageSizePoints(0)),
+            3 => Upright(view.PageSizePoints(0)),
             _ => values.GroupBy(s => s).OrderByDescending(g => g.Count()).First().Key
         };
         // Landscape pages that were portrait sizes turn on the page.
         var changes = new Dictionary<int, (double W, double H)>();
-        foreach (var (p, s0) in sizes)
+        foreach (var (p, size) in sizes)
         {
-            (double W, double H) goalForPage = keepOrientation && s0.Item1 > s0.Item2
+            (double W, double H) goalForPage = keepOrientation && size.Width > size.Height
                 ? (goal.H, goal.W) : goal;
-            if (Math.Abs(s0.Item1 - goalForPage.W) > 1 || Math.Abs(s0.Item2 - goalForPage.H) > 1)
+            if (Math.Abs(size.Width - goalForPage.W) > 1 || Math.Abs(size.Height - goalForPage.H) > 1)
                 changes[p] = goalForPage;
         }
         if (changes.Count == 0)
@@ -225,7 +224,7 @@ public partial class MainWindow
             return;
         }
         bool scale = content.SelectedIndex == 0;
-        await EditPagesAsync(tab, view0,
+        await EditPagesAsync(tab, view,
             pdf => PageTools.Resize(pdf, changes, scale, out _),
             Loc.F("Org.Normalized", changes.Count,
                 $"{goal.W / PointsPerMm:0} × {goal.H / PointsPerMm:0} mm"), changes.Keys.Min());

@@ -98,7 +98,7 @@ public partial class MainWindow
         try
         {
             var removed = 0;
-            await EditPagesAsync(tab, view, pdf => { var b = PageTools.Sanitize(pdf, options, out removed); return b; },
+            await EditPagesAsync(tab, view, pdf => PageTools.Sanitize(pdf, options, out removed),
                 string.Empty, view.CurrentPage, false);
             ShowMessage(removed == 0 ? Loc.T("Prot.SanNothing") : Loc.F("Prot.Sanitized", removed));
         }

@@ -40,7 +40,7 @@ public partial class MainWindow
             RadioButton fromComputer = DigitalIdOption("Sig.FromComputer");
             RadioButton useFile = DigitalIdOption("Sig.FromFile");
             fromComputer.IsEnabled = stored.Count > 0;
-            ComboBox storeBox = FormDialog.Choice((IEnumerable<string>)(stored.Count <= 0 ? new[] { Loc.T("Sig.NoStoreIds") } : stored.Select(DescribeCertificate)), 0);
+            ComboBox storeBox = FormDialog.Choice(stored.Count <= 0 ? new[] { Loc.T("Sig.NoStoreIds") } : stored.Select(DescribeCertificate), 0);
             TextBox file = FormDialog.Text(_digitalIdFile ?? string.Empty, null);
             file.IsReadOnly = true;
             file.FlowDirection = FlowDirection.LeftToRight;

@@ -134,14 +134,13 @@ public partial class MainWindow : Window
 
     private async void OnOpenClick(object? sender, RoutedEventArgs e)
     {
-        var storage = StorageProvider;
         var options = new FilePickerOpenOptions
         {
             Title = Loc.T("Dlg.OpenTitle"),
             AllowMultiple = true,
             FileTypeFilter = [new FilePickerFileType(Loc.T("Pdf.File")){ Patterns = ["*.pdf"]}],
         };
-        var results = await storage.OpenFilePickerAsync(options);
+        var results = await StorageProvider.OpenFilePickerAsync(options);
         foreach (var result in results)
         {
             var path = result.TryGetLocalPath();

@@ -21,12 +21,11 @@ sealed class SplitDialog : Window
         FlowDirection = flowDirection;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
 
-        int per = 1;
         var count = new NumericUpDown
         {
             Minimum = 1,
             Maximum = System.Math.Max(1, pageCount),
-            Value = per,
+            Value = 1,
             Increment = 1,
             FormatString = "0",
             Width = 110,
