@@ -12,7 +12,8 @@ using PdfApp.Localization;
 namespace PdfApp.Views;
 
 /// <summary>
-/// The members the document commands call under the names they call them by.
+/// What the document commands share: showing a content edit, length rows, digital IDs
+/// and signing, the signature's text, and the parts of the relay commands' Bates and Find dialogs.
 /// </summary>
 public partial class MainWindow
 {
@@ -127,7 +128,7 @@ public partial class MainWindow
         previous?.Dispose();
     }
 
-    /// <summary>Signs with what the older Sign dialog chose; it picks no place on a page, so the signature is invisible.</summary>
+    /// <summary>Signs with what the Sign dialog of the relay commands chose; it picks no place on a page, so the signature is invisible.</summary>
     private async Task SignWithAsync(PdfDocumentView view, X509Certificate2 certificate, string reason, string place,
         SignatureLook look, bool frame, bool logo)
     {
@@ -252,7 +253,7 @@ public partial class MainWindow
             beside ? new Size(Math.Max(1, extent), Room.Height) : new Size(Room.Width, Math.Max(1, extent));
     }
 
-    // ---- the earlier Bates dialog --------------------------------------
+    // ---- the Bates dialog of the relay commands -----------------------
 
     /// <summary>Where the number goes, where counting starts, and whether the title page is left out.</summary>
     private static Control PageArrangement(out ComboBox position, out NumericUpDown margin, out NumericUpDown start,
@@ -294,7 +295,7 @@ public partial class MainWindow
         public Color Color => colors?.Tag is Color color ? color : Colors.Black;
     }
 
-    // ---- the earlier Find dialog ---------------------------------------
+    // ---- the Find dialog of the relay commands ------------------------
 
     /// <summary>
     /// Goes to the first match from the page being read onwards, for the kinds the Find dialog

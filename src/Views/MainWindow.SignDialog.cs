@@ -12,7 +12,7 @@ using System.Security.Cryptography.X509Certificates;
 namespace PdfApp.Views;
 
 /// <summary>
-/// Choosing the digital ID and the signing details — split out of MainWindow.
+/// Choosing the digital ID and the signing details.
 /// </summary>
 public partial class MainWindow
 {
