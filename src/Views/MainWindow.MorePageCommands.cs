@@ -263,7 +263,7 @@ public partial class MainWindow : Window
         if (!shown) return;
         var targets = scope.SelectedIndex switch
         {
-            0 => (IReadOnlyList<int>)new[] { page },
+            0 => new[] { page },
             1 => pages,
             _ => Enumerable.Range(0, view.PageCount).ToList()
         };
