@@ -125,14 +125,14 @@ public partial class MainWindow
     {
         // Points are 1/72 inch by definition.
         var (width, height) = (info.PageWidth / 72 * 25.4, info.PageHeight / 72 * 25.4);
-        var (short_, long_) = (Math.Min(width, height), Math.Max(width, height));
+        var (shorter, longer) = (Math.Min(width, height), Math.Max(width, height));
         string? name = null;
         foreach (var (n, w, h) in new[]
         {
             ("A3", 297d, 420d), ("A4", 210d, 297d), ("A5", 148d, 210d),
             ("Letter", 215.9, 279.4), ("Legal", 215.9, 355.6), ("Tabloid", 279.4, 431.8),
         })
-            if (Math.Abs(short_ - w) < 2 && Math.Abs(long_ - h) < 2) name = n;
+            if (Math.Abs(shorter - w) < 2 && Math.Abs(longer - h) < 2) name = n;
         string text = string.Create(System.Globalization.CultureInfo.InvariantCulture,
             $"{width:0} × {height:0} mm  ({info.PageWidth / 72:0.##} × {info.PageHeight / 72:0.##} in)");
         if (name is not null) text += "  " + name;

@@ -109,7 +109,7 @@ public partial class MainWindow : Window
 
         var suggested = Path.GetFileNameWithoutExtension(view.FilePath);
         var folder = Path.GetDirectoryName(view.FilePath);
-        var dialog = new FilePickerSaveOptions
+        var options = new FilePickerSaveOptions
         {
             Title = Loc.T("Conv.ToTextTitle"),
             SuggestedFileName = suggested + ".txt",
@@ -123,7 +123,7 @@ public partial class MainWindow : Window
                 },
             ],
         };
-        var file = await StorageProvider.SaveFilePickerAsync(dialog);
+        var file = await StorageProvider.SaveFilePickerAsync(options);
         var path = file?.TryGetLocalPath();
         if (string.IsNullOrEmpty(path) || !OpenViews().Contains(view))
         {

@@ -103,10 +103,10 @@ public partial class MainWindow : Window
 
     internal static Button ActionButton(string key, Action action)
     {
-        var confirm = FormDialog.DialogButton(Loc.T(key));
-        confirm.MinWidth = 0.0;
-        confirm.Click += delegate { action(); };
-        return confirm;
+        var button = FormDialog.DialogButton(Loc.T(key));
+        button.MinWidth = 0.0;
+        button.Click += delegate { action(); };
+        return button;
     }
 
     private static void AddGridRow(Control left, Control? right, ref RowLayout layout)

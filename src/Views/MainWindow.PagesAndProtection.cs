@@ -279,7 +279,7 @@ public partial class MainWindow
     {
         // Starts next to the original.
         string? folder = System.IO.Path.GetDirectoryName(view.FilePath);
-        var dialog = new FilePickerSaveOptions
+        var options = new FilePickerSaveOptions
         {
             Title = title,
             SuggestedFileName = suggestedName,
@@ -288,7 +288,7 @@ public partial class MainWindow
                 : await StorageProvider.TryGetFolderFromPathAsync(folder),
             FileTypeChoices = [new FilePickerFileType(Loc.T("Pdf.File")) { Patterns = ["*.pdf"] }],
         };
-        var picked = await StorageProvider.SaveFilePickerAsync(dialog);
+        var picked = await StorageProvider.SaveFilePickerAsync(options);
         string? path = picked?.TryGetLocalPath();
         if (string.IsNullOrEmpty(path))
             return null;

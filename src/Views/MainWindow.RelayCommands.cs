@@ -136,10 +136,10 @@ public partial class MainWindow : Window
                                                return (w, h);
                                            }
 
-                                           var ts = Math.Min(w, h);
-                                           var bs = Math.Max(w, h);
+                                           var shorter = Math.Min(w, h);
+                                           var longer = Math.Max(w, h);
 
-                                           return landscape ? (bs, ts) : (ts, bs);
+                                           return landscape ? (longer, shorter) : (shorter, longer);
                                        });
 
         await EditPagesAsync(tab, view, pdf =>

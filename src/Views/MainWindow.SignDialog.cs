@@ -349,10 +349,10 @@ public partial class MainWindow
                 _signLogo = logoBox.IsChecked == true;
             }
 
-            SignChoice accepted2 = new(chosen, (reason.Text ?? string.Empty).Trim(), (place.Text ?? string.Empty).Trim(), (contact.Text ?? string.Empty).Trim(), _signLook, _signFrame,
+            SignChoice choice = new(chosen, (reason.Text ?? string.Empty).Trim(), (place.Text ?? string.Empty).Trim(), (contact.Text ?? string.Empty).Trim(), _signLook, _signFrame,
                 _signLogo);
             chosen = null;
-            return accepted2;
+            return choice;
         }
         finally
         {
