@@ -18,7 +18,7 @@ namespace PdfApp.Views;
 
 public partial class MainWindow : Window
 {
-    // ------------------------- tab content tools ---------------------------
+    // ---- find and mark for redaction, reduce the size, open with a password ----
     private async void SearchReplaceAuto_Click(object? sender, RoutedEventArgs e)
     {
         var view = CurrentView;
