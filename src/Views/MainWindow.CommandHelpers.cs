@@ -51,7 +51,7 @@ public partial class MainWindow
     }
 
     /// <summary>A length with its unit, as one row of the dialog.</summary>
-    private static (NumericUpDown, ComboBox) Measure(FormDialog dialog, string label, double value, double max,
+    private static (NumericUpDown, ComboBox) LengthRow(FormDialog dialog, string label, double value, double max,
         string unit, IReadOnlyList<string> units)
     {
         var layout = new FormLayout { units = units.ToList() };

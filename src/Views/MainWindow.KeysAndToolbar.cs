@@ -315,9 +315,9 @@ public partial class MainWindow : Window
         var dialog = new FormDialog(Loc.T("Scale.Title"), Loc.T(nameof(Loc.Set)),
             FlowDirection, width: 400);
         dialog.AddNote(Loc.T("Scale.Note"));
-        var (pageValue, pageUnit) = Measure(dialog, Loc.T("Scale.OnPage"),
+        var (pageValue, pageUnit) = LengthRow(dialog, Loc.T("Scale.OnPage"),
             current.PageValue, 1e6, current.PageUnit, units);
-        var (realValue, realUnit) = Measure(dialog, Loc.T("Scale.InReality"),
+        var (realValue, realUnit) = LengthRow(dialog, Loc.T("Scale.InReality"),
             current.RealValue, 1e9, current.RealUnit, units);
         if (!await dialog.ShowAsync(this) || CurrentView != view) return;
 
