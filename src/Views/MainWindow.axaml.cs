@@ -134,14 +134,13 @@ public partial class MainWindow : Window
 
     private async void OnOpenClick(object? sender, RoutedEventArgs e)
     {
-        var storage = StorageProvider;
         var options = new FilePickerOpenOptions
         {
             Title = Loc.T("Dlg.OpenTitle"),
             AllowMultiple = true,
             FileTypeFilter = [new FilePickerFileType(Loc.T("Pdf.File")){ Patterns = ["*.pdf"]}],
         };
-        var results = await storage.OpenFilePickerAsync(options);
+        var results = await StorageProvider.OpenFilePickerAsync(options);
         foreach (var result in results)
         {
             var path = result.TryGetLocalPath();
@@ -171,11 +170,11 @@ public partial class MainWindow : Window
             PdfiumDocument.LockState state;
             byte[]? decrypted;
             uint permissions;
-            uint revision;
-            int keyLength;
+            uint userPermissions;
+            int revision;
             lock (PdfDocumentView.PdfiumGate)
             {
-                (state, decrypted, permissions, revision, keyLength) = PdfiumDocument.Unlock(bytes, null);
+                (state, decrypted, permissions, userPermissions, revision) = PdfiumDocument.Unlock(bytes, null);
             }
 
             // Encrypted and locked: ask for the password first.
@@ -188,7 +187,7 @@ public partial class MainWindow : Window
             document = new PdfDocumentView(path, decrypted ?? bytes, null);
             if (state == PdfiumDocument.LockState.Unlocked)
             {
-                ApplyOpenedProtection(document, string.Empty, decrypted, permissions, revision, keyLength);
+                ApplyOpenedProtection(document, string.Empty, decrypted, permissions, userPermissions, revision);
                 document.SetSignatureSource(bytes, null);
             }
         }

@@ -205,10 +205,8 @@ public partial class MainWindow : Window
             page = (int)first.Value.GetValueOrDefault(1) - 1;
             other = (int)second.Value.GetValueOrDefault(1) - 1;
         }
-        var a = page;
-        var b = other;
-        await EditPagesAsync(tab, view, pdf => PageTools.Swap(pdf, a, b),
-            Loc.F("Org.Swapped", a + 1, b + 1), Math.Min(a, b), false);
+        await EditPagesAsync(tab, view, pdf => PageTools.Swap(pdf, page, other),
+            Loc.F("Org.Swapped", page + 1, other + 1), Math.Min(page, other), false);
     }
 
     /// <summary>Stamps the pages of another document over or under the selection.</summary>
@@ -265,7 +263,7 @@ public partial class MainWindow : Window
         if (!shown) return;
         var targets = scope.SelectedIndex switch
         {
-            0 => (IReadOnlyList<int>)new[] { page },
+            0 => new[] { page },
             1 => pages,
             _ => Enumerable.Range(0, view.PageCount).ToList()
         };
@@ -332,10 +330,10 @@ public partial class MainWindow : Window
         var scope = dialog.Add<ComboBox>(Loc.T("Org.Pages"), Scope(pages));
         if (!await dialog.ShowAsync(this)) return;
         var targets = Targets(view, pages, scope);
-        var l = AMeasure(left);
-        var t = AMeasure(top);
-        var r = AMeasure(right);
-        var b = AMeasure(bottom);
+        var l = PointsFromMm(left);
+        var t = PointsFromMm(top);
+        var r = PointsFromMm(right);
+        var b = PointsFromMm(bottom);
         await EditPagesAsync(tab, view,
             pdf => PageTools.AddMargins(pdf, targets, l, t, r, b),
             Loc.F("Org.MarginsAdded", targets.Count), targets[0], false);

@@ -109,8 +109,7 @@ public partial class MainWindow : Window
 
         var suggested = Path.GetFileNameWithoutExtension(view.FilePath);
         var folder = Path.GetDirectoryName(view.FilePath);
-        var provider = StorageProvider;
-        var dialog = new FilePickerSaveOptions
+        var options = new FilePickerSaveOptions
         {
             Title = Loc.T("Conv.ToTextTitle"),
             SuggestedFileName = suggested + ".txt",
@@ -124,7 +123,7 @@ public partial class MainWindow : Window
                 },
             ],
         };
-        var file = await provider.SaveFilePickerAsync(dialog);
+        var file = await StorageProvider.SaveFilePickerAsync(options);
         var path = file?.TryGetLocalPath();
         if (string.IsNullOrEmpty(path) || !OpenViews().Contains(view))
         {
@@ -390,7 +389,7 @@ public partial class MainWindow : Window
                 return;
             }
 
-            if (Ribbon.SelectedIndex == 0)
+            if (Ribbon.SelectedIndex == FileTabIndex)
             {
                 ShowBackstage(CurrentView is null ? FilePage.Open : FilePage.Info);
                 return;
@@ -419,7 +418,7 @@ public partial class MainWindow : Window
 
     private void CloseBackstage()
     {
-        if (Ribbon.SelectedIndex == 0)
+        if (Ribbon.SelectedIndex == FileTabIndex)
         {
             Ribbon.SelectedIndex = _ribbonBeforeFile;
         }

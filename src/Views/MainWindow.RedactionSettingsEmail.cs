@@ -98,7 +98,7 @@ public partial class MainWindow
         try
         {
             var removed = 0;
-            await EditPagesAsync(tab, view, pdf => { var b = PageTools.Sanitize(pdf, options, out removed); return b; },
+            await EditPagesAsync(tab, view, pdf => PageTools.Sanitize(pdf, options, out removed),
                 string.Empty, view.CurrentPage, false);
             ShowMessage(removed == 0 ? Loc.T("Prot.SanNothing") : Loc.F("Prot.Sanitized", removed));
         }
@@ -406,15 +406,15 @@ public partial class MainWindow
         if (OperatingSystem.IsLinux())
         {
             var mail = await RunToolAsync("xdg-email", ["--subject", Path.GetFileNameWithoutExtension(view.FilePath), "--attach", file]);
-            ShowMessage(Loc.T(mail is { Item1: 0 } ? "Share.MailOpened" : "Share.NoMailProgram"));
+            ShowMessage(Loc.T(mail is { ExitCode: 0 } ? "Share.MailOpened" : "Share.NoMailProgram"));
         }
         else if (OperatingSystem.IsWindows())
         {
             var result = await SimpleMapi.SendAsync(file, Path.GetFileNameWithoutExtension(view.FilePath));
             ShowMessage(Loc.T(result switch
             {
-                0 => "Share.MailOpened",
-                1 => "Share.MailCancelled",
+                SimpleMapi.Success => "Share.MailOpened",
+                SimpleMapi.UserAbort => "Share.MailCancelled",
                 _ => "Share.NoMailProgram"
             }));
         }

@@ -12,7 +12,8 @@ using PdfApp.Localization;
 namespace PdfApp.Views;
 
 /// <summary>
-/// The members the document commands call under the names they call them by.
+/// What the document commands share: showing a content edit, length rows, digital IDs
+/// and signing, the signature's text, and the parts of the relay commands' Bates and Find dialogs.
 /// </summary>
 public partial class MainWindow
 {
@@ -50,11 +51,11 @@ public partial class MainWindow
     }
 
     /// <summary>A length with its unit, as one row of the dialog.</summary>
-    private static (NumericUpDown, ComboBox) Measure(FormDialog dialog, string label, double value, double max,
+    private static (NumericUpDown, ComboBox) LengthRow(FormDialog dialog, string label, double value, double max,
         string unit, IReadOnlyList<string> units)
     {
         var layout = new FormLayout { units = units.ToList() };
-        return ALengthRow(dialog, label, value, max, unit, ref layout);
+        return LengthRow(dialog, label, value, max, unit, ref layout);
     }
 
     // ---- digital IDs and signing -------------------------------------
@@ -127,7 +128,7 @@ public partial class MainWindow
         previous?.Dispose();
     }
 
-    /// <summary>Signs with what the older Sign dialog chose; it picks no place on a page, so the signature is invisible.</summary>
+    /// <summary>Signs with what the Sign dialog of the relay commands chose; it picks no place on a page, so the signature is invisible.</summary>
     private async Task SignWithAsync(PdfDocumentView view, X509Certificate2 certificate, string reason, string place,
         SignatureLook look, bool frame, bool logo)
     {
@@ -235,10 +236,10 @@ public partial class MainWindow
                 },
                 size = size,
             };
-            AAdd(Loc.F("Sig.ApSignedByName", Name), 1, Teal, FontWeight.SemiBold, ref lines);
+            AddLine(Loc.F("Sig.ApSignedByName", Name), 1, Teal, FontWeight.SemiBold, ref lines);
             foreach (var fact in Facts)
             {
-                AAdd(fact, 1, Ink, FontWeight.Normal, ref lines);
+                AddLine(fact, 1, Ink, FontWeight.Normal, ref lines);
             }
 
             return lines.lines;
@@ -252,7 +253,7 @@ public partial class MainWindow
             beside ? new Size(Math.Max(1, extent), Room.Height) : new Size(Room.Width, Math.Max(1, extent));
     }
 
-    // ---- the earlier Bates dialog --------------------------------------
+    // ---- the Bates dialog of the relay commands -----------------------
 
     /// <summary>Where the number goes, where counting starts, and whether the title page is left out.</summary>
     private static Control PageArrangement(out ComboBox position, out NumericUpDown margin, out NumericUpDown start,
@@ -262,11 +263,11 @@ public partial class MainWindow
         margin = FormDialog.Number(8, 0, 100, 1, "0.#");
         start = FormDialog.Number(1, 0, 999_999_999, 1, "0");
         skipTitle = new CheckBox { Content = Loc.T("Mark.SkipTitle"), FontSize = 12 };
-        var grid = ATwoColumn();
-        ARow(grid, ALabel("Org.Position"), position);
-        ARow(grid, ALabel("Org.MarginMm"), margin);
-        ARow(grid, ALabel("Org.StartNumber"), start);
-        ARow(grid, null, skipTitle, true);
+        var grid = TwoColumnGrid();
+        AddGridRow(grid, FieldLabel("Org.Position"), position);
+        AddGridRow(grid, FieldLabel("Org.MarginMm"), margin);
+        AddGridRow(grid, FieldLabel("Org.StartNumber"), start);
+        AddGridRow(grid, null, skipTitle, true);
         return grid;
     }
 
@@ -294,7 +295,7 @@ public partial class MainWindow
         public Color Color => colors?.Tag is Color color ? color : Colors.Black;
     }
 
-    // ---- the earlier Find dialog ---------------------------------------
+    // ---- the Find dialog of the relay commands ------------------------
 
     /// <summary>
     /// Goes to the first match from the page being read onwards, for the kinds the Find dialog
