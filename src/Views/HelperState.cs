@@ -2,18 +2,18 @@ using Avalonia.Controls;
 
 namespace PdfApp.Views;
 
-// The state that the lifted helper methods take by ref.
+// The state that some helper methods take by ref.
 
-internal struct FormLayout { public List<string> units; }
+internal struct LengthUnits { public List<string> Units; }
 
-internal struct RowLayout { public Grid grid; }
+internal struct RowLayout { public Grid Grid; }
 
-internal struct PaneLineTarget { public Panel lines; }
+internal struct PaneLineTarget { public Panel Lines; }
 
-internal struct DictionaryLists { public HashSet<string> seen; public List<(string Name, string Path)> found; }
+internal struct DictionaryLists { public HashSet<string> Seen; public List<(string Name, string Path)> Found; }
 
-internal struct BookmarkSlotSearch { public Bookmark bookmark; }
+internal struct BookmarkSlotSearch { public Bookmark Target; }
 
-internal struct BookmarkItemSearch { public Bookmark bookmark; }
+internal struct BookmarkItemSearch { public Bookmark Target; }
 
-internal struct ASignLine { public Panel lines; public double size; }
+internal struct SignatureLines { public Panel Lines; public double FontSize; }

@@ -53,7 +53,7 @@ public partial class MainWindow
     private static (NumericUpDown, ComboBox) Measure(FormDialog dialog, string label, double value, double max,
         string unit, IReadOnlyList<string> units)
     {
-        var layout = new FormLayout { units = units.ToList() };
+        var layout = new LengthUnits { Units = units.ToList() };
         return ALengthRow(dialog, label, value, max, unit, ref layout);
     }
 
@@ -226,14 +226,14 @@ public partial class MainWindow
         /// <summary>"Digitally signed by" the signer, then the date, reason and place, a line each.</summary>
         public Func<double, Control> DetailsText(bool alone) => size =>
         {
-            var lines = new ASignLine
+            var lines = new SignatureLines
             {
-                lines = new StackPanel
+                Lines = new StackPanel
                 {
                     VerticalAlignment = VerticalAlignment.Center,
                     HorizontalAlignment = alone ? HorizontalAlignment.Center : HorizontalAlignment.Stretch,
                 },
-                size = size,
+                FontSize = size,
             };
             AAdd(Loc.F("Sig.ApSignedByName", Name), 1, Teal, FontWeight.SemiBold, ref lines);
             foreach (var fact in Facts)
@@ -241,7 +241,7 @@ public partial class MainWindow
                 AAdd(fact, 1, Ink, FontWeight.Normal, ref lines);
             }
 
-            return lines.lines;
+            return lines.Lines;
         };
 
         /// <summary>The largest size at which the details fit the space.</summary>

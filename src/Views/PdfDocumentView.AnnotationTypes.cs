@@ -32,7 +32,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
     private void OnLensScrollChanged(object? a, ScrollChangedEventArgs b) => HideLens();
     private void OnPinchEnded(object? a, PinchEndedEventArgs b) => _pinchZoom = 0;
 
-    private static void AddPaneLine(string glyph, string text, IBrush? brush, ref PaneLineTarget a)
+    private static void AddPaneLine(string glyph, string text, IBrush? brush, ref PaneLineTarget target)
     {
         Avalonia.Controls.Shapes.Path icon = new()
         {
@@ -63,7 +63,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         DockPanel.SetDock(icon, Dock.Left);
         row.Children.Add(icon);
         row.Children.Add(label);
-        a.lines.Children.Add(row);
+        target.Lines.Children.Add(row);
     }
 
     internal static IEnumerable<(AnnotationTool Key, string Text)> ParseToolTexts(string? text) =>
@@ -82,16 +82,16 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         return item;
     }
 
-    private static TreeViewItem? FindBookmarkItem(ItemCollection items, ref BookmarkItemSearch a)
+    private static TreeViewItem? FindBookmarkItem(ItemCollection items, ref BookmarkItemSearch search)
     {
         foreach (TreeViewItem child in items.OfType<TreeViewItem>())
         {
-            if (ReferenceEquals(child.Tag, a.bookmark))
+            if (ReferenceEquals(child.Tag, search.Target))
             {
                 return child;
             }
 
-            var nested = FindBookmarkItem(child.Items, ref a);
+            var nested = FindBookmarkItem(child.Items, ref search);
             if (nested is not null)
             {
                 return nested;
@@ -100,15 +100,15 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         return null;
     }
 
-    private static (List<Bookmark> List, int Index, Bookmark? Parent)? FindBookmarkSlot(List<Bookmark> list, Bookmark? parent, ref BookmarkSlotSearch a)
+    private static (List<Bookmark> List, int Index, Bookmark? Parent)? FindBookmarkSlot(List<Bookmark> list, Bookmark? parent, ref BookmarkSlotSearch search)
     {
         for (int i = 0; i < list.Count; i++)
         {
-            if (ReferenceEquals(list[i], a.bookmark))
+            if (ReferenceEquals(list[i], search.Target))
             {
                 return (list, i, parent);
             }
-            var found = FindBookmarkSlot(list[i].Children, list[i], ref a);
+            var found = FindBookmarkSlot(list[i].Children, list[i], ref search);
             if (found is not null)
             {
                 return found;

@@ -120,14 +120,14 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
     /// <summary>The tree's item for a bookmark.</summary>
     private TreeViewItem? ItemFor(Bookmark bookmark)
     {
-        BookmarkItemSearch search = new() { bookmark = bookmark };
+        BookmarkItemSearch search = new() { Target = bookmark };
         return FindBookmarkItem(_bookmarkTree.Items, ref search);
     }
 
     /// <summary>Where a bookmark lives: its parent's list (or the document's) and its index there.</summary>
     private (List<Bookmark> list, int index, Bookmark? parent) Locate(Bookmark bookmark)
     {
-        BookmarkSlotSearch search = new() { bookmark = bookmark };
+        BookmarkSlotSearch search = new() { Target = bookmark };
         return FindBookmarkSlot(_bookmarks, null, ref search) ?? (_bookmarks, -1, null);
     }
 

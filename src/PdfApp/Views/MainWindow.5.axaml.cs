@@ -72,9 +72,9 @@ public partial class MainWindow : Window
         FindBox.SelectAll();
     }
 
-    private static int ASelectByValue(string unit, ref FormLayout a)
+    private static int ASelectByValue(string unit, ref LengthUnits a)
     {
-        return Math.Max(0, a.units.IndexOf(unit));
+        return Math.Max(0, a.Units.IndexOf(unit));
     }
 
     private static (NumericUpDown, ComboBox) ALengthRow(
@@ -83,11 +83,11 @@ public partial class MainWindow : Window
         double value,
         double maximum,
         string unit,
-        ref FormLayout a
+        ref LengthUnits a
     )
     {
         var box = FormDialog.Number(value, 0.001, maximum, 1, "0.###");
-        ComboBox choice = FormDialog.Choice(a.units, ASelectByValue(unit, ref a));
+        ComboBox choice = FormDialog.Choice(a.Units, ASelectByValue(unit, ref a));
         choice.Width = 90;
         choice.HorizontalAlignment = HorizontalAlignment.Left;
         StackPanel panel = new()
@@ -111,10 +111,10 @@ public partial class MainWindow : Window
 
     private static void ARow(Control left, Control? right, ref RowLayout a)
     {
-        int row = a.grid.RowDefinitions.Count;
-        a.grid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+        int row = a.Grid.RowDefinitions.Count;
+        a.Grid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
         Grid.SetRow(left, row);
-        a.grid.Children.Add(left);
+        a.Grid.Children.Add(left);
         if (right == null)
         {
             Grid.SetColumnSpan(left, 2);
@@ -122,7 +122,7 @@ public partial class MainWindow : Window
         }
         Grid.SetRow(right, row);
         Grid.SetColumn(right, 1);
-        a.grid.Children.Add(right);
+        a.Grid.Children.Add(right);
     }
 
     internal static double AMeasure(NumericUpDown box)
@@ -138,8 +138,8 @@ public partial class MainWindow : Window
 
     private static void AAdd(string name, string path, ref DictionaryLists a)
     {
-        if (!string.IsNullOrWhiteSpace(path) && Directory.Exists(path) && a.seen.Add(Path.GetFullPath(path)))
-            a.found.Add((name, path));
+        if (!string.IsNullOrWhiteSpace(path) && Directory.Exists(path) && a.Seen.Add(Path.GetFullPath(path)))
+            a.Found.Add((name, path));
     }
 
     internal static TextBlock ALabel(string key, double indent = 0.0)
@@ -232,14 +232,14 @@ public partial class MainWindow : Window
         double factor,
         IBrush? brush,
         FontWeight weight,
-        ref ASignLine a
+        ref SignatureLines a
     )
     {
-        a.lines.Children.Add(
+        a.Lines.Children.Add(
             new TextBlock
             {
                 Text = text,
-                FontSize = a.size * factor,
+                FontSize = a.FontSize * factor,
                 Foreground = brush,
                 FontWeight = weight,
                 TextWrapping = TextWrapping.Wrap,
