@@ -26,11 +26,11 @@ namespace PdfApp.Views;
 
 public sealed partial class PdfDocumentView : UserControl, IDisposable
 {
-    private void OnThumbnailCaptureLost(object? a, PointerCaptureLostEventArgs b) => EndThumbnailDrag();
-    private void OnPanCaptureLost(object? a, PointerCaptureLostEventArgs b) => _panning = false;
-    private void OnLensPointerExited(object? a, PointerEventArgs b) => HideLens();
-    private void OnLensScrollChanged(object? a, ScrollChangedEventArgs b) => HideLens();
-    private void OnPinchEnded(object? a, PinchEndedEventArgs b) => _pinchZoom = 0;
+    private void OnThumbnailCaptureLost(object? sender, PointerCaptureLostEventArgs e) => EndThumbnailDrag();
+    private void OnPanCaptureLost(object? sender, PointerCaptureLostEventArgs e) => _panning = false;
+    private void OnLensPointerExited(object? sender, PointerEventArgs e) => HideLens();
+    private void OnLensScrollChanged(object? sender, ScrollChangedEventArgs e) => HideLens();
+    private void OnPinchEnded(object? sender, PinchEndedEventArgs e) => _pinchZoom = 0;
 
     private static void AddPaneLine(string glyph, string text, IBrush? brush, ref PaneLineTarget target)
     {
