@@ -302,7 +302,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         using var locked = writable.Lock();
         var width = locked.Size.Width;
         var height = locked.Size.Height;
-        var bgra = locked.Format == PixelFormat.Rgba8888;
+        var rgba = locked.Format == PixelFormat.Rgba8888;
         var premultiplied = writable.AlphaFormat == AlphaFormat.Premul;
         var bytes = new byte[width * height * 3];
         var alpha = new byte[width * height];
@@ -317,8 +317,8 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
                 int second = row[x * 4 + 1];
                 int third = row[x * 4 + 2];
                 int a = row[x * 4 + 3];
-                var red = bgra ? first : third;
-                var blue = bgra ? third : first;
+                var red = rgba ? first : third;
+                var blue = rgba ? third : first;
                 // Straight alpha throughout: every consumer composites alpha
                 // the formula way, so scaling it again would double-darken.
                 if (premultiplied && a is > 0 and < 0xFF)
@@ -397,13 +397,13 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         {
             return new Rectangle { Fill = Translucent(color, 110) };
         }
-        var canvas = new Panel { Background = Brushes.Transparent };
+        var holder = new Panel { Background = Brushes.Transparent };
         Shape marked = kind == MarkupKind.Squiggly
             ? new AvaloniaPath { Stroke = Solid(color), StrokeJoin = PenLineJoin.Round }
             : new Rectangle { Fill = Solid(color) };
         marked.VerticalAlignment = VerticalAlignment.Top;
-        canvas.Children.Add(marked);
-        return canvas;
+        holder.Children.Add(marked);
+        return holder;
     }
 
     /// <summary>Smallest rectangle holding the points.</summary>

@@ -61,9 +61,9 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
     {
         foreach (var state in _fieldStates.Values.Where(s => s.InFile))
         {
-            bool plainNotWiden = state.Controls.Any(c => !c.HasAppearance)
+            bool needsAppearance = state.Controls.Any(c => !c.HasAppearance)
                 && state.Value.Any(v => v.Length > 0 && v != "Off");
-            if (!state.Changed && !plainNotWiden) continue;
+            if (!state.Changed && !needsAppearance) continue;
             var pictures = state.Controls.Select(c =>
                 state.Field.Kind is FieldKind.Text or FieldKind.ComboBox or FieldKind.ListBox
                 && c.Widget != null

@@ -47,7 +47,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
             var area = mark.Area.Intersect(new Avalonia.Rect(0, 0, width, height));
             if (area.Width > 0 && area.Height > 0)
             {
-                (areas.TryGetValue(page, out var priv) ? priv : areas[page] = new()).Add(
+                (areas.TryGetValue(page, out var list) ? list : areas[page] = new()).Add(
                     new Avalonia.Rect(area.X / width, area.Y / height, area.Width / width, area.Height / height));
             }
         }

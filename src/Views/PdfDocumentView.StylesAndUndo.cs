@@ -244,7 +244,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
     {
         FinishShape();
         List<PageAnnotation> added = [];
-        int added_count = 0;
+        int addedCount = 0;
         _collecting = added;
         try
         {
@@ -252,7 +252,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
             {
                 if (comment.Page < 0 || comment.Page >= PageCount) continue;
                 AddImportedComment(comment);
-                added_count++;
+                addedCount++;
             }
         }
         finally { _collecting = null; }
@@ -262,7 +262,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
             _undo.Add(new UndoStep(added, Added: true));
             MarkChanged();
         }
-        return added_count;
+        return addedCount;
     }
 
     private void AddImportedComment(ImportedComment comment)

@@ -245,11 +245,11 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
     }
 
     /// <summary>Stretches the glyph over its close neighbors on the same line.</summary>
-    private static Rect LineBand(TextPage text, int index, bool down)
+    private static Rect LineBand(TextPage text, int index, bool vertical)
     {
         var glyph = text.Boxes[index];
-        double start = down ? glyph.Left : glyph.Top;
-        double end = down ? glyph.Right : glyph.Bottom;
+        double start = vertical ? glyph.Left : glyph.Top;
+        double end = vertical ? glyph.Right : glyph.Bottom;
         double size = Math.Max(glyph.Width, glyph.Height);
         for (int i = Math.Max(0, index - 2); i <= Math.Min(text.Boxes.Length - 1, index + 2); i++)
         {
@@ -262,10 +262,10 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
             {
                 continue;
             }
-            start = Math.Min(start, down ? other.Left : other.Top);
-            end = Math.Max(end, down ? other.Right : other.Bottom);
+            start = Math.Min(start, vertical ? other.Left : other.Top);
+            end = Math.Max(end, vertical ? other.Right : other.Bottom);
         }
-        return down
+        return vertical
             ? new Rect(start, glyph.Top, end - start, glyph.Height)
             : new Rect(glyph.Left, start, glyph.Width, end - start);
     }
@@ -568,10 +568,10 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         }
         int page = _textPage;
         var line = _textLines[0];
-        double fraction = (line.X + line.Width / 2) / _widthPoints[page];
-        double listFraction = (line.Y + line.Height / 2) / _heightPoints[page];
+        double xFraction = (line.X + line.Width / 2) / _widthPoints[page];
+        double yFraction = (line.Y + line.Height / 2) / _heightPoints[page];
         if (Paged && _rowOf[page] != _shownRow) ShowRow(_rowOf[page]);
-        double target = TopOfPage(page) + ScreenOffsetY(page, fraction, listFraction) - _scroll.Viewport.Height / 3;
+        double target = TopOfPage(page) + ScreenOffsetY(page, xFraction, yFraction) - _scroll.Viewport.Height / 3;
         _scroll.Offset = new Vector(_scroll.Offset.X, Math.Max(0, target));
         UpdateVisiblePages();
     }

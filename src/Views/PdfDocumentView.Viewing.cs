@@ -96,11 +96,11 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
     private (double Width, double Height, double Gap) FitSizePoints(int row)
     {
         var natural = RowSizePoints(row);
-        var picture = _rows.Max(r => r.Length);
-        if (_rows[row].Length >= picture) return natural;
+        var mostPages = _rows.Max(r => r.Length);
+        if (_rows[row].Length >= mostPages) return natural;
         for (var d = 1; d < _rows.Length; d++)
             foreach (var r in new[] { row + d, row - d })
-                if (r >= 0 && r < _rows.Length && _rows[r].Length >= picture)
+                if (r >= 0 && r < _rows.Length && _rows[r].Length >= mostPages)
                 {
                     var other = RowSizePoints(r);
                     return (Math.Max(natural.Width + natural.Gap, other.Width + other.Gap) - other.Gap,
