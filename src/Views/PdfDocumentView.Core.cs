@@ -607,7 +607,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
     }
 
     /// <summary>Takes away links that were never given a target, without an undo step.</summary>
-    void RemoveLink(List<LinkAnnotation> links)
+    void RemoveLinks(List<LinkAnnotation> links)
     {
         foreach (var link in links) Remove(link);
     }

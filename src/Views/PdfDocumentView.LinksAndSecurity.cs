@@ -146,7 +146,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         {
             // A new link whose target was never confirmed is removed again.
             if (isNew && !accepted && !_disposed)
-                RemoveLink(members);
+                RemoveLinks(members);
         };
         flyout.ShowAt(link.Visual);
     }
@@ -361,7 +361,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
     public (double Width, double Height) PageSizePoints(int page)
     {
         // Measured once for every page of the file and kept.
-        if (_shownSizes is null)
+        if (_pageSizes is null)
         {
             var sizes = new (double, double)[PageCount];
             lock (PdfiumGate)
@@ -369,9 +369,9 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
                 for (int i = 0; i < PageCount; i++)
                     using (var reader = doc.GetPageReader(i))
                         sizes[i] = (reader.GetPageWidth(), reader.GetPageHeight());
-            _shownSizes = sizes;
+            _pageSizes = sizes;
         }
-        return _shownSizes[page];
+        return _pageSizes[page];
     }
 
     /// <summary>The pages whose content repeats an earlier page (same size, same pixels) — for de-duplication.</summary>

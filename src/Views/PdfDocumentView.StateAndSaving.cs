@@ -153,7 +153,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
     IReadOnlyList<int>? _selectionAtPress;
     ListBoxItem? _dropMark;
     int _dropTarget;
-    (double, double)[]? _shownSizes;
+    (double, double)[]? _pageSizes;
     bool _redactingText;
 
     const double SidePaneWidth = 250;
