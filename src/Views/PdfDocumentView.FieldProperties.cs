@@ -134,13 +134,13 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         if (fontSize != null)
             spec.FontSize = (double)fontSize.Value.GetValueOrDefault();
 
-        spec.Flags = SetFlag(spec.Flags, 4096, multiline?.IsChecked);
-        spec.Flags = SetFlag(spec.Flags, 262144, editable?.IsChecked);
-        spec.Flags = SetFlag(spec.Flags, 2097152, multiSelect?.IsChecked);
-        spec.Flags = SetFlag(spec.Flags, 2, required?.IsChecked);
-        spec.Flags = SetFlag(spec.Flags, 1, readOnly?.IsChecked);
+        spec.Flags = SetFlag(spec.Flags, FormField.MultilineFlag, multiline?.IsChecked);
+        spec.Flags = SetFlag(spec.Flags, FormField.EditFlag, editable?.IsChecked);
+        spec.Flags = SetFlag(spec.Flags, FormField.MultiSelectFlag, multiSelect?.IsChecked);
+        spec.Flags = SetFlag(spec.Flags, FormField.RequiredFlag, required?.IsChecked);
+        spec.Flags = SetFlag(spec.Flags, FormField.ReadOnlyFlag, readOnly?.IsChecked);
         if (kind == FieldKind.ComboBox)
-            spec.Flags |= 131072;
+            spec.Flags |= FormField.ComboFlag;
 
         field.Area = new Rect(field.Area.Position,
             new Size((double)width.Value.GetValueOrDefault(20m), (double)height.Value.GetValueOrDefault(20m)));
