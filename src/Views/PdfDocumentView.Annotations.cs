@@ -28,7 +28,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         }, style ?? (framed ? AnnotationTool.TextBox : AnnotationTool.Typewriter));
         var box = new TextBox
         {
-            FontSize = 12, AcceptsReturn = true, MinWidth = 60, MinHeight = 0,
+            FontSize = TextSize, AcceptsReturn = true, MinWidth = 60, MinHeight = 0,
             Padding = new Thickness(3, 2),
             BorderThickness = new Thickness(framed ? 1 : 0),
             BorderBrush = framed ? TextBoxLine : null,
@@ -276,9 +276,9 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         var size = body.DesiredSize;
         body.Arrange(new Rect(size));
         using var surface = new RenderTargetBitmap(new PixelSize(
-            Math.Max(1, (int)Math.Ceiling(size.Width * 4)),
-            Math.Max(1, (int)Math.Ceiling(size.Height * 4))),
-            new Vector(384, 384));
+            Math.Max(1, (int)Math.Ceiling(size.Width * TextRasterScale)),
+            Math.Max(1, (int)Math.Ceiling(size.Height * TextRasterScale))),
+            new Vector(96 * TextRasterScale, 96 * TextRasterScale));
         surface.Render(body);
         return (ToRaster(surface), size);
     }

@@ -189,7 +189,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         if (!_bookmarkDragging)
         {
             // A press that barely moves is a click, not a drag.
-            if (Math.Abs(at.X - _bookmarkPressAt.X) + Math.Abs(at.Y - _bookmarkPressAt.Y) < 6
+            if (Math.Abs(at.X - _bookmarkPressAt.X) + Math.Abs(at.Y - _bookmarkPressAt.Y) < DragThreshold
                 || !CanEditBookmarks()) return;
             _bookmarkDragging = true;
             e.Pointer.Capture(_bookmarkTree);

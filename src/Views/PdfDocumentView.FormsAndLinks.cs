@@ -149,9 +149,9 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         holder.Measure(size);
         holder.Arrange(new Rect(size));
         var bitmap = new RenderTargetBitmap(
-            new PixelSize(Math.Max(1, (int)Math.Ceiling(size.Width * 4)),
-                Math.Max(1, (int)Math.Ceiling(size.Height * 4))),
-            new Vector(384, 384));
+            new PixelSize(Math.Max(1, (int)Math.Ceiling(size.Width * TextRasterScale)),
+                Math.Max(1, (int)Math.Ceiling(size.Height * TextRasterScale))),
+            new Vector(96 * TextRasterScale, 96 * TextRasterScale));
         try
         {
             bitmap.Render(holder);

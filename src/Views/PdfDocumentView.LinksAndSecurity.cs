@@ -280,7 +280,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         if (!_draggingPages)
         {
             var movement = point - _dragPress;
-            if (Math.Abs(movement.X) + Math.Abs(movement.Y) < 6)
+            if (Math.Abs(movement.X) + Math.Abs(movement.Y) < DragThreshold)
                 return;   // just a click
             _draggingPages = true;
             _thumbnails.Cursor = new Cursor(StandardCursorType.DragMove);

@@ -275,7 +275,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         }
         int page = Math.Clamp(CurrentPage, 0, PageCount - 1);
         double width = Sideways ? _boxHeight[page] : _boxWidth[page];
-        return width + 32 /* 2 × the scroll content's margin */ <= _scroll.Viewport.Width;
+        return width + 2 * PageMargin <= _scroll.Viewport.Width;
     }
 
     private void UpdateSideWidth() =>

@@ -109,7 +109,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
             {
                 return null;
             }
-            _textReader ??= DocLib.Instance.GetDocReader(_fileBytes, new PageDimensions(4));
+            _textReader ??= DocLib.Instance.GetDocReader(_fileBytes, new PageDimensions(TextScale));
             using var reader = _textReader.GetPageReader(page);
             double width = reader.GetPageWidth(), height = reader.GetPageHeight();
             if (width <= 0 || height <= 0)

@@ -38,7 +38,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         _rowPanels = new StackPanel[_rows.Length];
         for (var r = 0; r < _rows.Length; r++)
         {
-            var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12, HorizontalAlignment = HorizontalAlignment.Center };
+            var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = PageGap, HorizontalAlignment = HorizontalAlignment.Center };
             foreach (var i in _rows[r])
             {
                 _rowOf[i] = r;
@@ -87,7 +87,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
             width += w;
             height = Math.Max(height, h);
         }
-        return (width, height, (_rows[row].Length - 1) * 12);
+        return (width, height, (_rows[row].Length - 1) * PageGap);
     }
 
     /// <summary>The size to fit a band to. A band with fewer pages than the fullest
@@ -344,7 +344,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
     private static readonly Geometry CheckGeometry = Geometry.Parse("M 2,9 L 7,14 L 16,3");
 
     /// <summary>How large the page thumbnails are.</summary>
-    private static double _thumbnailSize = 130;
+    private static double _thumbnailSize = DefaultThumbnailSize;
 
     private static readonly Color GoodColor = Color.FromRgb(30, 142, 62);
     private static readonly Color WarnColor = Color.FromRgb(196, 122, 0);

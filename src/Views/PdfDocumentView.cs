@@ -404,7 +404,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
 
     private void SetZoom(double zoom, Point anchor)
     {
-        zoom = Math.Clamp(zoom, MinZoom, 4);
+        zoom = Math.Clamp(zoom, MinZoom, MaxZoom);
         if (Math.Abs(zoom - Zoom) < 0.0005) return;
         double ratio = zoom / Zoom;
         Vector oldOffset = _scroll.Offset;
