@@ -291,7 +291,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         };
         var fore = new SolidColorBrush(tint);
         var soft = new SolidColorBrush(tint, 0.14);
-        var mark = new PathIcon {Width = PageMargin, Height = PageMargin, Foreground = fore};
+        var mark = new PathIcon {Width = 16, Height = 16, Foreground = fore};
         mark.Bind(PathIcon.DataProperty, mark.GetResourceObservable("IconCertificate"));
         var badge = new Border
         {

@@ -331,7 +331,7 @@ public sealed partial class PdfDocumentView
                 break;
             case (int page, Point at):
                 if (text.Length == 0) break;
-                var width = Math.Max(editor.Bounds.Width, NoteSize);
+                var width = Math.Max(editor.Bounds.Width, 20);
                 var area = editor.FlowDirection == Avalonia.Media.FlowDirection.RightToLeft
                     ? new Rect(at.X - width, at.Y, width, editor.FontSize)
                     : new Rect(at.X, at.Y, width, editor.FontSize);

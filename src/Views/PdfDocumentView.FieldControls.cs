@@ -151,7 +151,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
     {
         if (field.FontSize > 0) return field.FontSize;
         if (field.Kind == FieldKind.ListBox)
-            return Math.Clamp(Math.Min(10, size.Height / Math.Max(1, field.Options.Count) / ZoomStep), 4, 10);
+            return Math.Clamp(Math.Min(10, size.Height / Math.Max(1, field.Options.Count) / 1.25), 4, 10);
         if (!field.Multiline)
             return Math.Clamp((size.Height - 2) * 0.7, 4, 14);
         return Math.Clamp(Math.Min(10, size.Height * 0.8), 4, 10);
@@ -406,7 +406,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         // An editable dropdown also takes typed text, confirmed with Enter.
         if (field.Editable)
         {
-            var typed = new TextBox { Text = current is null ? "" : field.Display(current), MinWidth = DefaultImageWidth };
+            var typed = new TextBox { Text = current is null ? "" : field.Display(current), MinWidth = 160 };
             typed.KeyDown += (_, e) =>
             {
                 if (e.Key != Key.Enter) return;

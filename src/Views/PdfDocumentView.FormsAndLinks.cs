@@ -256,7 +256,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
             FieldKind.CheckBox or FieldKind.Radio => new Size(14, 14),
             FieldKind.ListBox => new Size(120, 60),
             FieldKind.Signature => new Size(180, 50),
-            _ => new Size(DefaultImageWidth, NoteSize)
+            _ => new Size(160, 20)
         };
         double x = Math.Clamp(corner.X, 0, Math.Max(0, _widthPoints[field.Page] - size.Width));
         double y = Math.Clamp(corner.Y, 0, Math.Max(0, _heightPoints[field.Page] - size.Height));

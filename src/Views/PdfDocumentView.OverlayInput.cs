@@ -534,7 +534,7 @@ namespace PdfApp.Views
         private void EditNote(NoteAnnotation note)
         {
             if (_disposed || !_annotations.Contains(note)) return;
-            var box = new TextBox { Text = note.Text, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, FontSize = 12, Width = LensSize, MinHeight = 80 };
+            var box = new TextBox { Text = note.Text, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, FontSize = 12, Width = 240, MinHeight = 80 };
             Loc.Bind(box, TextBox.PlaceholderTextProperty, "Cmd.Note");
 
             var flyout = new Flyout { Content = box, Placement = PlacementMode.BottomEdgeAlignedLeft };

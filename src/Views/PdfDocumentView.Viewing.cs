@@ -429,7 +429,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         // A tab behind another is not being read, so it is stopped rather than
         // scrolling on out of sight.
         if (!IsEffectivelyVisible) { SetAutoScroll(false); return; }
-        var step = NoteSize * Math.Pow(NoteSize, (AutoScrollSpeed - 1) / 9.0) / 60 + _autoScrollCarry;
+        var step = 20 * Math.Pow(20, (AutoScrollSpeed - 1) / 9.0) / 60 + _autoScrollCarry;
         var moves = Math.Floor(step);
         _autoScrollCarry = step - moves;
         if (moves < 1) return;

@@ -433,7 +433,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         int page = Math.Clamp(CurrentPage, 0, PageCount - 1);
         var (pageWidth, _, extra) = FitSizePoints(_rowOf[page]);
         if (pageWidth <= 0) return;
-        double available = _scroll.Bounds.Width - PageMargin * 2 - NoteSize - extra;
+        double available = _scroll.Bounds.Width - PageMargin * 2 - 20 - extra;
         if (available < 50) return;
         SetZoom(available / (pageWidth * PointsToPixels));
         // Centres the pages once the zoomed width is measured.
@@ -445,7 +445,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         // Fit the page in view — see both dimensions, so a tall page actually fits on screen.
         int page = Math.Clamp(CurrentPage, 0, PageCount - 1);
         var (width, height, extra) = FitSizePoints(_rowOf[page]);
-        double viewWidth = _scroll.Bounds.Width - PageMargin * 2 - NoteSize - extra;
+        double viewWidth = _scroll.Bounds.Width - PageMargin * 2 - 20 - extra;
         double viewHeight = _scroll.Bounds.Height - PageMargin * 2;
         if (viewWidth < 50 || viewHeight < 50 || width <= 0 || height <= 0) return;
         SetZoom(Math.Min(viewWidth / (width * PointsToPixels), viewHeight / (height * PointsToPixels)));
