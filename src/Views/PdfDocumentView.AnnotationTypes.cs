@@ -260,7 +260,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
     {
         public Point Position;
         public bool Framed;
-        public override Rect Bounds => new(Position, ((Visual)Visual).Bounds.Size);
+        public override Rect Bounds => new(Position, Visual.Bounds.Size);
         public override void Move(Vector delta) => Position += delta;
 
         public override void UpdateVisual()

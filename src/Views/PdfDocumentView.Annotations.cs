@@ -36,7 +36,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
             Foreground = Brushes.Black,
         };
         // Keep the same border and fill while the box is focused or hovered.
-        var edge = framed ? (IBrush)TextBoxLine : Brushes.Transparent;
+        var edge = framed ? TextBoxLine : Brushes.Transparent;
         var fill = framed ? (IBrush)Brushes.White : Brushes.Transparent;
         box.Resources["TextControlBorderBrushFocused"] = edge;
         box.Resources["TextControlBorderBrushPointerOver"] = edge;

@@ -278,7 +278,7 @@ public sealed partial class PdfDocumentView
 
     private TextBox NewContentEditor(string text, double size, uint color, bool rtl)
     {
-        var editor = new TextBox
+        return new TextBox
         {
             Text = text,
             FontSize = Math.Max(4, size),
@@ -293,7 +293,6 @@ public sealed partial class PdfDocumentView
             FlowDirection = rtl ? Avalonia.Media.FlowDirection.RightToLeft : Avalonia.Media.FlowDirection.LeftToRight,
             ZIndex = 10
         };
-        return editor;
     }
 
     private void ShowContentEditor(int page, TextBox editor)

@@ -391,13 +391,12 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
 
     static Control LinkVisual()
     {
-        var rect = new Avalonia.Controls.Shapes.Rectangle
+        return new Avalonia.Controls.Shapes.Rectangle
         {
             Stroke = LinkLine, StrokeThickness = 0.8,
             StrokeDashArray = [3, 2],
             Fill = LinkFill,
         };
-        return rect;
     }
 
     LinkAnnotation NewLink(int page, Rect area, object? group = null)

@@ -480,7 +480,7 @@ namespace PdfApp.Views
 
         private PageAnnotation FindAnnotation(Visual source, Canvas canvas)
         {
-            while (source != null && source != (Visual)canvas)
+            while (source != null && source != canvas)
             {
                 foreach (var annotation in _annotations)
                 {

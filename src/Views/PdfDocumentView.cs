@@ -395,7 +395,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
     }
 
     public void FirstPage() => GoToPage(0);
-    public void LastPage() { int[][] rows = _rows; GoToPage(rows[rows.Length - 1][0]); }
+    public void LastPage() => GoToPage(_rows[^1][0]);
 
     public void ZoomIn() => SetZoom(Zoom * ZoomStep);
     public void ZoomOut() => SetZoom(Zoom / ZoomStep);
