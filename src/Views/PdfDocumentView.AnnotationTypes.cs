@@ -150,7 +150,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         public override Rect Bounds => Area;
         public override void Move(Vector delta) => Area = Area.Translate(delta);
 
-        // Garis bergelombang/garis bawah atau coret: persegi visualnya cuma sebagian kotak.
+        // Squiggly, underline or strikeout: the drawn mark covers only part of the box.
         public override void UpdateVisual()
         {
             Place(Area);
@@ -378,7 +378,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
             }
         }
 
-        // Tengah bentuk untuk area, tengah garis untuk jarak, di samping titik terakhir untuk lainnya.
+        // Centred on the shape for an area, on the line for a distance, beside the last point otherwise.
         public Rect LabelArea
         {
             get

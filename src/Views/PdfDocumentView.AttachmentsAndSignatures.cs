@@ -19,7 +19,7 @@ namespace PdfApp.Views;
 
 public sealed partial class PdfDocumentView : UserControl, IDisposable
 {
-    // The Attachments tab (F7): the document's embedded files, and the comments saved to it.
+    // The Attachments tab: the document's embedded files, and the comments saved to it.
     private Control CreateAttachmentsPane()
     {
         _attachmentList = new ListBox {Background = Brushes.Transparent, BorderThickness = new Thickness(0)};
@@ -55,7 +55,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
             PaneTools(_attachmentsTotal, attach, _saveAttachmentButton, _deleteAttachmentButton), body);
     }
 
-    // F7b: FileAttachment annotations we saved ourselves live in _annotations, so they are
+    // FileAttachment annotations we saved ourselves live in _annotations, so they are
     // shown from there; only anything found inside the file is read in the background.
     private async Task LoadFileAttachmentsAsync()
     {
@@ -135,7 +135,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         GoToPage(entry.Page);
     }
 
-    // F7b: the embedded file is read from the loaded document (or taken from our own annotation)
+    // The embedded file is read from the loaded document (or taken from our own annotation)
     // and then saved as a plain file.
     private async Task SaveSelectedAttachmentAsync()
     {
@@ -163,7 +163,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
 
     public event EventHandler SignRequested;
 
-    // The Signatures tab (F8): checks whatever digital signatures are in the file and shows
+    // The Signatures tab: checks whatever digital signatures are in the file and shows
     // them; the same story as the per-signature text in the printed report.
     private void InitSignatures(byte[] bytes, PdfDocumentView previous)
     {

@@ -30,7 +30,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
     private bool Paged => Layout is PageLayout.SinglePage or PageLayout.TwoPages;
     private bool TwoUp => Layout is PageLayout.TwoPages or PageLayout.TwoPagesContinuous;
 
-    /// <summary>Switching layouts rebuilds every sheet, so it lives here, not in the viewer.</summary>
+    /// <summary>Switching layouts regroups every sheet into new bands.</summary>
     public void SetLayout(PageLayout layout, bool coverAlone)
     {
         if (layout == Layout && coverAlone == CoverAlone)
