@@ -203,13 +203,13 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         // Showing or hiding the side host changes the viewport width. If the page fitted before, fit the width again once the layout has settled.
         bool wasFit = PageFitsWidth();
         Pane = pane;
-        foreach (var (panePane, frame) in _paneFrames)
+        foreach (var (framePane, frame) in _paneFrames)
         {
-            frame.IsVisible = panePane == pane;
+            frame.IsVisible = framePane == pane;
         }
-        foreach (var (panePane, button) in _railButtons)
+        foreach (var (buttonPane, button) in _railButtons)
         {
-            button.IsChecked = panePane == pane;
+            button.IsChecked = buttonPane == pane;
         }
         _sideHost.IsVisible = pane != SidePane.None;
         UpdateSideWidth();
