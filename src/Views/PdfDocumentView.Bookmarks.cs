@@ -237,8 +237,8 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
     {
         if (_bookmarkDrop is { } before)
         {
-            before.Item3.BorderBrush = Brushes.Transparent;
-            before.Item3.Background = null;
+            before.Row.BorderBrush = Brushes.Transparent;
+            before.Row.Background = null;
         }
         _bookmarkDrop = drop;
         if (drop is not { } shown) return;

@@ -225,12 +225,12 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
                 return _renderer.PageSize(page);
             }
         });
-        if (_disposed || sizes.Item1 <= 0 || sizes.Item2 <= 0)
+        if (_disposed || sizes.Width <= 0 || sizes.Height <= 0)
             return;
-        if (Math.Abs(sizes.Item1 - _widthPoints[page]) > 0.5 || Math.Abs(sizes.Item2 - _heightPoints[page]) > 0.5)
+        if (Math.Abs(sizes.Width - _widthPoints[page]) > 0.5 || Math.Abs(sizes.Height - _heightPoints[page]) > 0.5)
         {
-            _widthPoints[page] = sizes.Item1;
-            _heightPoints[page] = sizes.Item2;
+            _widthPoints[page] = sizes.Width;
+            _heightPoints[page] = sizes.Height;
             LayoutPage(page, GetRenderScaling());
         }
     }
@@ -422,7 +422,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
                     if (_disposed)
                         return (bool?)null;
                     _renderer ??= new PdfiumDocument(_renderBytes);
-                    return IsBlank(_renderer.Render(index, 0.5, false, true).Item3, nearly);
+                    return IsBlank(_renderer.Render(index, 0.5, false, true).Pixels, nearly);
                 }
             });
             if (isBlank is null)
