@@ -58,9 +58,9 @@ public sealed partial class PdfDocumentView
 
     // -------------------------------------------------- Selection, moving and resizing
 
-    private void SelectContent((int, ContentItem, Border)? selected)
+    private void SelectContent((int Page, ContentItem Item, Border Frame)? selected)
     {
-        if (_nudged != default && _contentSelected?.Item3 != selected?.Item3)
+        if (_nudged != default && _contentSelected?.Frame != selected?.Frame)
             FinishNudge();
         if (_contentSelected is var (_, _, previous))
         {
@@ -75,8 +75,8 @@ public sealed partial class PdfDocumentView
             current.BorderBrush = EditSelectedBrush;
             current.BorderThickness = new Thickness(1.2);
             current.Background = Brushes.Transparent;
-            if (selected.Value.Item2.Kind == ContentKind.Image)
-                AddResizeHandle(selected.Value.Item1, current);
+            if (selected.Value.Item.Kind == ContentKind.Image)
+                AddResizeHandle(selected.Value.Page, current);
         }
         StateChanged?.Invoke(this, EventArgs.Empty);
     }

@@ -814,7 +814,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
             frame.PointerPressed += (_, e) => OnContentPressed(page, item, frame, e);
             frame.PointerMoved += (_, e) => OnContentMoved(page, e);
             frame.PointerReleased += (_, e) => OnContentReleased(page, e);
-            frame.PointerEntered += (_, _) => { if (_contentSelected?.Item3 != frame) frame.Background = EditHoverBrush; };
+            frame.PointerEntered += (_, _) => { if (_contentSelected?.Frame != frame) frame.Background = EditHoverBrush; };
             frame.PointerExited += (_, _) => frame.Background = Brushes.Transparent;
             if (item.Kind == ContentKind.Text) frame.DoubleTapped += (_, _) => OpenContentEditor(page, item);
             frame.ContextMenu = ContentMenu(page, item, frame);

@@ -128,7 +128,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
     (int, Rect)? _selectWhenShown;
     DispatcherTimer? _nudgeTimer;
     Vector _nudged;
-    (int, ContentItem, Border)? _contentSelected;
+    (int Page, ContentItem Item, Border Frame)? _contentSelected;
     Border? _resizeHandle;
     bool _resizing;
     Rect _dragBox;
