@@ -72,9 +72,9 @@ public partial class MainWindow : Window
         FindBox.SelectAll();
     }
 
-    private static int UnitIndex(string unit, ref FormLayout layout)
+    private static int UnitIndex(string unit, ref LengthUnits layout)
     {
-        return Math.Max(0, layout.units.IndexOf(unit));
+        return Math.Max(0, layout.Units.IndexOf(unit));
     }
 
     private static (NumericUpDown, ComboBox) LengthRow(
@@ -83,11 +83,11 @@ public partial class MainWindow : Window
         double value,
         double maximum,
         string unit,
-        ref FormLayout layout
+        ref LengthUnits layout
     )
     {
         var box = FormDialog.Number(value, 0.001, maximum, 1, "0.###");
-        ComboBox choice = FormDialog.Choice(layout.units, UnitIndex(unit, ref layout));
+        ComboBox choice = FormDialog.Choice(layout.Units, UnitIndex(unit, ref layout));
         choice.Width = 90;
         choice.HorizontalAlignment = HorizontalAlignment.Left;
         StackPanel panel = new()
@@ -111,10 +111,10 @@ public partial class MainWindow : Window
 
     private static void AddGridRow(Control left, Control? right, ref RowLayout layout)
     {
-        int row = layout.grid.RowDefinitions.Count;
-        layout.grid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+        int row = layout.Grid.RowDefinitions.Count;
+        layout.Grid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
         Grid.SetRow(left, row);
-        layout.grid.Children.Add(left);
+        layout.Grid.Children.Add(left);
         if (right == null)
         {
             Grid.SetColumnSpan(left, 2);
@@ -122,7 +122,7 @@ public partial class MainWindow : Window
         }
         Grid.SetRow(right, row);
         Grid.SetColumn(right, 1);
-        layout.grid.Children.Add(right);
+        layout.Grid.Children.Add(right);
     }
 
     internal static double PointsFromMm(NumericUpDown box)
@@ -138,8 +138,8 @@ public partial class MainWindow : Window
 
     private static void AddFolder(string name, string path, ref DictionaryLists folders)
     {
-        if (!string.IsNullOrWhiteSpace(path) && Directory.Exists(path) && folders.seen.Add(Path.GetFullPath(path)))
-            folders.found.Add((name, path));
+        if (!string.IsNullOrWhiteSpace(path) && Directory.Exists(path) && folders.Seen.Add(Path.GetFullPath(path)))
+            folders.Found.Add((name, path));
     }
 
     internal static TextBlock FieldLabel(string key, double indent = 0.0)
@@ -232,14 +232,14 @@ public partial class MainWindow : Window
         double factor,
         IBrush? brush,
         FontWeight weight,
-        ref ASignLine target
+        ref SignatureLines target
     )
     {
-        target.lines.Children.Add(
+        target.Lines.Children.Add(
             new TextBlock
             {
                 Text = text,
-                FontSize = target.size * factor,
+                FontSize = target.FontSize * factor,
                 Foreground = brush,
                 FontWeight = weight,
                 TextWrapping = TextWrapping.Wrap,

@@ -58,9 +58,9 @@ public sealed partial class PdfDocumentView
 
     // -------------------------------------------------- Selection, moving and resizing
 
-    private void SelectContent((int, ContentItem, Border)? selected)
+    private void SelectContent((int Page, ContentItem Item, Border Frame)? selected)
     {
-        if (_nudged != default && _contentSelected?.Item3 != selected?.Item3)
+        if (_nudged != default && _contentSelected?.Frame != selected?.Frame)
             FinishNudge();
         if (_contentSelected is var (_, _, previous))
         {
@@ -75,8 +75,8 @@ public sealed partial class PdfDocumentView
             current.BorderBrush = EditSelectedBrush;
             current.BorderThickness = new Thickness(1.2);
             current.Background = Brushes.Transparent;
-            if (selected.Value.Item2.Kind == ContentKind.Image)
-                AddResizeHandle(selected.Value.Item1, current);
+            if (selected.Value.Item.Kind == ContentKind.Image)
+                AddResizeHandle(selected.Value.Page, current);
         }
         StateChanged?.Invoke(this, EventArgs.Empty);
     }
@@ -278,7 +278,7 @@ public sealed partial class PdfDocumentView
 
     private TextBox NewContentEditor(string text, double size, uint color, bool rtl)
     {
-        var editor = new TextBox
+        return new TextBox
         {
             Text = text,
             FontSize = Math.Max(4, size),
@@ -293,7 +293,6 @@ public sealed partial class PdfDocumentView
             FlowDirection = rtl ? Avalonia.Media.FlowDirection.RightToLeft : Avalonia.Media.FlowDirection.LeftToRight,
             ZIndex = 10
         };
-        return editor;
     }
 
     private void ShowContentEditor(int page, TextBox editor)
@@ -331,7 +330,7 @@ public sealed partial class PdfDocumentView
                 break;
             case (int page, Point at):
                 if (text.Length == 0) break;
-                var width = Math.Max(editor.Bounds.Width, NoteSize);
+                var width = Math.Max(editor.Bounds.Width, 20);
                 var area = editor.FlowDirection == Avalonia.Media.FlowDirection.RightToLeft
                     ? new Rect(at.X - width, at.Y, width, editor.FontSize)
                     : new Rect(at.X, at.Y, width, editor.FontSize);

@@ -61,9 +61,9 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
     {
         foreach (var state in _fieldStates.Values.Where(s => s.InFile))
         {
-            bool plainNotWiden = state.Controls.Any(c => !c.HasAppearance)
+            bool needsAppearance = state.Controls.Any(c => !c.HasAppearance)
                 && state.Value.Any(v => v.Length > 0 && v != "Off");
-            if (!state.Changed && !plainNotWiden) continue;
+            if (!state.Changed && !needsAppearance) continue;
             var pictures = state.Controls.Select(c =>
                 state.Field.Kind is FieldKind.Text or FieldKind.ComboBox or FieldKind.ListBox
                 && c.Widget != null
@@ -149,9 +149,9 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         holder.Measure(size);
         holder.Arrange(new Rect(size));
         var bitmap = new RenderTargetBitmap(
-            new PixelSize(Math.Max(1, (int)Math.Ceiling(size.Width * 4)),
-                Math.Max(1, (int)Math.Ceiling(size.Height * 4))),
-            new Vector(384, 384));
+            new PixelSize(Math.Max(1, (int)Math.Ceiling(size.Width * TextRasterScale)),
+                Math.Max(1, (int)Math.Ceiling(size.Height * TextRasterScale))),
+            new Vector(96 * TextRasterScale, 96 * TextRasterScale));
         try
         {
             bitmap.Render(holder);
@@ -256,7 +256,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
             FieldKind.CheckBox or FieldKind.Radio => new Size(14, 14),
             FieldKind.ListBox => new Size(120, 60),
             FieldKind.Signature => new Size(180, 50),
-            _ => new Size(DefaultImageWidth, NoteSize)
+            _ => new Size(160, 20)
         };
         double x = Math.Clamp(corner.X, 0, Math.Max(0, _widthPoints[field.Page] - size.Width));
         double y = Math.Clamp(corner.Y, 0, Math.Max(0, _heightPoints[field.Page] - size.Height));
@@ -391,13 +391,12 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
 
     static Control LinkVisual()
     {
-        var rect = new Avalonia.Controls.Shapes.Rectangle
+        return new Avalonia.Controls.Shapes.Rectangle
         {
             Stroke = LinkLine, StrokeThickness = 0.8,
             StrokeDashArray = [3, 2],
             Fill = LinkFill,
         };
-        return rect;
     }
 
     LinkAnnotation NewLink(int page, Rect area, object? group = null)

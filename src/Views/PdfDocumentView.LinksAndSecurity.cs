@@ -146,7 +146,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         {
             // A new link whose target was never confirmed is removed again.
             if (isNew && !accepted && !_disposed)
-                RemoveLink(members);
+                RemoveLinks(members);
         };
         flyout.ShowAt(link.Visual);
     }
@@ -225,12 +225,12 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
                 return _renderer.PageSize(page);
             }
         });
-        if (_disposed || sizes.Item1 <= 0 || sizes.Item2 <= 0)
+        if (_disposed || sizes.Width <= 0 || sizes.Height <= 0)
             return;
-        if (Math.Abs(sizes.Item1 - _widthPoints[page]) > 0.5 || Math.Abs(sizes.Item2 - _heightPoints[page]) > 0.5)
+        if (Math.Abs(sizes.Width - _widthPoints[page]) > 0.5 || Math.Abs(sizes.Height - _heightPoints[page]) > 0.5)
         {
-            _widthPoints[page] = sizes.Item1;
-            _heightPoints[page] = sizes.Item2;
+            _widthPoints[page] = sizes.Width;
+            _heightPoints[page] = sizes.Height;
             LayoutPage(page, GetRenderScaling());
         }
     }
@@ -280,7 +280,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         if (!_draggingPages)
         {
             var movement = point - _dragPress;
-            if (Math.Abs(movement.X) + Math.Abs(movement.Y) < 6)
+            if (Math.Abs(movement.X) + Math.Abs(movement.Y) < DragThreshold)
                 return;   // just a click
             _draggingPages = true;
             _thumbnails.Cursor = new Cursor(StandardCursorType.DragMove);
@@ -361,7 +361,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
     public (double Width, double Height) PageSizePoints(int page)
     {
         // Measured once for every page of the file and kept.
-        if (_shownSizes is null)
+        if (_pageSizes is null)
         {
             var sizes = new (double, double)[PageCount];
             lock (PdfiumGate)
@@ -369,9 +369,9 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
                 for (int i = 0; i < PageCount; i++)
                     using (var reader = doc.GetPageReader(i))
                         sizes[i] = (reader.GetPageWidth(), reader.GetPageHeight());
-            _shownSizes = sizes;
+            _pageSizes = sizes;
         }
-        return _shownSizes[page];
+        return _pageSizes[page];
     }
 
     /// <summary>The pages whose content repeats an earlier page (same size, same pixels) — for de-duplication.</summary>
@@ -422,7 +422,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
                     if (_disposed)
                         return (bool?)null;
                     _renderer ??= new PdfiumDocument(_renderBytes);
-                    return IsBlank(_renderer.Render(index, 0.5, false, true).Item3, nearly);
+                    return IsBlank(_renderer.Render(index, 0.5, false, true).Pixels, nearly);
                 }
             });
             if (isBlank is null)

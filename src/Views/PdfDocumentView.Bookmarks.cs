@@ -120,14 +120,14 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
     /// <summary>The tree's item for a bookmark.</summary>
     private TreeViewItem? ItemFor(Bookmark bookmark)
     {
-        BookmarkItemSearch search = new() { bookmark = bookmark };
+        BookmarkItemSearch search = new() { Target = bookmark };
         return FindBookmarkItem(_bookmarkTree.Items, ref search);
     }
 
     /// <summary>Where a bookmark lives: its parent's list (or the document's) and its index there.</summary>
     private (List<Bookmark> list, int index, Bookmark? parent) Locate(Bookmark bookmark)
     {
-        BookmarkSlotSearch search = new() { bookmark = bookmark };
+        BookmarkSlotSearch search = new() { Target = bookmark };
         return FindBookmarkSlot(_bookmarks, null, ref search) ?? (_bookmarks, -1, null);
     }
 
@@ -189,7 +189,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         if (!_bookmarkDragging)
         {
             // A press that barely moves is a click, not a drag.
-            if (Math.Abs(at.X - _bookmarkPressAt.X) + Math.Abs(at.Y - _bookmarkPressAt.Y) < 6
+            if (Math.Abs(at.X - _bookmarkPressAt.X) + Math.Abs(at.Y - _bookmarkPressAt.Y) < DragThreshold
                 || !CanEditBookmarks()) return;
             _bookmarkDragging = true;
             e.Pointer.Capture(_bookmarkTree);
@@ -237,8 +237,8 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
     {
         if (_bookmarkDrop is { } before)
         {
-            before.Item3.BorderBrush = Brushes.Transparent;
-            before.Item3.Background = null;
+            before.Row.BorderBrush = Brushes.Transparent;
+            before.Row.Background = null;
         }
         _bookmarkDrop = drop;
         if (drop is not { } shown) return;

@@ -28,7 +28,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         }, style ?? (framed ? AnnotationTool.TextBox : AnnotationTool.Typewriter));
         var box = new TextBox
         {
-            FontSize = 12, AcceptsReturn = true, MinWidth = 60, MinHeight = 0,
+            FontSize = TextSize, AcceptsReturn = true, MinWidth = 60, MinHeight = 0,
             Padding = new Thickness(3, 2),
             BorderThickness = new Thickness(framed ? 1 : 0),
             BorderBrush = framed ? TextBoxLine : null,
@@ -36,7 +36,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
             Foreground = Brushes.Black,
         };
         // Keep the same border and fill while the box is focused or hovered.
-        var edge = framed ? (IBrush)TextBoxLine : Brushes.Transparent;
+        var edge = framed ? TextBoxLine : Brushes.Transparent;
         var fill = framed ? (IBrush)Brushes.White : Brushes.Transparent;
         box.Resources["TextControlBorderBrushFocused"] = edge;
         box.Resources["TextControlBorderBrushPointerOver"] = edge;
@@ -276,9 +276,9 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         var size = body.DesiredSize;
         body.Arrange(new Rect(size));
         using var surface = new RenderTargetBitmap(new PixelSize(
-            Math.Max(1, (int)Math.Ceiling(size.Width * 4)),
-            Math.Max(1, (int)Math.Ceiling(size.Height * 4))),
-            new Vector(384, 384));
+            Math.Max(1, (int)Math.Ceiling(size.Width * TextRasterScale)),
+            Math.Max(1, (int)Math.Ceiling(size.Height * TextRasterScale))),
+            new Vector(96 * TextRasterScale, 96 * TextRasterScale));
         surface.Render(body);
         return (ToRaster(surface), size);
     }
@@ -302,7 +302,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         using var locked = writable.Lock();
         var width = locked.Size.Width;
         var height = locked.Size.Height;
-        var bgra = locked.Format == PixelFormat.Rgba8888;
+        var rgba = locked.Format == PixelFormat.Rgba8888;
         var premultiplied = writable.AlphaFormat == AlphaFormat.Premul;
         var bytes = new byte[width * height * 3];
         var alpha = new byte[width * height];
@@ -317,8 +317,8 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
                 int second = row[x * 4 + 1];
                 int third = row[x * 4 + 2];
                 int a = row[x * 4 + 3];
-                var red = bgra ? first : third;
-                var blue = bgra ? third : first;
+                var red = rgba ? first : third;
+                var blue = rgba ? third : first;
                 // Straight alpha throughout: every consumer composites alpha
                 // the formula way, so scaling it again would double-darken.
                 if (premultiplied && a is > 0 and < 0xFF)
@@ -397,13 +397,13 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         {
             return new Rectangle { Fill = Translucent(color, 110) };
         }
-        var canvas = new Panel { Background = Brushes.Transparent };
+        var holder = new Panel { Background = Brushes.Transparent };
         Shape marked = kind == MarkupKind.Squiggly
             ? new AvaloniaPath { Stroke = Solid(color), StrokeJoin = PenLineJoin.Round }
             : new Rectangle { Fill = Solid(color) };
         marked.VerticalAlignment = VerticalAlignment.Top;
-        canvas.Children.Add(marked);
-        return canvas;
+        holder.Children.Add(marked);
+        return holder;
     }
 
     /// <summary>Smallest rectangle holding the points.</summary>

@@ -26,13 +26,13 @@ namespace PdfApp.Views;
 
 public sealed partial class PdfDocumentView : UserControl, IDisposable
 {
-    private void OnThumbnailCaptureLost(object? a, PointerCaptureLostEventArgs b) => EndThumbnailDrag();
-    private void OnPanCaptureLost(object? a, PointerCaptureLostEventArgs b) => _panning = false;
-    private void OnLensPointerExited(object? a, PointerEventArgs b) => HideLens();
-    private void OnLensScrollChanged(object? a, ScrollChangedEventArgs b) => HideLens();
-    private void OnPinchEnded(object? a, PinchEndedEventArgs b) => _pinchZoom = 0;
+    private void OnThumbnailCaptureLost(object? sender, PointerCaptureLostEventArgs e) => EndThumbnailDrag();
+    private void OnPanCaptureLost(object? sender, PointerCaptureLostEventArgs e) => _panning = false;
+    private void OnLensPointerExited(object? sender, PointerEventArgs e) => HideLens();
+    private void OnLensScrollChanged(object? sender, ScrollChangedEventArgs e) => HideLens();
+    private void OnPinchEnded(object? sender, PinchEndedEventArgs e) => _pinchZoom = 0;
 
-    private static void AddPaneLine(string glyph, string text, IBrush? brush, ref PaneLineTarget a)
+    private static void AddPaneLine(string glyph, string text, IBrush? brush, ref PaneLineTarget target)
     {
         Avalonia.Controls.Shapes.Path icon = new()
         {
@@ -63,7 +63,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         DockPanel.SetDock(icon, Dock.Left);
         row.Children.Add(icon);
         row.Children.Add(label);
-        a.lines.Children.Add(row);
+        target.Lines.Children.Add(row);
     }
 
     internal static IEnumerable<(AnnotationTool Key, string Text)> ParseToolTexts(string? text) =>
@@ -82,16 +82,16 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         return item;
     }
 
-    private static TreeViewItem? FindBookmarkItem(ItemCollection items, ref BookmarkItemSearch a)
+    private static TreeViewItem? FindBookmarkItem(ItemCollection items, ref BookmarkItemSearch search)
     {
         foreach (TreeViewItem child in items.OfType<TreeViewItem>())
         {
-            if (ReferenceEquals(child.Tag, a.bookmark))
+            if (ReferenceEquals(child.Tag, search.Target))
             {
                 return child;
             }
 
-            var nested = FindBookmarkItem(child.Items, ref a);
+            var nested = FindBookmarkItem(child.Items, ref search);
             if (nested is not null)
             {
                 return nested;
@@ -100,15 +100,15 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         return null;
     }
 
-    private static (List<Bookmark> List, int Index, Bookmark? Parent)? FindBookmarkSlot(List<Bookmark> list, Bookmark? parent, ref BookmarkSlotSearch a)
+    private static (List<Bookmark> List, int Index, Bookmark? Parent)? FindBookmarkSlot(List<Bookmark> list, Bookmark? parent, ref BookmarkSlotSearch search)
     {
         for (int i = 0; i < list.Count; i++)
         {
-            if (ReferenceEquals(list[i], a.bookmark))
+            if (ReferenceEquals(list[i], search.Target))
             {
                 return (list, i, parent);
             }
-            var found = FindBookmarkSlot(list[i].Children, list[i], ref a);
+            var found = FindBookmarkSlot(list[i].Children, list[i], ref search);
             if (found is not null)
             {
                 return found;
@@ -150,7 +150,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         public override Rect Bounds => Area;
         public override void Move(Vector delta) => Area = Area.Translate(delta);
 
-        // Garis bergelombang/garis bawah atau coret: persegi visualnya cuma sebagian kotak.
+        // Squiggly, underline or strikeout: the drawn mark covers only part of the box.
         public override void UpdateVisual()
         {
             Place(Area);
@@ -260,7 +260,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
     {
         public Point Position;
         public bool Framed;
-        public override Rect Bounds => new(Position, ((Visual)Visual).Bounds.Size);
+        public override Rect Bounds => new(Position, Visual.Bounds.Size);
         public override void Move(Vector delta) => Position += delta;
 
         public override void UpdateVisual()
@@ -378,7 +378,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
             }
         }
 
-        // Tengah bentuk untuk area, tengah garis untuk jarak, di samping titik terakhir untuk lainnya.
+        // Centred on the shape for an area, on the line for a distance, beside the last point otherwise.
         public Rect LabelArea
         {
             get

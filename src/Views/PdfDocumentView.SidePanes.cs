@@ -47,7 +47,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
             var area = mark.Area.Intersect(new Avalonia.Rect(0, 0, width, height));
             if (area.Width > 0 && area.Height > 0)
             {
-                (areas.TryGetValue(page, out var priv) ? priv : areas[page] = new()).Add(
+                (areas.TryGetValue(page, out var list) ? list : areas[page] = new()).Add(
                     new Avalonia.Rect(area.X / width, area.Y / height, area.Width / width, area.Height / height));
             }
         }
@@ -203,13 +203,13 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         // Showing or hiding the side host changes the viewport width. If the page fitted before, fit the width again once the layout has settled.
         bool wasFit = PageFitsWidth();
         Pane = pane;
-        foreach (var (panePane, frame) in _paneFrames)
+        foreach (var (framePane, frame) in _paneFrames)
         {
-            frame.IsVisible = panePane == pane;
+            frame.IsVisible = framePane == pane;
         }
-        foreach (var (panePane, button) in _railButtons)
+        foreach (var (buttonPane, button) in _railButtons)
         {
-            button.IsChecked = panePane == pane;
+            button.IsChecked = buttonPane == pane;
         }
         _sideHost.IsVisible = pane != SidePane.None;
         UpdateSideWidth();
@@ -275,7 +275,7 @@ public sealed partial class PdfDocumentView : UserControl, IDisposable
         }
         int page = Math.Clamp(CurrentPage, 0, PageCount - 1);
         double width = Sideways ? _boxHeight[page] : _boxWidth[page];
-        return width + 32 /* 2 × the scroll content's margin */ <= _scroll.Viewport.Width;
+        return width + 2 * PageMargin <= _scroll.Viewport.Width;
     }
 
     private void UpdateSideWidth() =>
