@@ -21,7 +21,6 @@ internal static class FormFields
 
     static readonly Regex FontSizePattern = new(@"([\d.]+)\s+Tf", RegexOptions.CultureInvariant);
 
-    const int NoToggle = 1 << 14, Radio = 1 << 15, Pushbutton = 1 << 16, Combo = 1 << 17;
     const int HiddenBits = 2, NoViewBits = 32, Print = 4;
 
     static byte B(double v) => (byte)Math.Round(Math.Clamp(v, 0, 1) * 255);
@@ -103,11 +102,11 @@ internal static class FormFields
             Kind = (here.Type, here.Flags) switch
             {
                 ("/Tx", _) => FieldKind.Text,
-                ("/Ch", var f) when (f & Combo) != 0 => FieldKind.ComboBox,
+                ("/Ch", var f) when (f & FormField.ComboFlag) != 0 => FieldKind.ComboBox,
                 ("/Ch", _) => FieldKind.ListBox,
                 ("/Sig", _) => FieldKind.Signature,
-                ("/Btn", var f) when (f & Pushbutton) != 0 => FieldKind.Button,
-                ("/Btn", var f) when (f & Radio) != 0 => FieldKind.Radio,
+                ("/Btn", var f) when (f & FormField.PushButtonFlag) != 0 => FieldKind.Button,
+                ("/Btn", var f) when (f & FormField.RadioFlag) != 0 => FieldKind.Radio,
                 ("/Btn", _) => FieldKind.CheckBox,
                 _ => FieldKind.Button,
             },
@@ -298,7 +297,7 @@ internal static class FormFields
             parent.Elements["/FT"] = new PdfName("/Btn");
             parent.Elements["/T"] = PdfText(Unique(run.Key));
             SavedNewField first = run.First();
-            parent.Elements["/Ff"] = new PdfInteger(first.Flags | Radio | NoToggle);
+            parent.Elements["/Ff"] = new PdfInteger(first.Flags | FormField.RadioFlag | FormField.NoToggleToOffFlag);
             string value = run.Select(f => f.Value.FirstOrDefault()).FirstOrDefault(v => v is { Length: > 0 } and not "Off") is { } carried
                 ? StateName(carried) : "Off";
             parent.Elements["/V"] = new PdfName($"/{value}");
