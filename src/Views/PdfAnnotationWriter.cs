@@ -322,7 +322,7 @@ internal static class PdfAnnotationWriter
 
         var width = Math.Max(0.25, item.WidthPoints);
         var path = new PdfArray();
-        var mutation = new StringBuilder();
+        var outline = new StringBuilder();
 
         // The shapes are stroked along their own edge, so the drawn line extends beyond
         // it — the rect is grown by the line width so a heavy line is not clipped.
@@ -336,7 +336,7 @@ internal static class PdfAnnotationWriter
             var (x, y) = map.At(item.Points[i].X, item.Points[i].Y);
             path.Elements.Add(new PdfReal(x));
             path.Elements.Add(new PdfReal(y));
-            mutation.Append(N(x)).Append(' ').Append(N(y)).Append(i == 0 ? " m " : " l ");
+            outline.Append(N(x)).Append(' ').Append(N(y)).Append(i == 0 ? " m " : " l ");
 
             minX = Math.Min(minX, x);
             minY = Math.Min(minY, y);
@@ -350,7 +350,7 @@ internal static class PdfAnnotationWriter
         annotation.Elements["/C"] = ColorArray(item.Color);
         annotation.Elements["/BS"] = BorderWidth(width);
 
-        var content = $"q {N(width)} w 1 J 1 j {Rgb(item.Color)} RG {mutation}{(item.Closed ? "h " : "")}S Q";
+        var content = $"q {N(width)} w 1 J 1 j {Rgb(item.Color)} RG {outline}{(item.Closed ? "h " : "")}S Q";
         SetAppearance(document, annotation, box, content, null);
         return annotation;
     }
@@ -440,12 +440,12 @@ internal static class PdfAnnotationWriter
         // The box is grown by the line width plus one point, so the stroke is not clipped.
         var growWidth = width + 1;
 
-        var marginX = Math.Min(Math.Min(x1, x2), Math.Min(x3, x4));
-        var marginY = Math.Min(Math.Min(y1, y2), Math.Min(y3, y4));
+        var minX = Math.Min(Math.Min(x1, x2), Math.Min(x3, x4));
+        var minY = Math.Min(Math.Min(y1, y2), Math.Min(y3, y4));
         var maxX = Math.Max(Math.Max(x1, x2), Math.Max(x3, x4));
         var maxY = Math.Max(Math.Max(y1, y2), Math.Max(y3, y4));
 
-        var box = new Box(marginX - growWidth, marginY - growWidth, maxX + growWidth, maxY + growWidth);
+        var box = new Box(minX - growWidth, minY - growWidth, maxX + growWidth, maxY + growWidth);
         var color = item.Color ?? ShapeColor;
         var annotation = NewAnnotation(document, "/Line", box);
         annotation.Elements["/L"] = Reals(x1, y1, x2, y2);
@@ -591,14 +591,14 @@ internal static class PdfAnnotationWriter
     /// <summary>Appends an annotation to a page's <c>/Annots</c> array, creating it if needed.</summary>
     private static void AddToPage(PdfDocument document, PdfPage page, PdfDictionary annotation)
     {
-        var existing = ((PdfDictionary)page).Elements["/Annots"];
+        var existing = page.Elements["/Annots"];
         if (existing is PdfReference reference)
             existing = reference.Value;
 
         if (existing is not PdfArray array)
         {
             array = new PdfArray(document);
-            ((PdfDictionary)page).Elements["/Annots"] = array;
+            page.Elements["/Annots"] = array;
         }
         array.Elements.Add(annotation.Reference!);
     }
