@@ -71,7 +71,7 @@ internal sealed class RawPdf
             root ??= trailer["Root"] as Ref;
             Info ??= trailer["Info"] as Ref;
             Id ??= trailer["ID"] as List<object>;
-            if (trailer["Size"] is long size0) size = (int)Math.Max(size, Math.Min(size0, int.MaxValue - 1000));
+            if (trailer["Size"] is long trailerSize) size = (int)Math.Max(size, Math.Min(trailerSize, int.MaxValue - 1000));
             section = trailer["Prev"] is long prev ? prev : null;
         }
 
@@ -197,11 +197,11 @@ internal sealed class RawPdf
         var parser = new Parser(data, 0);
         for (var i = 0L; i < count; i++)
         {
-            var number0 = parser.ReadLong();
+            var objectNumber = parser.ReadLong();
             var offset = parser.ReadLong() + first;
             if (offset < 0 || offset >= data.Length)
                 throw Unsupported("an object stream is damaged");
-            offsets.TryAdd((int)number0, (int)offset);
+            offsets.TryAdd((int)objectNumber, (int)offset);
         }
         var result = new ObjectStream(data, offsets);
         _streams[number] = result;
