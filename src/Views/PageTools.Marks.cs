@@ -14,7 +14,7 @@ using static PdfApp.Views.PageTools;
 namespace PdfApp.Views;
 
 /// <summary>
-/// Page tools, part 2: page marks, links, comments, forms, attachments and the outline.
+/// Page tools for page marks, links, comments, forms, attachments and the outline.
 /// Each member takes the document's bytes and, when it edits, returns new bytes. Edits open
 /// the file in PDFsharp's Modify mode, so outlines, forms and annotations survive.
 /// </summary>

@@ -15,8 +15,6 @@ namespace PdfApp.Views;
 /// </summary>
 internal static partial class PageTools
 {
-    /// <summary>What Resize writes around content it scales, so RemoveMarks can take it out again.</summary>
-
     public static int PageCount(byte[] pdf)
     {
         using var document = PdfReader.Open(new MemoryStream(pdf, false), PdfDocumentOpenMode.Import);
