@@ -23,7 +23,7 @@ internal static class FormFields
 
     const int HiddenBits = 2, NoViewBits = 32, Print = 4;
 
-    static byte B(double v) => (byte)Math.Round(Math.Clamp(v, 0, 1) * 255);
+    static byte Channel(double v) => (byte)Math.Round(Math.Clamp(v, 0, 1) * 255);
 
     sealed record FoundField(FormField Field, PdfDictionary Dictionary, List<PdfDictionary> Widgets);
 
@@ -178,9 +178,9 @@ internal static class FormFields
 
     static Color? ColorOf(PdfItem? item) => Numbers(item) is { Length: var n } c ? n switch
     {
-        1 => Color.FromRgb(B(c[0]), B(c[0]), B(c[0])),
-        3 => Color.FromRgb(B(c[0]), B(c[1]), B(c[2])),
-        4 => Color.FromRgb(B((1 - c[0]) * (1 - c[3])), B((1 - c[1]) * (1 - c[3])), B((1 - c[2]) * (1 - c[3]))),
+        1 => Color.FromRgb(Channel(c[0]), Channel(c[0]), Channel(c[0])),
+        3 => Color.FromRgb(Channel(c[0]), Channel(c[1]), Channel(c[2])),
+        4 => Color.FromRgb(Channel((1 - c[0]) * (1 - c[3])), Channel((1 - c[1]) * (1 - c[3])), Channel((1 - c[2]) * (1 - c[3]))),
         _ => null,
     } : null;
 

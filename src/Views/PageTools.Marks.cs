@@ -412,12 +412,12 @@ file static class PdfParts
 
     public static string? ColorText(double[]? c)
     {
-        static int B(double v) => (int)Math.Round(Math.Clamp(v, 0, 1) * 255);
+        static int Channel(double v) => (int)Math.Round(Math.Clamp(v, 0, 1) * 255);
         return c switch
         {
-            { Length: 1 } => $"#{B(c[0]):X2}{B(c[0]):X2}{B(c[0]):X2}",
-            { Length: 3 } => $"#{B(c[0]):X2}{B(c[1]):X2}{B(c[2]):X2}",
-            { Length: 4 } => $"#{B((1 - c[0]) * (1 - c[3])):X2}{B((1 - c[1]) * (1 - c[3])):X2}{B((1 - c[2]) * (1 - c[3])):X2}",
+            { Length: 1 } => $"#{Channel(c[0]):X2}{Channel(c[0]):X2}{Channel(c[0]):X2}",
+            { Length: 3 } => $"#{Channel(c[0]):X2}{Channel(c[1]):X2}{Channel(c[2]):X2}",
+            { Length: 4 } => $"#{Channel((1 - c[0]) * (1 - c[3])):X2}{Channel((1 - c[1]) * (1 - c[3])):X2}{Channel((1 - c[2]) * (1 - c[3])):X2}",
             _ => null,
         };
     }
