@@ -4,26 +4,26 @@ using Avalonia.Media;
 namespace PdfApp.Views;
 
 /// <summary>
-/// 保存済みの折れ線注釈です。
+/// A saved polyline or polygon annotation.
 /// </summary>
-/// <param name="Page">ページ番号。</param>
-/// <param name="Points">各点。</param>
-/// <param name="Closed">折れ線を閉じるかどうか。</param>
-/// <param name="WidthPoints">太さ (ポイント)。</param>
-/// <param name="Color">色。</param>
+/// <param name="Page">The page number.</param>
+/// <param name="Points">Its points.</param>
+/// <param name="Closed">Whether the line is closed into a polygon.</param>
+/// <param name="WidthPoints">The line width, in points.</param>
+/// <param name="Color">The colour.</param>
 internal sealed record SavedPoly(int Page, Point[] Points, bool Closed, double WidthPoints, Color Color) : SavedAnnotation(Page);
 
 /// <summary>
-/// 保存済みの測定注釈です。
+/// A saved measurement annotation.
 /// </summary>
-/// <param name="Page">ページ番号。</param>
-/// <param name="Points">座標。</param>
-/// <param name="Kind">測定の種類。</param>
-/// <param name="Text">表示する値。</param>
-/// <param name="LabelArea">ラベルの場所。</param>
-/// <param name="WidthPoints">描画の太さ。</param>
-/// <param name="Color">色。</param>
-/// <param name="Scale">測定の縮尺。</param>
+/// <param name="Page">The page number.</param>
+/// <param name="Points">The measured points.</param>
+/// <param name="Kind">What is measured.</param>
+/// <param name="Text">The value shown.</param>
+/// <param name="LabelArea">Where the label sits.</param>
+/// <param name="WidthPoints">The line width, in points.</param>
+/// <param name="Color">The colour.</param>
+/// <param name="Scale">The scale of the measurement.</param>
 internal sealed record SavedMeasure(
     int Page,
     Point[] Points,
