@@ -21,10 +21,9 @@ internal static class FormFields
 
     static readonly Regex FontSizePattern = new(@"([\d.]+)\s+Tf", RegexOptions.CultureInvariant);
 
-    const int NoToggle = 1 << 14, Radio = 1 << 15, Pushbutton = 1 << 16, Combo = 1 << 17;
     const int HiddenBits = 2, NoViewBits = 32, Print = 4;
 
-    static byte B(double v) => (byte)Math.Round(Math.Clamp(v, 0, 1) * 255);
+    static byte Channel(double v) => (byte)Math.Round(Math.Clamp(v, 0, 1) * 255);
 
     sealed record FoundField(FormField Field, PdfDictionary Dictionary, List<PdfDictionary> Widgets);
 
@@ -103,11 +102,11 @@ internal static class FormFields
             Kind = (here.Type, here.Flags) switch
             {
                 ("/Tx", _) => FieldKind.Text,
-                ("/Ch", var f) when (f & Combo) != 0 => FieldKind.ComboBox,
+                ("/Ch", var f) when (f & FormField.ComboFlag) != 0 => FieldKind.ComboBox,
                 ("/Ch", _) => FieldKind.ListBox,
                 ("/Sig", _) => FieldKind.Signature,
-                ("/Btn", var f) when (f & Pushbutton) != 0 => FieldKind.Button,
-                ("/Btn", var f) when (f & Radio) != 0 => FieldKind.Radio,
+                ("/Btn", var f) when (f & FormField.PushButtonFlag) != 0 => FieldKind.Button,
+                ("/Btn", var f) when (f & FormField.RadioFlag) != 0 => FieldKind.Radio,
                 ("/Btn", _) => FieldKind.CheckBox,
                 _ => FieldKind.Button,
             },
@@ -179,9 +178,9 @@ internal static class FormFields
 
     static Color? ColorOf(PdfItem? item) => Numbers(item) is { Length: var n } c ? n switch
     {
-        1 => Color.FromRgb(B(c[0]), B(c[0]), B(c[0])),
-        3 => Color.FromRgb(B(c[0]), B(c[1]), B(c[2])),
-        4 => Color.FromRgb(B((1 - c[0]) * (1 - c[3])), B((1 - c[1]) * (1 - c[3])), B((1 - c[2]) * (1 - c[3]))),
+        1 => Color.FromRgb(Channel(c[0]), Channel(c[0]), Channel(c[0])),
+        3 => Color.FromRgb(Channel(c[0]), Channel(c[1]), Channel(c[2])),
+        4 => Color.FromRgb(Channel((1 - c[0]) * (1 - c[3])), Channel((1 - c[1]) * (1 - c[3])), Channel((1 - c[2]) * (1 - c[3]))),
         _ => null,
     } : null;
 
@@ -298,7 +297,7 @@ internal static class FormFields
             parent.Elements["/FT"] = new PdfName("/Btn");
             parent.Elements["/T"] = PdfText(Unique(run.Key));
             SavedNewField first = run.First();
-            parent.Elements["/Ff"] = new PdfInteger(first.Flags | Radio | NoToggle);
+            parent.Elements["/Ff"] = new PdfInteger(first.Flags | FormField.RadioFlag | FormField.NoToggleToOffFlag);
             string value = run.Select(f => f.Value.FirstOrDefault()).FirstOrDefault(v => v is { Length: > 0 } and not "Off") is { } carried
                 ? StateName(carried) : "Off";
             parent.Elements["/V"] = new PdfName($"/{value}");
